@@ -1,0 +1,818 @@
+using System;
+using System.Collections.Concurrent;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.Globalization;
+using System.IO;
+using System.IO.Pipes;
+using System.Runtime.InteropServices;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using GarvaRel.Access;
+using Microsoft.Win32.SafeHandles;
+using Newtonsoft.Json;
+
+namespace GarvaRel.Modules
+{
+    public sealed class EngineBridge : IDisposable
+    {
+        readonly Func<Request, Reply> execute;
+        readonly string game;
+        readonly ConcurrentQueue<Work> queue = new ConcurrentQueue<Work>();
+        readonly Func<GarvaRel.Access.PlayMode> probeMode;
+        readonly Func<string, Request> decode;
+        readonly Func<Reply, string> encode;
+        readonly Action<string> diagnostic;
+        volatile int handshakeGeneration;
+        /// <summary>
+        /// These four fields are read and written only by Pump, so they take no lock.
+        /// </summary>
+        bool wasAllowed;
+        int blockedGeneration = -1;
+        GarvaRel.Access.PlayMode blockedMode = GarvaRel.Access.PlayMode.Unknown;
+        readonly Action stop;
+        readonly string name;
+        volatile bool disposed;
+        volatile int generation;
+        volatile int cleanup;
+        long lastActivity;
+        readonly object lifecycleGate = new object();
+        readonly object effectGate;
+        readonly bool guardedAdmission;
+        readonly ManualResetEventSlim readySignal;
+        Connection connection;
+        long nextBirth;
+        long admissionEpoch;
+        long workSerial;
+        bool suspended;
+        readonly object statusGate = new object();
+        readonly string statusBoot = Guid.NewGuid().ToString("N");
+        GarvaRel.Access.PlayMode statusMode = GarvaRel.Access.PlayMode.Unknown;
+        long statusObserved;
+        NamedPipeServerStream statusServer;
+
+        [DllImport("advapi32", SetLastError = true)] static extern bool OpenProcessToken(IntPtr process, uint access, out IntPtr token);
+        [DllImport("advapi32", SetLastError = true)] static extern bool GetTokenInformation(IntPtr token, int kind, IntPtr info, int length, out int needed);
+        [DllImport("advapi32", EntryPoint = "ConvertSidToStringSidW", SetLastError = true)] static extern bool ConvertSidToStringSid(IntPtr sid, out IntPtr text);
+        [DllImport("advapi32", EntryPoint = "ConvertStringSecurityDescriptorToSecurityDescriptorW", SetLastError = true, CharSet = CharSet.Unicode)] static extern bool ConvertStringSecurityDescriptorToSecurityDescriptor(string text, uint revision, out IntPtr descriptor, out uint size);
+        [DllImport("kernel32", EntryPoint = "CreateNamedPipeW", CharSet = CharSet.Unicode, SetLastError = true)] static extern IntPtr CreateNamedPipe(string name, uint openMode, uint pipeMode, uint instances, uint output, uint input, uint timeout, ref SecurityAttributes attributes);
+        [DllImport("kernel32")] static extern bool CloseHandle(IntPtr handle);
+        [DllImport("kernel32", SetLastError = true)] static extern bool CancelIoEx(IntPtr handle, IntPtr overlapped);
+        [DllImport("kernel32")] static extern IntPtr LocalFree(IntPtr handle);
+        /// <summary>
+        /// Exceptions from the sink are swallowed so diagnostics cannot break the IPC thread or the
+        /// pump.
+        /// </summary>
+        void Trace(string message)
+        {
+            try
+            {
+                var sink = diagnostic;
+                sink?.Invoke(message);
+            }
+            catch
+            {
+            }
+        }
+
+        public int SessionGeneration { get { return generation; } }
+        public long AdmissionEpoch
+        {
+            get { lock (lifecycleGate) { return admissionEpoch; } }
+        }
+        public bool AdmissionReady
+        {
+            get
+            {
+                lock (lifecycleGate) return !disposed && (!guardedAdmission || !suspended);
+            }
+        }
+
+        public EngineBridge(string game, Func<Request, Reply> execute, Action stop,
+            Func<GarvaRel.Access.PlayMode> probeMode, Action<string> diagnostic = null,
+            bool guardedAdmission = false, object effectGate = null, Func<string, Request> decode = null,
+            Func<Reply, string> encode = null)
+        {
+            this.game = game;
+            this.execute = execute;
+            this.stop = stop;
+            // Without a probe the mode is always Unknown, which never admits a request.
+            this.probeMode = probeMode ?? (() => GarvaRel.Access.PlayMode.Unknown);
+            this.diagnostic = diagnostic;
+            this.decode = decode;
+            this.encode = encode;
+            this.guardedAdmission = guardedAdmission;
+            this.effectGate = effectGate ?? new object();
+            // In guarded mode no pipe is created until TryMarkReady opens admission.
+            suspended = guardedAdmission;
+            readySignal = new ManualResetEventSlim(!suspended);
+            // The process id in the name keeps two game instances from sharing a pipe.
+            name = "GarvaRel-" + game + "-" + Process.GetCurrentProcess().Id;
+            new Thread(Serve) { IsBackground = true, Name = "GarvaRel IPC" }.Start();
+            new Thread(ServeStatus) { IsBackground = true, Name = "Lanrenix status IPC" }.Start();
+        }
+
+        /// <summary>
+        /// Every observation also feeds the status pipe.
+        /// </summary>
+        GarvaRel.Access.PlayMode ObserveMode()
+        {
+            var mode = GarvaRel.Access.OfflinePolicy.Probe(probeMode);
+            lock (statusGate)
+            {
+                statusMode = mode;
+                statusObserved = Stopwatch.GetTimestamp();
+            }
+            return mode;
+        }
+
+        /// <summary>
+        /// After a session change the status pipe reports unknown until the next observation.
+        /// </summary>
+        void ResetStatusObservation()
+        {
+            lock (statusGate)
+            {
+                statusMode = GarvaRel.Access.PlayMode.Unknown;
+                statusObserved = 0;
+            }
+        }
+
+        /// <summary>
+        /// Accepts exactly one flat object holding Type, Game and Protocol once each, with no
+        /// trailing content. Anything else throws, and the caller closes the connection without a
+        /// reply.
+        /// </summary>
+        string StatusResponse(string input)
+        {
+            string type = null, statusGame = null;
+            int protocol = -1;
+            using (var reader = new JsonTextReader(new StringReader(input)))
+            {
+                reader.MaxDepth = 2;
+                if (!reader.Read() || reader.TokenType != JsonToken.StartObject)
+                    throw new IOException("Status object required.");
+                var names = new System.Collections.Generic.HashSet<string>(StringComparer.Ordinal);
+                bool closed = false;
+                while (reader.Read())
+                {
+                    if (reader.TokenType == JsonToken.EndObject) { closed = true; break; }
+                    if (reader.TokenType != JsonToken.PropertyName)
+                        throw new IOException("Status property required.");
+                    string name = (string)reader.Value;
+                    if (!names.Add(name) || !reader.Read())
+                        throw new IOException("Duplicate/missing status property.");
+                    if (name == "Type" || name == "Game")
+                    {
+                        if (reader.TokenType != JsonToken.String)
+                            throw new IOException("Status string required.");
+                        if (name == "Type") type = (string)reader.Value;
+                        else statusGame = (string)reader.Value;
+                    }
+                    else if (name == "Protocol" && reader.TokenType == JsonToken.Integer)
+                    {
+                        // An integer beyond the int range becomes a protocol error instead of an
+                        // overflow.
+                        try { protocol = Convert.ToInt32(reader.Value); }
+                        catch (Exception) { throw new IOException("Invalid status protocol."); }
+                    }
+                    else throw new IOException("Unexpected status property.");
+                }
+                if (!closed || names.Count != 3 || reader.Read())
+                    throw new IOException("Invalid status envelope.");
+            }
+            if (type != "status" || statusGame != game || protocol != 2)
+                throw new IOException("Invalid status identity/protocol/request.");
+            var assembly = typeof(EngineBridge).Assembly.GetName();
+            var response = new TransportStatusEnvelope {
+                Ok = true,
+                StatusProtocol = 1,
+                Protocol = 2,
+                OfflinePolicyVersion = 1,
+                Game = game,
+                BootId = statusBoot,
+                Module = assembly.Name,
+                ModuleMvid = typeof(EngineBridge).Module.ModuleVersionId.ToString("N"),
+                Version = assembly.Version.ToString(),
+                Mode = "unknown",
+                ModeAgeMs = -1
+            };
+            lock (statusGate)
+            {
+                long age = Stopwatch.GetTimestamp() - statusObserved;
+                // Mode is reported only if observed less than 2 s ago, otherwise unknown with age
+                // -1. At 10,000,000 ticks per second, an age of 5,000,000 ticks gives 500 ms.
+                if (statusObserved > 0 && age >= 0 && age < Stopwatch.Frequency * 2L)
+                {
+                    response.Mode = GarvaRel.Access.OfflinePolicy.Wire(statusMode);
+                    response.ModeAgeMs = age * 1000L / Stopwatch.Frequency;
+                }
+            }
+            var output = new StringWriter(CultureInfo.InvariantCulture);
+            using (var writer = new JsonTextWriter(output))
+            {
+                // Written by hand so property order and names stay fixed regardless of serializer
+                // settings.
+                writer.WriteStartObject();
+                writer.WritePropertyName("Ok"); writer.WriteValue(response.Ok);
+                writer.WritePropertyName("StatusProtocol"); writer.WriteValue(response.StatusProtocol);
+                writer.WritePropertyName("Protocol"); writer.WriteValue(response.Protocol);
+                writer.WritePropertyName("OfflinePolicyVersion"); writer.WriteValue(response.OfflinePolicyVersion);
+                writer.WritePropertyName("Game"); writer.WriteValue(response.Game);
+                writer.WritePropertyName("BootId"); writer.WriteValue(response.BootId);
+                writer.WritePropertyName("Module"); writer.WriteValue(response.Module);
+                writer.WritePropertyName("ModuleMvid"); writer.WriteValue(response.ModuleMvid);
+                writer.WritePropertyName("Version"); writer.WriteValue(response.Version);
+                writer.WritePropertyName("Mode"); writer.WriteValue(response.Mode);
+                writer.WritePropertyName("ModeAgeMs"); writer.WriteValue(response.ModeAgeMs);
+                writer.WriteEndObject();
+                writer.Flush();
+                return output.ToString();
+            }
+        }
+
+        void ServeStatus()
+        {
+            while (!disposed)
+            {
+                NamedPipeServerStream current = null;
+                try
+                {
+                    using (var pipe = CreateServer(name + "-status"))
+                    {
+                        current = pipe;
+                        // Registered under statusGate so Dispose can cancel the blocking wait; the
+                        // disposed check keeps a pipe from being registered after Dispose ran.
+                        lock (statusGate)
+                        {
+                            if (disposed) return;
+                            statusServer = pipe;
+                        }
+                        pipe.WaitForConnection();
+                        if (disposed) return;
+                        using (var reader = new StreamReader(pipe, new UTF8Encoding(false, true), false, 4096))
+                        using (var writer = new StreamWriter(pipe, new UTF8Encoding(false), 4096) { AutoFlush = true })
+                        {
+                            var request = new StringBuilder();
+                            int ch;
+                            while ((ch = reader.Read()) >= 0 && ch != '\n')
+                            {
+                                if (request.Length >= 512) throw new IOException("Status request too large.");
+                                request.Append((char)ch);
+                            }
+                            // Reply only to a line ended by a newline; a client that closes early
+                            // gets nothing.
+                            if (ch >= 0 && !disposed) writer.WriteLine(StatusResponse(request.ToString()));
+                        }
+                    }
+                }
+                catch (Exception) { if (!disposed) Thread.Sleep(200); }
+                finally
+                {
+                    // Clear only if the field still holds this pipe.
+                    lock (statusGate) { if (statusServer == current) statusServer = null; }
+                }
+            }
+        }
+
+        void CancelStatus()
+        {
+            NamedPipeServerStream server;
+            lock (statusGate) server = statusServer;
+            CancelRetired(server);
+        }
+
+        void Serve()
+        {
+            while (!disposed)
+            {
+                Connection current = null;
+                try
+                {
+                    Trace("before-ready-wait");
+                    // A session generation is minted only after ready arrives
+                    // and the server is connected. A client that reaches the
+                    // bounded listen window during guarded loading needs no
+                    // special case: its readiness assertion fails and
+                    // loader-owned retry creates a new pipe or epoch. Keeping
+                    // a future listener open would let stale tokens mint a
+                    // generation before the loader's first assertion.
+                    readySignal.Wait();
+                    if (disposed) break;
+                    using (var pipe = CreateServer(name))
+                    {
+                        lock (effectGate)
+                        {
+                            lock (lifecycleGate)
+                            {
+                                if (disposed || (guardedAdmission && suspended)) continue;
+                                current = new Connection { Server = pipe, Birth = ++nextBirth, Epoch = admissionEpoch };
+                                connection = current;
+                            }
+                        }
+                        Trace("pipe-created");
+                        pipe.WaitForConnection();
+                        Trace("pipe-connected");
+                        int connectedGeneration;
+                        // The generation is minted only after a client connects, and only if no
+                        // retire, suspend or epoch change happened while waiting.
+                        lock (effectGate)
+                        {
+                            lock (lifecycleGate)
+                            {
+                                if (disposed || connection != current || current.Revoked ||
+                                    (guardedAdmission && (suspended || current.Epoch != admissionEpoch))) continue;
+                                connectedGeneration = ++generation;
+                                current.Generation = connectedGeneration;
+                            }
+                        }
+                        using (var reader = new StreamReader(pipe, new UTF8Encoding(false, true), false, 4096, true))
+                        using (var writer = new StreamWriter(pipe, new UTF8Encoding(false), 4096, true) { AutoFlush = true })
+                        {
+                            while (!disposed && connectedGeneration == generation && pipe.IsConnected)
+                            {
+                                var line = new StringBuilder();
+                                int ch;
+                                while ((ch = reader.Read()) >= 0 && ch != '\n')
+                                {
+                                    // Requests are capped at 4096 characters; a longer line
+                                    // throws, which drops and retires the connection.
+                                    if (line.Length >= 4096) throw new IOException("Request too large");
+                                    line.Append((char)ch);
+                                }
+                                if (ch < 0) break;
+                                var request = decode == null
+                                    ? JsonConvert.DeserializeObject<Request>(line.ToString())
+                                    : decode(line.ToString());
+                                if (request == null) throw new IOException("Empty request");
+                                Trace("request-decoded");
+                                Work item;
+                                lock (effectGate)
+                                {
+                                    lock (lifecycleGate)
+                                    {
+                                        // Rechecked per request because a retire can land between
+                                        // reads; breaking out lets the finally retire this
+                                        // connection.
+                                        if (disposed || connection != current || current.Revoked ||
+                                            connectedGeneration != generation ||
+                                            (guardedAdmission && (suspended || current.Epoch != admissionEpoch)))
+                                            break;
+                                        item = new Work { Request = request, Generation = connectedGeneration };
+                                        item.Ticket = new AdmissionTicket(
+                                            this, current, connectedGeneration, current.Birth, current.Epoch,
+                                            admissionEpoch, ++workSerial, item.Deadline);
+                                        queue.Enqueue(item);
+                                    }
+                                }
+                                Trace("work-enqueued");
+                                // The 2.5 s wait outlasts the 2 s Work deadline, so a running Pump
+                                // always answers first. A stalled game loop throws instead, and
+                                // the finally retires the connection; that makes the queued item
+                                // stale.
+                                if (!item.Done.Task.Wait(2500)) throw new IOException("Game update timeout");
+                                writer.WriteLine(encode == null
+                                    ? JsonConvert.SerializeObject(item.Done.Task.Result)
+                                    : encode(item.Done.Task.Result));
+                                Trace("reply-written");
+                            }
+                        }
+                    }
+                }
+                catch (Exception exception)
+                {
+                    Trace("pipe-error: " + exception.GetType().Name + ": " + exception.Message);
+                    if (!disposed) Thread.Sleep(200);
+                }
+                finally
+                {
+                    // Lock order is always effectGate, then lifecycleGate, in every method;
+                    // reversing it anywhere can deadlock against Pump or TryCommitGuarded.
+                    lock (effectGate)
+                    {
+                        lock (lifecycleGate)
+                        {
+                            // Only retire if this worker still owns the live connection; an
+                            // external retire has already bumped the generation.
+                            if (current != null && connection == current) RetireLocked();
+                        }
+                    }
+                }
+            }
+            Trace("pipe-worker-stopped");
+        }
+
+        public void Pump()
+        {
+            // Observe the only permitted value first. Disconnect before using
+            // a pipe message, and never disconnect from the unknown/loading/
+            // absent case (membership absence alone cannot classify mode).
+            var mode = ObserveMode();
+            // wasAllowed limits stop to the first pump after a transition. blockedGeneration and
+            // blockedMode are what later items of this generation are refused with.
+            if (mode != GarvaRel.Access.PlayMode.SinglePlayer)
+            {
+                if (wasAllowed) stop();
+                wasAllowed = false;
+                blockedGeneration = generation;
+                blockedMode = mode;
+                handshakeGeneration = 0;
+                lastActivity = 0;
+            }
+            else wasAllowed = true;
+            // Effects stop after a retire or after 3 s without a successful reply. With a
+            // frequency of 10,000,000 ticks per second that is 30,000,000 ticks.
+            if (Interlocked.Exchange(ref cleanup, 0) != 0 || (lastActivity != 0 &&
+                Stopwatch.GetTimestamp() - lastActivity > 3L * Stopwatch.Frequency))
+            { stop(); lastActivity = 0; }
+            // At most 8 items per update, so a burst of requests cannot stall a frame.
+            for (int items = 8; items-- > 0 && queue.TryDequeue(out var item);)
+            {
+                Trace("pump-work");
+                try
+                {
+                    // First cheap check; the same conditions are rechecked under the locks below,
+                    // because a retire can happen after this point.
+                    if (item.Generation != generation || Stopwatch.GetTimestamp() > item.Deadline)
+                        throw new IOException("Anfrage ist abgelaufen. Erneut versuchen.");
+                    // Revalidate at actual execution time, then include that
+                    // observation before result/reply. No read-modify-write
+                    // crosses a transition; the stop command is never mutative.
+                    mode = ObserveMode();
+                    // Stop is answered before the mode veto, so effects can be switched off in any
+                    // mode.
+                    if (item.Request.Type == "stop")
+                    {
+                        stop();
+                        item.Reply = new Reply { Game = game, Mode = Access.OfflinePolicy.Wire(mode) };
+                        continue;
+                    }
+                    // Any non-single value is a mutating veto before execution.
+                    if (mode != GarvaRel.Access.PlayMode.SinglePlayer ||
+                        item.Generation == blockedGeneration)
+                    { stop(); blockedGeneration = item.Generation; throw new GarvaRel.Access.OfflineOnlyException(
+                        mode == GarvaRel.Access.PlayMode.SinglePlayer ? blockedMode : mode, ""); }
+                    lock (effectGate)
+                    {
+                        lock (lifecycleGate)
+                        {
+                            if (item.Generation != generation ||
+                                Stopwatch.GetTimestamp() > item.Deadline ||
+                                (guardedAdmission && !CurrentLocked(item.Ticket, false)))
+                                throw new IOException("Anfrage gehört zu einer beendeten Sitzung. Erneut verbinden.");
+                            // Hello binds the handshake to this generation; every other request
+                            // needs a hello in the same generation, and any retire clears it.
+                            if (item.Request.Type == "hello")
+                            {
+                                if (item.Request.Game != game || item.Request.Protocol != 2)
+                                    throw new IOException("Trainer und Spielmodul müssen für die Online-Sperre aktualisiert werden.");
+                                handshakeGeneration = item.Generation;
+                            }
+                            else if (handshakeGeneration != item.Generation)
+                                throw new IOException("Zuerst eine bestätigte Einzelspieler-Verbindung herstellen.");
+                            item.Request.AcceptedGeneration = item.Generation;
+                            item.Request.AcceptedTicket = guardedAdmission ? item.Ticket : null;
+                        }
+                    }
+                    item.Reply = execute(item.Request);
+                    // The mode is checked again after execute. A change during execution is
+                    // reported through the OfflineOnlyException path instead of the result.
+                    GarvaRel.Access.OfflinePolicy.Demand(ObserveMode());
+                    item.Reply.Game = game; item.Reply.Protocol = 2; item.Reply.OfflinePolicyVersion = 1;
+                    item.Reply.Mode = "singleplayer";
+                    if (item.Reply.Ok) lastActivity = Stopwatch.GetTimestamp();
+                }
+                catch (GarvaRel.Access.OfflineOnlyException exception)
+                {
+                    blockedGeneration = item.Generation;
+                    blockedMode = exception.Mode;
+                    handshakeGeneration = 0;
+                    stop();
+                    item.Reply = new Reply
+                    {
+                        Ok = false,
+                        Game = game,
+                        Mode = Access.OfflinePolicy.Wire(exception.Mode),
+                        ErrorCode = exception.Mode == GarvaRel.Access.PlayMode.Loading ?
+                            "loading" : "offline_only",
+                        Error = exception.Mode == GarvaRel.Access.PlayMode.Loading ?
+                            "Einzelspieler-Spielstand wird geladen." : exception.Message
+                    };
+                }
+                catch (Exception exception)
+                {
+                    // The failure is classified by the current mode, so an error caused by leaving
+                    // single-player stops effects and clears the handshake.
+                    mode = ObserveMode();
+                    if (mode != GarvaRel.Access.PlayMode.SinglePlayer) { stop(); blockedGeneration = item.Generation; blockedMode = mode;
+                        handshakeGeneration = 0; }
+                    item.Reply = new Reply { Ok = false, Game = game, Mode = Access.OfflinePolicy.Wire(mode),
+                        ErrorCode = mode == GarvaRel.Access.PlayMode.SinglePlayer ?
+                            "" : "offline_only",
+                        Error = exception.Message };
+                }
+                finally { item.Done.TrySetResult(item.Reply); }
+            }
+        }
+
+        /// <summary>
+        /// Caller must hold lifecycleGate. Authenticated also requires the hello of this
+        /// generation; Pump passes false because a hello itself has no handshake yet.
+        /// </summary>
+        bool CurrentLocked(AdmissionTicket ticket, bool authenticated)
+        {
+            return guardedAdmission && !disposed && !suspended && ticket != null && ReferenceEquals(ticket.Owner, this) &&
+                connection != null && !connection.Revoked && ReferenceEquals(ticket.Connection, connection) &&
+                ticket.ConnectionBirth == connection.Birth && ticket.Generation > 0 &&
+                ticket.Generation == generation && ticket.Generation == connection.Generation &&
+                ticket.BirthEpoch == connection.Epoch && ticket.BirthEpoch == admissionEpoch &&
+                ticket.AdmissionEpoch == admissionEpoch && ticket.WorkSerial > 0 &&
+                (!authenticated || handshakeGeneration == ticket.Generation);
+        }
+
+        public bool IsAdmissionCurrent(AdmissionTicket ticket)
+        {
+            lock (lifecycleGate) return CurrentLocked(ticket, true);
+        }
+
+        /// <summary>
+        /// Each ticket commits at most once. commit runs while both gates are held, so no retire or
+        /// suspend can interleave, and it must not wait on another thread that takes these gates.
+        /// </summary>
+        public bool TryCommitGuarded(AdmissionTicket ticket, Action commit)
+        {
+            if (commit == null) throw new ArgumentNullException("commit");
+            lock (effectGate)
+            {
+                lock (lifecycleGate)
+                {
+                    if (!CurrentLocked(ticket, true) || ticket.Consumed ||
+                        Stopwatch.GetTimestamp() > ticket.Deadline) return false;
+                    ticket.Consumed = true;
+                    commit();
+                    return true;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Caller must hold effectGate then lifecycleGate. The generation bump ends the Serve read
+        /// loop and makes every queued Work stale. The epoch bump also voids tickets and any
+        /// connection created before this point. The returned server must be cancelled after the
+        /// locks are released.
+        /// </summary>
+        NamedPipeServerStream RetireLocked()
+        {
+            generation++;
+            // Cutover: invalidates both existing requests and any future
+            // generation minted from a connection created before the boundary.
+            admissionEpoch++;
+            handshakeGeneration = 0;
+            // Pump sees this flag on the game thread and calls stop there, because RetireLocked
+            // can run on any thread.
+            Interlocked.Exchange(ref cleanup, 1);
+            var old = connection;
+            connection = null;
+            if (old == null) return null;
+            old.Revoked = true;
+            return old.Server;
+        }
+
+        public void InvalidateSession()
+        {
+            ResetStatusObservation();
+            NamedPipeServerStream retired;
+            lock (effectGate) lock (lifecycleGate) retired = RetireLocked();
+            CancelRetired(retired);
+        }
+
+        /// <summary>
+        /// Closes admission until TryMarkReady is called with the returned epoch. Resetting
+        /// readySignal parks Serve before it creates the next pipe. managedDisarm runs under both
+        /// gates.
+        /// </summary>
+        public long SuspendUntilReady(Action managedDisarm = null)
+        {
+            ResetStatusObservation();
+            NamedPipeServerStream retired = null;
+            try
+            {
+                lock (effectGate)
+                {
+                    lock (lifecycleGate)
+                    {
+                        if (!guardedAdmission) throw new InvalidOperationException("Admission guard is not enabled.");
+                        if (disposed) return admissionEpoch;
+                        suspended = true;
+                        readySignal.Reset();
+                        retired = RetireLocked();
+                        if (managedDisarm != null) managedDisarm();
+                        return admissionEpoch;
+                    }
+                }
+            }
+            finally
+            {
+                // In a finally so the retired pipe is still cancelled if managedDisarm throws.
+                CancelRetired(retired);
+            }
+        }
+
+        /// <summary>
+        /// Refused if another suspend happened after the caller's, because that changed the epoch.
+        /// The extra retire keeps connections from before this point from minting a generation
+        /// afterwards.
+        /// </summary>
+        public bool TryMarkReady(long expectedEpoch)
+        {
+            NamedPipeServerStream retired;
+            lock (effectGate)
+            {
+                lock (lifecycleGate)
+                {
+                    if (!guardedAdmission || disposed || !suspended || expectedEpoch != admissionEpoch) return false;
+                    retired = RetireLocked();
+                    suspended = false;
+                    readySignal.Set();
+                }
+            }
+            CancelRetired(retired);
+            return true;
+        }
+
+        /// <summary>
+        /// CancelIoEx breaks a blocking WaitForConnection or Read on the IPC thread. Up to 30 tries
+        /// at 100 ms (about 3 s) cover a cancel that lands before that thread has entered its call.
+        /// The loop ends once the using block has closed the handle.
+        /// </summary>
+        void CancelRetired(NamedPipeServerStream retired)
+        {
+            if (retired == null) return;
+            ThreadPool.QueueUserWorkItem(_ =>
+            {
+                for (int attempt = 0; attempt < 30; attempt++)
+                {
+                    SafePipeHandle handle = null;
+                    bool addRef = false;
+                    try
+                    {
+                        handle = retired.SafePipeHandle;
+                        if (handle.IsClosed || handle.IsInvalid) return;
+                        // The AddRef keeps the raw handle from being closed and reused while
+                        // CancelIoEx runs.
+                        handle.DangerousAddRef(ref addRef);
+                        CancelIoEx(handle.DangerousGetHandle(), IntPtr.Zero);
+                    }
+                    catch (ObjectDisposedException) { return; }
+                    catch (Exception exception) { Trace("pipe-cancel-error: " + exception.GetType().Name); return; }
+                    finally { if (addRef) handle.DangerousRelease(); }
+                    Thread.Sleep(100);
+                }
+                Trace("pipe-cancel-timeout");
+            });
+        }
+
+        public void Dispose()
+        {
+            NamedPipeServerStream retired;
+            lock (effectGate)
+            {
+                lock (lifecycleGate)
+                {
+                    disposed = true;
+                    retired = RetireLocked();
+                    // Wakes Serve from readySignal.Wait so it can see disposed and exit.
+                    readySignal.Set();
+                }
+            }
+            CancelStatus();
+            CancelRetired(retired);
+            stop();
+        }
+
+        sealed class Work
+        {
+            public Request Request;
+            public Reply Reply;
+            public int Generation;
+            public AdmissionTicket Ticket;
+            /// <summary>
+            /// Continuations run asynchronously, so completing on the game thread never runs waiter
+            /// code inline.
+            /// </summary>
+            public readonly TaskCompletionSource<Reply> Done = new TaskCompletionSource<Reply>(TaskCreationOptions.RunContinuationsAsynchronously);
+            /// <summary>
+            /// A Work expires 2 s after creation.
+            /// </summary>
+            public long Deadline = Stopwatch.GetTimestamp() + Stopwatch.Frequency * 2;
+        }
+
+        sealed class Connection
+        {
+            public NamedPipeServerStream Server;
+            public long Birth;
+            public long Epoch;
+            public int Generation;
+            public bool Revoked;
+        }
+
+        sealed class TransportStatusEnvelope
+        {
+            public bool Ok { get; set; }
+            public int StatusProtocol { get; set; }
+            public int Protocol { get; set; }
+            public int OfflinePolicyVersion { get; set; }
+            public string Game { get; set; }
+            public string BootId { get; set; }
+            public string Module { get; set; }
+            public string ModuleMvid { get; set; }
+            public string Version { get; set; }
+            public string Mode { get; set; }
+            public long ModeAgeMs { get; set; }
+        }
+
+        static NamedPipeServerStream CreateServer(string pipeName)
+        {
+            IntPtr token = IntPtr.Zero, owner = IntPtr.Zero, sidText = IntPtr.Zero, descriptor = IntPtr.Zero;
+            try
+            {
+                // -1 is the current-process pseudo-handle and 8 requests query access; kind 1
+                // below asks for the token user, whose first field is the SID pointer read with
+                // ReadIntPtr.
+                if (!OpenProcessToken(new IntPtr(-1), 8, out token))
+                    throw new Win32Exception(Marshal.GetLastWin32Error());
+                int length;
+                // The first call only reports the needed size. The lower bound keeps the
+                // ReadIntPtr below inside the buffer, and the upper bound caps the allocation.
+                GetTokenInformation(token, 1, IntPtr.Zero, 0, out length);
+                if (length < IntPtr.Size || length > 65536)
+                    throw new IOException("Invalid token");
+                owner = Marshal.AllocHGlobal(length);
+                if (!GetTokenInformation(token, 1, owner, length, out length) ||
+                    !ConvertSidToStringSid(Marshal.ReadIntPtr(owner), out sidText))
+                    throw new Win32Exception(Marshal.GetLastWin32Error());
+                // Protected DACL with a single allow-all entry for the current user's SID;
+                // inherited entries are dropped and no other account is granted access.
+                string sddl = "D:P(A;;GA;;;" + Marshal.PtrToStringUni(sidText) + ")";
+                uint size;
+                if (!ConvertStringSecurityDescriptorToSecurityDescriptor(
+                        sddl, 1, out descriptor, out size))
+                    throw new Win32Exception(Marshal.GetLastWin32Error());
+                var attributes = new SecurityAttributes {
+                    Length = Marshal.SizeOf(typeof(SecurityAttributes)), Descriptor = descriptor };
+                // Open mode 3 | 0x80000 is duplex plus first-instance, so creation fails if any
+                // process already holds this name; pipe mode 8 rejects remote clients; one
+                // instance only, so a second client cannot attach while a session is live.
+                var raw = CreateNamedPipe(@"\\.\pipe\" + pipeName, 3 | 0x80000, 8, 1, 4096, 4096, 0, ref attributes);
+                if (raw == IntPtr.Zero || raw == new IntPtr(-1))
+                    throw new Win32Exception(Marshal.GetLastWin32Error());
+                var handle = new SafePipeHandle(raw, true);
+                try
+                {
+                    // On success the stream owns the handle; only a failed construction has to
+                    // dispose it here.
+                    return new NamedPipeServerStream(
+                        PipeDirection.InOut, false, false, handle);
+                }
+                catch
+                {
+                    handle.Dispose();
+                    throw;
+                }
+            }
+            finally
+            {
+                if (token != IntPtr.Zero) CloseHandle(token);
+                if (owner != IntPtr.Zero) Marshal.FreeHGlobal(owner);
+                if (sidText != IntPtr.Zero) LocalFree(sidText);
+                if (descriptor != IntPtr.Zero) LocalFree(descriptor);
+            }
+        }
+
+        struct SecurityAttributes { public int Length; public IntPtr Descriptor; public int Inherit; }
+
+        /// <summary>
+        /// The amount must be finite and non-negative; the direction comes from Operation. The
+        /// result must lie in [minimum, maximum] inclusive and be whole when integer is set. For
+        /// example, current 10, Add 5, maximum 12 gives 15, which is refused.
+        /// </summary>
+        public static double Change(double current, Request request, double minimum, double maximum, bool integer = false)
+        {
+            if (double.IsNaN(request.Amount) || double.IsInfinity(request.Amount) || request.Amount < 0)
+                throw new ArgumentException("Ungültiger Betrag.");
+            double result;
+            switch (request.Operation)
+            {
+                case "Set": result = request.Amount; break;
+                case "Add": result = current + request.Amount; break;
+                case "Subtract": result = current - request.Amount; break;
+                default: throw new ArgumentException("Unbekannte Rechenart.");
+            }
+            if (double.IsNaN(result) || double.IsInfinity(result) || result < minimum || result > maximum ||
+                (integer && result != Math.Truncate(result)))
+                throw new ArgumentException("Ergebnis außerhalb des erlaubten Bereichs.");
+            return result;
+        }
+    }
+}

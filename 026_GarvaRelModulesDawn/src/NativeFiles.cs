@@ -1,0 +1,32 @@
+namespace GarvaRel.Modules.Dawn {
+    /// <summary>
+    /// Each row is a game-relative path, a pipe, then the SHA-256 of that file as 64 uppercase hex
+    /// digits.
+    /// </summary>
+    internal static class NativeFiles {
+        /// <summary>
+        /// Paths use forward slashes whatever the platform. A path must not contain a pipe, because
+        /// the pipe is the only separator between path and checksum.
+        /// </summary>
+        internal static readonly string[] Rows = {
+        "DawnOfMan.exe|73426E48269A8C732D575EBD907AEDB4699CB2E6CCDF4A21A5C1AE9328AF7103",
+    "UnityPlayer.dll|A8DCC8F6F4CBEE3DA56552A4ADBE56724228A0EFCC2FCD737B516933F0418081",
+    "MonoBleedingEdge/EmbedRuntime/mono-2.0-bdwgc.dll|309CEA0F174B1688E2984C97D8C12B89DB0E60E75375B3C7A1F39D3F2F8D1BF6",
+    "DawnOfMan_Data/Managed/Assembly-CSharp.dll|381061C26BA34BA38C95B9F82FA17777BB9CEACA5F07B0BB5AD0A0A0FF46A170",
+    "DawnOfMan_Data/Managed/Assembly-CSharp-firstpass.dll|3DFDB534D729254A060221FB8BC2A98AD26E993B97406F427E4BCD5FFFB97234",
+    "DawnOfMan_Data/Managed/mscorlib.dll|98C9B62133DB5DD33B22BC6AAB6F28E4F04F5B5BE6559B28BA5C2738241434D0",
+    "DawnOfMan_Data/Managed/System.dll|ACE2DD6A7D534B581BF4A9D316E743D64508CA2135DB73DBFF0DDB9365FC454E",
+    "DawnOfMan_Data/Managed/System.Core.dll|F1B33EB1AE8522EDCF9BA4C2B85F532D4BAB68BFA2A51527264BB61619BED4EA",
+    "DawnOfMan_Data/Managed/System.Xml.dll|7A3587565CABF8294CFC372991545F3AE5790D54264E40069F5E0E460B66BC55",
+    "DawnOfMan_Data/Managed/UnityEngine.dll|25F9D67576954EE1BAC500C38E3EC07FADCCF7E3E29774D2043D614A8AF953BE",
+    "DawnOfMan_Data/Managed/UnityEngine.CoreModule.dll|5AFC743D350E95DC30379A6D2BAFA2293B63259ACF196FE3F7370F03644EF6F4",
+    "DawnOfMan_Data/Managed/UnityEngine.AudioModule.dll|BC58F16249320022780EA78E757773B8311AEA4F5B966C6602C8149794026E54",
+    "DawnOfMan_Data/Managed/UnityEngine.ImageConversionModule.dll|E005F25096418BF163880D1B38AA9F50FD270AE285FE39A064DD3DC1797A9418",
+    "DawnOfMan_Data/Managed/UnityEngine.ScreenCaptureModule.dll|D341C378ADC589D1B889F5E16BC4B8A661D94DA11747F8066762776F97EB0123",
+    "DawnOfMan_Data/Managed/System.Data.dll|534AC87E6A7C1E3CE02FF2D88F4FFA45E7B5FC44E6236922C2F46F8174A29E56",
+    "DawnOfMan_Data/Managed/System.Numerics.dll|55EDA0FB467F9356D8F63933FB4B237732F1B215CB8EB0380398F05D3E8A3461",
+    "DawnOfMan_Data/Managed/System.Runtime.Serialization.dll|C1058A78E3828052B92D535D8FB27F9F3C9EB9CBFCDEE1904898611B44D7CDB7",
+    "DawnOfMan_Data/Managed/System.Xml.Linq.dll|48B11F5D3A51034F9B9D330082F9099A0E68956EE2153D151CDF146BF9E76C78",
+};
+    }
+}

@@ -1,0 +1,34 @@
+using Newtonsoft.Json;
+
+namespace GarvaRel.Modules;
+
+public sealed class Request {
+    public string Type = "", Id = "", Game = "", Operation = "";
+    public int Protocol;
+    public bool Enabled;
+    public double Amount;
+    /// <summary>
+    /// Set only through internal setters after admission; JsonIgnore keeps incoming JSON from
+    /// supplying them.
+    /// </summary>
+    [JsonIgnore] public int AcceptedGeneration { get; internal set; }
+    [JsonIgnore] public AdmissionTicket? AcceptedTicket { get; internal set; }
+}
+
+/// <summary>
+/// Binds one admission to its owner, connection, generation and epochs. Only Consumed can change
+/// after construction.
+/// </summary>
+public sealed class AdmissionTicket {
+    internal readonly EngineBridge Owner;
+    internal readonly object Connection;
+    internal readonly long Deadline;
+    internal bool Consumed;
+    public readonly int Generation;
+    public readonly long ConnectionBirth, BirthEpoch, AdmissionEpoch, WorkSerial;
+    internal AdmissionTicket(EngineBridge owner, object connection, int generation, long birth,
+        long birthEpoch, long epoch, long serial, long deadline) {
+        Owner = owner; Connection = connection; Generation = generation; ConnectionBirth = birth;
+        BirthEpoch = birthEpoch; AdmissionEpoch = epoch; WorkSerial = serial; Deadline = deadline;
+    }
+}
