@@ -19,7 +19,8 @@ namespace GarvaRel.Modules
     {
         readonly Func<Request, Reply> execute;
         readonly string game;
-        readonly ConcurrentQueue<Work> queue = new ConcurrentQueue<Work>();
+        internal readonly ConcurrentQueue<Work> queue = new ConcurrentQueue<Work>();
+        internal Action<Request> ManagedDisarm;
         readonly Func<GarvaRel.Access.PlayMode> probeMode;
         readonly Func<string, Request> decode;
         readonly Func<Reply, string> encode;
@@ -46,6 +47,8 @@ namespace GarvaRel.Modules
         long admissionEpoch;
         long workSerial;
         bool suspended;
+        long actionEpoch;
+        bool actionBusy;
         readonly object statusGate = new object();
         readonly string statusBoot = Guid.NewGuid().ToString("N");
         GarvaRel.Access.PlayMode statusMode = GarvaRel.Access.PlayMode.Unknown;
@@ -362,7 +365,10 @@ namespace GarvaRel.Modules
                                         item = new Work { Request = request, Generation = connectedGeneration };
                                         item.Ticket = new AdmissionTicket(
                                             this, current, connectedGeneration, current.Birth, current.Epoch,
-                                            admissionEpoch, ++workSerial, item.Deadline);
+                                            admissionEpoch, ++workSerial, item.Deadline, IsMutation(request), actionEpoch);
+                                        // A stop or toggle-off from an authenticated session disarms at
+                                        // once on this thread, without waiting for Pump.
+                                        TryDisarmManaged(item.Ticket, request);
                                         queue.Enqueue(item);
                                     }
                                 }
@@ -401,6 +407,13 @@ namespace GarvaRel.Modules
                 }
             }
             Trace("pipe-worker-stopped");
+        }
+
+        public bool NeedsPump
+        {
+            // Must stay in step with the conditions Pump acts on: queued work, a pending cleanup,
+            // or more than 3 s idle after a successful reply.
+            get { return !queue.IsEmpty || cleanup != 0 || lastActivity != 0 && Stopwatch.GetTimestamp() - lastActivity > Stopwatch.Frequency * 3; }
         }
 
         public void Pump()
@@ -457,6 +470,9 @@ namespace GarvaRel.Modules
                     {
                         lock (lifecycleGate)
                         {
+                            // Mutations are refused while a save runs, and also when a save began
+                            // after the ticket was issued.
+                            if (item.Ticket != null && item.Ticket.Mutation && (actionBusy || item.Ticket.ActionEpoch != actionEpoch)) throw new SaveBusyException();
                             if (item.Generation != generation ||
                                 Stopwatch.GetTimestamp() > item.Deadline ||
                                 (guardedAdmission && !CurrentLocked(item.Ticket, false)))
@@ -483,6 +499,7 @@ namespace GarvaRel.Modules
                     item.Reply.Mode = "singleplayer";
                     if (item.Reply.Ok) lastActivity = Stopwatch.GetTimestamp();
                 }
+                catch (SaveBusyException busy) { item.Reply = new Reply { Ok = false, Game = game, Mode = "singleplayer", ErrorCode = "save_busy", Error = busy.Message }; }
                 catch (GarvaRel.Access.OfflineOnlyException exception)
                 {
                     blockedGeneration = item.Generation;
@@ -528,12 +545,47 @@ namespace GarvaRel.Modules
                 ticket.Generation == generation && ticket.Generation == connection.Generation &&
                 ticket.BirthEpoch == connection.Epoch && ticket.BirthEpoch == admissionEpoch &&
                 ticket.AdmissionEpoch == admissionEpoch && ticket.WorkSerial > 0 &&
-                (!authenticated || handshakeGeneration == ticket.Generation);
+                (!authenticated || handshakeGeneration == ticket.Generation) &&
+                (!ticket.Mutation || !actionBusy && ticket.ActionEpoch == actionEpoch);
         }
 
         public bool IsAdmissionCurrent(AdmissionTicket ticket)
         {
             lock (lifecycleGate) return CurrentLocked(ticket, true);
+        }
+        public long CurrentActionEpoch { get { lock (lifecycleGate) return actionEpoch; } }
+        public bool IsActionCurrent(AdmissionTicket ticket)
+        { lock (lifecycleGate) return CurrentLocked(ticket, true) && Stopwatch.GetTimestamp() <= ticket.Deadline; }
+        /// <summary>
+        /// Anything other than "hello", "read" or "stop" counts as a mutation, including unknown
+        /// types.
+        /// </summary>
+        static bool IsMutation(Request request) { return request.Type != "hello" && request.Type != "read" && request.Type != "stop"; }
+
+        /// <summary>
+        /// Raising actionEpoch voids mutation tickets issued before the save, even after the save
+        /// ends.
+        /// </summary>
+        public void BeginOrdinarySave()
+        { lock (effectGate) lock (lifecycleGate) { actionBusy = true; actionEpoch++; } }
+        public void EndOrdinarySave()
+        { lock (effectGate) lock (lifecycleGate) { actionBusy = false; } }
+
+        /// <summary>
+        /// Raising actionEpoch makes every ticket issued so far fail the action checks.
+        /// </summary>
+        public void RetireActions() { lock (effectGate) lock (lifecycleGate) { actionEpoch++; } }
+
+        // Fatal effects are fenced atomically at the same owner boundary used for actions.
+        internal bool TryDisarmManaged(AdmissionTicket ticket, Request request)
+        {
+            lock (effectGate)
+                lock (lifecycleGate)
+                {
+                    if (!CurrentLocked(ticket, true)) return false;
+                    if (request.Type == "stop" || (request.Type == "toggle" && !request.Enabled)) ManagedDisarm?.Invoke(request);
+                    return true;
+                }
         }
 
         /// <summary>
@@ -691,7 +743,7 @@ namespace GarvaRel.Modules
             stop();
         }
 
-        sealed class Work
+        internal sealed class Work
         {
             public Request Request;
             public Reply Reply;
@@ -815,4 +867,9 @@ namespace GarvaRel.Modules
             return result;
         }
     }
+
+    /// <summary>
+    /// Thrown when a change is refused because a save is still being written.
+    /// </summary>
+    public sealed class SaveBusyException : InvalidOperationException { public SaveBusyException() : base("Spielstand wird gespeichert; diese Aktion wurde verworfen.") { } }
 }

@@ -7,6 +7,8 @@ public sealed class Request {
     public int Protocol;
     public bool Enabled;
     public double Amount;
+    public int? ResourceId;
+    public string ResourceSource = "";
     /// <summary>
     /// Set only through internal setters after admission; JsonIgnore keeps incoming JSON from
     /// supplying them.
@@ -22,13 +24,16 @@ public sealed class Request {
 public sealed class AdmissionTicket {
     internal readonly EngineBridge Owner;
     internal readonly object Connection;
-    internal readonly long Deadline;
+    public readonly long Deadline;
     internal bool Consumed;
+    public readonly bool Mutation;
+    public readonly long ActionEpoch;
     public readonly int Generation;
     public readonly long ConnectionBirth, BirthEpoch, AdmissionEpoch, WorkSerial;
     internal AdmissionTicket(EngineBridge owner, object connection, int generation, long birth,
-        long birthEpoch, long epoch, long serial, long deadline) {
+        long birthEpoch, long epoch, long serial, long deadline, bool mutation, long actionEpoch) {
         Owner = owner; Connection = connection; Generation = generation; ConnectionBirth = birth;
         BirthEpoch = birthEpoch; AdmissionEpoch = epoch; WorkSerial = serial; Deadline = deadline;
+        Mutation = mutation; ActionEpoch = actionEpoch;
     }
 }
