@@ -1,0 +1,15 @@
+// Stand-in for Unity's UnityEngine.SceneManagement.Scene: plain, for running the parts outside the game.
+namespace UnityEngine.SceneManagement
+{
+    public struct Scene
+    {
+        private readonly int m_Handle;
+        private readonly string m_Name;
+
+        internal Scene(int handle, string name) { m_Handle = handle; m_Name = name; }
+
+        public int handle { get { return m_Handle; } }
+
+        public string name { get { return m_Name; } }
+    }
+}
