@@ -169,4 +169,6 @@ namespace GarvaRel.Modules.BigPharma
                 Math.Abs(left - right) <= 0.0000001;
         }
     }
+
+    public enum UpgradeCostDisposition { Native, Free, Abort, Deny }
 }

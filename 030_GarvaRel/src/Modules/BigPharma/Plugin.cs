@@ -753,6 +753,7 @@ namespace GarvaRel.Modules.BigPharma
                 UpgradeCostDisposition disposition = BigPharmaRules.BoundUpgradeCost(p.freeResearchOn && p.LiveUpgradeGate(), exact, click.costCalls, __0, click.level, __result, click.nativeCost);
                 if (disposition == UpgradeCostDisposition.Abort) { throw new UpgradeAbortException(); }
                 if (disposition == UpgradeCostDisposition.Deny) { p.FailLease(); return; }
+                if (disposition == UpgradeCostDisposition.Native) { return; }
                 __result = 0; click.costCalls++; }
             catch (UpgradeAbortException) { throw; }
             catch { if (click.costCalls == 1) { throw new UpgradeAbortException(); } p.FailLease(); }
@@ -787,6 +788,7 @@ namespace GarvaRel.Modules.BigPharma
                 UpgradeCostDisposition disposition = BigPharmaRules.BoundUpgradeCost(p.freeIngredientOn && p.LiveUpgradeGate(), exact, click.costCalls, __0, click.level, __result, click.nativeCost);
                 if (disposition == UpgradeCostDisposition.Abort) { throw new UpgradeAbortException(); }
                 if (disposition == UpgradeCostDisposition.Deny) { p.FailLease(); return; }
+                if (disposition == UpgradeCostDisposition.Native) { return; }
                 __result = 0; click.costCalls++; }
             catch (UpgradeAbortException) { throw; }
             catch { if (click.costCalls == 1) { throw new UpgradeAbortException(); } p.FailLease(); }
