@@ -24,6 +24,14 @@ namespace GarvaRel.Modules
         readonly Func<GarvaRel.Access.PlayMode> probeMode;
         readonly Func<string, Request> decode;
         readonly Func<Reply, string> encode;
+        readonly Func<Request, bool> saveWaitAllowed;
+        readonly Func<Func<bool>> captureSaveContext;
+        /// <summary>
+        /// Set when either save callback is given. Then a hello must be the pending ticket that
+        /// WithdrawHello registered and is confirmed only after it executed, and each hello starts a
+        /// new authorization epoch; without them a hello is accepted as before.
+        /// </summary>
+        readonly bool saveAware;
         readonly Action<string> diagnostic;
         volatile int handshakeGeneration;
         /// <summary>
@@ -49,6 +57,8 @@ namespace GarvaRel.Modules
         bool suspended;
         long actionEpoch;
         bool actionBusy;
+        long authorizationEpoch;
+        AdmissionTicket pendingHello;
         readonly object statusGate = new object();
         readonly string statusBoot = Guid.NewGuid().ToString("N");
         GarvaRel.Access.PlayMode statusMode = GarvaRel.Access.PlayMode.Unknown;
@@ -84,6 +94,10 @@ namespace GarvaRel.Modules
         {
             get { lock (lifecycleGate) { return admissionEpoch; } }
         }
+        /// <summary>
+        /// The authorization epoch a new ticket starts with; only a save-aware hello moves it on.
+        /// </summary>
+        internal long AuthorityEpoch { get { lock (lifecycleGate) return authorizationEpoch; } }
         public bool AdmissionReady
         {
             get
@@ -95,7 +109,8 @@ namespace GarvaRel.Modules
         public EngineBridge(string game, Func<Request, Reply> execute, Action stop,
             Func<GarvaRel.Access.PlayMode> probeMode, Action<string> diagnostic = null,
             bool guardedAdmission = false, object effectGate = null, Func<string, Request> decode = null,
-            Func<Reply, string> encode = null)
+            Func<Reply, string> encode = null, Func<Request, bool> saveWaitAllowed = null,
+            Func<Func<bool>> captureSaveContext = null)
         {
             this.game = game;
             this.execute = execute;
@@ -103,6 +118,9 @@ namespace GarvaRel.Modules
             // Without a probe the mode is always Unknown, which never admits a request.
             this.probeMode = probeMode ?? (() => GarvaRel.Access.PlayMode.Unknown);
             this.diagnostic = diagnostic;
+            this.saveWaitAllowed = saveWaitAllowed;
+            this.captureSaveContext = captureSaveContext;
+            saveAware = saveWaitAllowed != null || captureSaveContext != null;
             this.decode = decode;
             this.encode = encode;
             this.guardedAdmission = guardedAdmission;
@@ -310,7 +328,7 @@ namespace GarvaRel.Modules
                             lock (lifecycleGate)
                             {
                                 if (disposed || (guardedAdmission && suspended)) continue;
-                                current = new Connection { Server = pipe, Birth = ++nextBirth, Epoch = admissionEpoch };
+                                current = new Connection { Server = pipe, Birth = ++nextBirth, Epoch = admissionEpoch, AuthorizationEpoch = authorizationEpoch };
                                 connection = current;
                             }
                         }
@@ -443,8 +461,16 @@ namespace GarvaRel.Modules
             for (int items = 8; items-- > 0 && queue.TryDequeue(out var item);)
             {
                 Trace("pump-work");
+                bool executionStarted = false;
                 try
                 {
+                    // A non-null context means a save is under way. The suspend retires the
+                    // connection, so the checks below reject this work.
+                    var savePolicy = captureSaveContext == null ? null : captureSaveContext();
+                    if (savePolicy != null) SuspendForSave(stop, savePolicy);
+                    // This runs before the generation check, so a new hello raises the
+                    // authorization epoch and makes any ticket issued earlier stale.
+                    WithdrawHello(item);
                     // First cheap check; the same conditions are rechecked under the locks below,
                     // because a retire can happen after this point.
                     if (item.Generation != generation || Stopwatch.GetTimestamp() > item.Deadline)
@@ -483,7 +509,10 @@ namespace GarvaRel.Modules
                             {
                                 if (item.Request.Game != game || item.Request.Protocol != 2)
                                     throw new IOException("Trainer und Spielmodul müssen für die Online-Sperre aktualisiert werden.");
-                                handshakeGeneration = item.Generation;
+                                // Save-aware: the hello must be exactly the ticket WithdrawHello
+                                // registered; it is confirmed after execute below.
+                                if (!saveAware) handshakeGeneration = item.Generation;
+                                else if (!ReferenceEquals(pendingHello, item.Ticket) || item.Ticket.Consumed) throw new IOException("HELLO-Freigabe ist nicht mehr aktuell.");
                             }
                             else if (handshakeGeneration != item.Generation)
                                 throw new IOException("Zuerst eine bestätigte Einzelspieler-Verbindung herstellen.");
@@ -491,10 +520,28 @@ namespace GarvaRel.Modules
                             item.Request.AcceptedTicket = guardedAdmission ? item.Ticket : null;
                         }
                     }
+                    // From here effects may already be applied, so OwnSaveDiscard no longer
+                    // answers this work.
+                    executionStarted = true;
                     item.Reply = execute(item.Request);
                     // The mode is checked again after execute. A change during execution is
                     // reported through the OfflineOnlyException path instead of the result.
                     GarvaRel.Access.OfflinePolicy.Demand(ObserveMode());
+                    if (saveAware && item.Request.Type == "hello" && item.Reply.Ok)
+                    {
+                        lock (effectGate)
+                        lock (lifecycleGate)
+                        {
+                            // execute ran outside the locks, so the whole ticket is rechecked.
+                            // Consuming it means one hello confirms a generation at most once.
+                            if (item.Generation != generation || item.Generation == blockedGeneration || !CurrentLocked(item.Ticket, false) || !ReferenceEquals(pendingHello, item.Ticket) || item.Ticket.Consumed || Stopwatch.GetTimestamp() > item.Deadline || Stopwatch.GetTimestamp() > item.Ticket.Deadline)
+                                throw new IOException("HELLO-Freigabe ist nicht mehr aktuell.");
+                            item.Ticket.Consumed = true;
+                            handshakeGeneration = item.Generation;
+                            connection.ConfirmedHello = true;
+                            pendingHello = null;
+                        }
+                    }
                     item.Reply.Game = game; item.Reply.Protocol = 2; item.Reply.OfflinePolicyVersion = 1;
                     item.Reply.Mode = "singleplayer";
                     if (item.Reply.Ok) lastActivity = Stopwatch.GetTimestamp();
@@ -522,12 +569,19 @@ namespace GarvaRel.Modules
                     // The failure is classified by the current mode, so an error caused by leaving
                     // single-player stops effects and clears the handshake.
                     mode = ObserveMode();
-                    if (mode != GarvaRel.Access.PlayMode.SinglePlayer) { stop(); blockedGeneration = item.Generation; blockedMode = mode;
-                        handshakeGeneration = 0; }
-                    item.Reply = new Reply { Ok = false, Game = game, Mode = Access.OfflinePolicy.Wire(mode),
-                        ErrorCode = mode == GarvaRel.Access.PlayMode.SinglePlayer ?
-                            "" : "offline_only",
-                        Error = exception.Message };
+                    // Unstarted work whose connection a save by the same owner retired gets a
+                    // distinct no-retry error code.
+                    if (OwnSaveDiscard(item, mode, executionStarted))
+                        item.Reply = new Reply { Ok = false, Game = game, Mode = Access.OfflinePolicy.Wire(mode), ErrorCode = game + "_preexecute_waiting", Error = "Speichern hat den unausgeführten Auftrag beendet. Keine Wiederholung." };
+                    else
+                    {
+                        if (mode != GarvaRel.Access.PlayMode.SinglePlayer) { stop(); blockedGeneration = item.Generation; blockedMode = mode;
+                            handshakeGeneration = 0; }
+                        item.Reply = new Reply { Ok = false, Game = game, Mode = Access.OfflinePolicy.Wire(mode),
+                            ErrorCode = mode == GarvaRel.Access.PlayMode.SinglePlayer ?
+                                "" : "offline_only",
+                            Error = exception.Message };
+                    }
                 }
                 finally { item.Done.TrySetResult(item.Reply); }
             }
@@ -545,6 +599,7 @@ namespace GarvaRel.Modules
                 ticket.Generation == generation && ticket.Generation == connection.Generation &&
                 ticket.BirthEpoch == connection.Epoch && ticket.BirthEpoch == admissionEpoch &&
                 ticket.AdmissionEpoch == admissionEpoch && ticket.WorkSerial > 0 &&
+                ticket.AuthorizationEpoch == authorizationEpoch && ticket.AuthorizationEpoch == connection.AuthorizationEpoch &&
                 (!authenticated || handshakeGeneration == ticket.Generation) &&
                 (!ticket.Mutation || !actionBusy && ticket.ActionEpoch == actionEpoch);
         }
@@ -672,6 +727,84 @@ namespace GarvaRel.Modules
         }
 
         /// <summary>
+        /// Registers a hello's ticket as the pending one under a fresh authorization epoch and
+        /// drops any earlier handshake. Only a save-aware bridge does this.
+        /// </summary>
+        void WithdrawHello(Work work)
+        {
+            if (!saveAware || work.Request.Type != "hello") return;
+            lock (effectGate)
+            lock (lifecycleGate)
+            {
+                if (work.Ticket != null && !work.Ticket.Consumed && work.Generation == generation && CurrentLocked(work.Ticket, false))
+                {
+                    // checked throws on overflow instead of wrapping back to an epoch in use;
+                    // Pump's generic handler turns that into an error reply.
+                    authorizationEpoch = checked(authorizationEpoch + 1);
+                    connection.AuthorizationEpoch = authorizationEpoch;
+                    work.Ticket.AuthorizationEpoch = authorizationEpoch;
+                    handshakeGeneration = 0;
+                    connection.ConfirmedHello = false;
+                    pendingHello = work.Ticket;
+                    stop();
+                }
+            }
+        }
+
+        bool OwnSaveDiscard(Work work, GarvaRel.Access.PlayMode mode, bool executionStarted)
+        {
+            // Applies only before execution, only while loading or in single player, and only with
+            // a save policy configured.
+            if (executionStarted || mode != GarvaRel.Access.PlayMode.Loading && mode != GarvaRel.Access.PlayMode.SinglePlayer || saveWaitAllowed == null) return false;
+            Func<bool> owner;
+            lock (effectGate)
+            lock (lifecycleGate)
+            {
+                var ticket = work.Ticket; var conn = ticket == null ? null : ticket.Connection as Connection;
+                // Every identity field of the ticket must match the retired connection, and that
+                // connection must have completed its hello.
+                if (disposed || !guardedAdmission || ticket == null || !ReferenceEquals(ticket.Owner, this) || ticket.Consumed || conn == null || !conn.Revoked || !conn.SaveRetired || !conn.ConfirmedHello || conn.SaveContext == null || work.Generation != ticket.Generation || ticket.Generation != conn.Generation || ticket.ConnectionBirth != conn.Birth || ticket.BirthEpoch != conn.Epoch || ticket.AdmissionEpoch != conn.Epoch || ticket.WorkSerial <= 0 || ticket.AuthorizationEpoch != conn.AuthorizationEpoch) return false;
+                owner = conn.SaveContext;
+            }
+            // The callbacks run outside the locks, and any exception counts as a refusal.
+            try { return saveWaitAllowed(work.Request) && owner(); } catch { return false; }
+        }
+
+        /// <summary>
+        /// Falls back to a plain suspend when the save owner does not match. Returns the admission
+        /// epoch that TryMarkReady expects.
+        /// </summary>
+        public long SuspendForSave(Action managedDisarm, Func<bool> sameSaveOwner)
+        {
+            if (sameSaveOwner == null || !sameSaveOwner()) return SuspendUntilReady(managedDisarm);
+            ResetStatusObservation();
+            NamedPipeServerStream retired = null;
+            try
+            {
+                lock (effectGate)
+                lock (lifecycleGate)
+                {
+                    if (!guardedAdmission) throw new InvalidOperationException("Admission guard is not enabled.");
+                    if (disposed) return admissionEpoch;
+                    // Only a live, confirmed connection is recorded as retired by this save.
+                    if (connection != null && !connection.Revoked && connection.ConfirmedHello)
+                    {
+                        connection.SaveRetired = true;
+                        connection.SaveContext = sameSaveOwner;
+                    }
+                    suspended = true;
+                    readySignal.Reset();
+                    retired = RetireLocked();
+                    // The disarm callback runs under both locks, before the retired pipe's I/O is
+                    // cancelled.
+                    if (managedDisarm != null) managedDisarm();
+                    return admissionEpoch;
+                }
+            }
+            finally { CancelRetired(retired); }
+        }
+
+        /// <summary>
         /// Refused if another suspend happened after the caller's, because that changed the epoch.
         /// The extra retire keeps connections from before this point from minting a generation
         /// afterwards.
@@ -760,13 +893,21 @@ namespace GarvaRel.Modules
             public long Deadline = Stopwatch.GetTimestamp() + Stopwatch.Frequency * 2;
         }
 
+        /// <summary>
+        /// Revoked is set only by RetireLocked. SaveRetired and SaveContext mark a confirmed
+        /// connection that a save retired, so OwnSaveDiscard can answer its leftover work.
+        /// </summary>
         sealed class Connection
         {
             public NamedPipeServerStream Server;
             public long Birth;
             public long Epoch;
+            public long AuthorizationEpoch;
             public int Generation;
             public bool Revoked;
+            public bool ConfirmedHello;
+            public bool SaveRetired;
+            public Func<bool> SaveContext;
         }
 
         sealed class TransportStatusEnvelope

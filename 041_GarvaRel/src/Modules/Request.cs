@@ -18,14 +18,16 @@ public sealed class Request {
 }
 
 /// <summary>
-/// Binds one admission to its owner, connection, generation and epochs. Only Consumed can change
-/// after construction.
+/// Binds one admission to its owner, connection, generation and epochs. Only Consumed and
+/// AuthorizationEpoch can change after construction; AuthorizationEpoch starts at the owner's
+/// AuthorityEpoch when the ticket is issued, and a save-aware bridge's hello moves it on.
 /// </summary>
 public sealed class AdmissionTicket {
     internal readonly EngineBridge Owner;
     internal readonly object Connection;
     public readonly long Deadline;
     internal bool Consumed;
+    internal long AuthorizationEpoch;
     public readonly bool Mutation;
     public readonly long ActionEpoch;
     public readonly int Generation;
@@ -34,6 +36,6 @@ public sealed class AdmissionTicket {
         long birthEpoch, long epoch, long serial, long deadline, bool mutation, long actionEpoch) {
         Owner = owner; Connection = connection; Generation = generation; ConnectionBirth = birth;
         BirthEpoch = birthEpoch; AdmissionEpoch = epoch; WorkSerial = serial; Deadline = deadline;
-        Mutation = mutation; ActionEpoch = actionEpoch;
+        Mutation = mutation; ActionEpoch = actionEpoch; AuthorizationEpoch = owner.AuthorityEpoch;
     }
 }
