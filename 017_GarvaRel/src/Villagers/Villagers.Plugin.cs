@@ -9,7 +9,7 @@ using HarmonyLib;
 using Newtonsoft.Json;
 using UnityEngine;
 using Access = GarvaRel.Access;
-using Wire = GarvaRel.Villagers.Wire;
+using Wire = GarvaRel.Modules;
 
 namespace GarvaRel.Villagers
 {
@@ -76,7 +76,7 @@ namespace GarvaRel.Villagers
             // Reports Singleplayer only for a live, unretired world whose epoch is still current.
             // Anything else reads as Unknown.
             return !Terminal && Source != null && World != null && Source.Pure(World, Source.Epoch)
-                ? Access.PlayMode.Singleplayer : Access.PlayMode.Unknown;
+                ? Access.PlayMode.SinglePlayer : Access.PlayMode.Unknown;
         }
 
         internal void Pump(Scope frame, bool ready)
