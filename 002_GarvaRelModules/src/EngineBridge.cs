@@ -699,7 +699,12 @@ namespace GarvaRel.Modules
         /// readySignal parks Serve before it creates the next pipe. managedDisarm runs under both
         /// gates.
         /// </summary>
-        public long SuspendUntilReady(Action managedDisarm = null)
+        public long SuspendUntilReady(Action managedDisarm = null) { return Suspend(managedDisarm, null); }
+
+        /// <summary>
+        /// With saveOwner, a live, confirmed connection is recorded as retired by that save.
+        /// </summary>
+        long Suspend(Action managedDisarm, Func<bool> saveOwner)
         {
             ResetStatusObservation();
             NamedPipeServerStream retired = null;
@@ -711,6 +716,11 @@ namespace GarvaRel.Modules
                     {
                         if (!guardedAdmission) throw new InvalidOperationException("Admission guard is not enabled.");
                         if (disposed) return admissionEpoch;
+                        if (saveOwner != null && connection != null && !connection.Revoked && connection.ConfirmedHello)
+                        {
+                            connection.SaveRetired = true;
+                            connection.SaveContext = saveOwner;
+                        }
                         suspended = true;
                         readySignal.Reset();
                         retired = RetireLocked();
@@ -776,32 +786,7 @@ namespace GarvaRel.Modules
         /// </summary>
         public long SuspendForSave(Action managedDisarm, Func<bool> sameSaveOwner)
         {
-            if (sameSaveOwner == null || !sameSaveOwner()) return SuspendUntilReady(managedDisarm);
-            ResetStatusObservation();
-            NamedPipeServerStream retired = null;
-            try
-            {
-                lock (effectGate)
-                lock (lifecycleGate)
-                {
-                    if (!guardedAdmission) throw new InvalidOperationException("Admission guard is not enabled.");
-                    if (disposed) return admissionEpoch;
-                    // Only a live, confirmed connection is recorded as retired by this save.
-                    if (connection != null && !connection.Revoked && connection.ConfirmedHello)
-                    {
-                        connection.SaveRetired = true;
-                        connection.SaveContext = sameSaveOwner;
-                    }
-                    suspended = true;
-                    readySignal.Reset();
-                    retired = RetireLocked();
-                    // The disarm callback runs under both locks, before the retired pipe's I/O is
-                    // cancelled.
-                    if (managedDisarm != null) managedDisarm();
-                    return admissionEpoch;
-                }
-            }
-            finally { CancelRetired(retired); }
+            return Suspend(managedDisarm, sameSaveOwner != null && sameSaveOwner() ? sameSaveOwner : null);
         }
 
         /// <summary>
