@@ -15,6 +15,12 @@ using Newtonsoft.Json;
 
 namespace GarvaRel.Modules
 {
+    /// <summary>
+    /// Stage 1 enqueue, 2 dequeue, 3 done, 4 written, 5 timeout, 7 after result; kind 1 hello, 2 read,
+    /// 3 action, 4 stop.
+    /// </summary>
+    public delegate void WorkObservation(int stage, long connectionBirth, long workSerial, long deadline, int kind, int action, int outcome);
+
     public sealed class EngineBridge : IDisposable
     {
         readonly Func<Request, Reply> execute;
@@ -33,6 +39,11 @@ namespace GarvaRel.Modules
         /// </summary>
         readonly bool saveAware;
         readonly Action<string> diagnostic;
+        readonly WorkObservation workObservation;
+        internal Action<AdmissionTicket> BackgroundHello;
+        internal Action<AdmissionTicket> BackgroundHelloFailed;
+        internal Action BackgroundRetired;
+        internal Func<AdmissionTicket, bool> BackgroundHelloConfirmed;
         volatile int handshakeGeneration;
         /// <summary>
         /// These four fields are read and written only by Pump, so they take no lock.
@@ -110,8 +121,9 @@ namespace GarvaRel.Modules
             Func<GarvaRel.Access.PlayMode> probeMode, Action<string> diagnostic = null,
             bool guardedAdmission = false, object effectGate = null, Func<string, Request> decode = null,
             Func<Reply, string> encode = null, Func<Request, bool> saveWaitAllowed = null,
-            Func<Func<bool>> captureSaveContext = null)
+            Func<Func<bool>> captureSaveContext = null, WorkObservation workObservation = null)
         {
+            this.workObservation = workObservation;
             this.game = game;
             this.execute = execute;
             this.stop = stop;
@@ -132,6 +144,38 @@ namespace GarvaRel.Modules
             name = "GarvaRel-" + game + "-" + Process.GetCurrentProcess().Id;
             new Thread(Serve) { IsBackground = true, Name = "GarvaRel IPC" }.Start();
             new Thread(ServeStatus) { IsBackground = true, Name = "Lanrenix status IPC" }.Start();
+        }
+
+        /// <summary>
+        /// Observation failures are swallowed so they never disturb request flow. Unknown types map
+        /// to 0, an empty action id to 0, and other ids to 4.
+        /// </summary>
+        void ObserveWork(int stage, Work work, int outcome)
+        {
+            try
+            {
+                if (workObservation == null || work == null || work.Ticket == null) return;
+                int kind;
+                switch (work.Request.Type)
+                {
+                    case "hello": kind = 1; break;
+                    case "read": kind = 2; break;
+                    case "action": kind = 3; break;
+                    case "stop": kind = 4; break;
+                    default: kind = 0; break;
+                }
+                int action;
+                switch (work.Request.Id)
+                {
+                    case "cash-add-1000": action = 1; break;
+                    case "restock-instant": action = 2; break;
+                    case "research-instant": action = 3; break;
+                    case "": action = 0; break;
+                    default: action = 4; break;
+                }
+                workObservation(stage, work.Ticket.ConnectionBirth, work.Ticket.WorkSerial, work.Deadline, kind, action, outcome);
+            }
+            catch { }
         }
 
         /// <summary>
@@ -388,6 +432,7 @@ namespace GarvaRel.Modules
                                         // once on this thread, without waiting for Pump.
                                         TryDisarmManaged(item.Ticket, request);
                                         queue.Enqueue(item);
+                                        ObserveWork(1, item, 0);
                                     }
                                 }
                                 Trace("work-enqueued");
@@ -395,11 +440,12 @@ namespace GarvaRel.Modules
                                 // always answers first. A stalled game loop throws instead, and
                                 // the finally retires the connection; that makes the queued item
                                 // stale.
-                                if (!item.Done.Task.Wait(2500)) throw new IOException("Game update timeout");
+                                if (!item.Done.Task.Wait(2500)) { ObserveWork(5, item, 4); throw new IOException("Game update timeout"); }
                                 writer.WriteLine(encode == null
                                     ? JsonConvert.SerializeObject(item.Done.Task.Result)
                                     : encode(item.Done.Task.Result));
                                 Trace("reply-written");
+                                ObserveWork(4, item, item.Done.Task.Result != null && item.Done.Task.Result.Ok ? 1 : 2);
                             }
                         }
                     }
@@ -461,6 +507,7 @@ namespace GarvaRel.Modules
             for (int items = 8; items-- > 0 && queue.TryDequeue(out var item);)
             {
                 Trace("pump-work");
+                ObserveWork(2, item, 0);
                 bool executionStarted = false;
                 try
                 {
@@ -544,6 +591,18 @@ namespace GarvaRel.Modules
                     }
                     item.Reply.Game = game; item.Reply.Protocol = 2; item.Reply.OfflinePolicyVersion = 1;
                     item.Reply.Mode = "singleplayer";
+                    // Admission is checked before and after BackgroundHello, because the callback
+                    // can outlast the ticket or see a retirement.
+                    if (item.Request.Type == "hello" && item.Reply.Ok && BackgroundHello != null)
+                    {
+                        if (!IsBackgroundAdmissionCurrent(item.Ticket))
+                            throw new IOException("HELLO expired before background admission.");
+                        BackgroundHello(item.Ticket);
+                        GarvaRel.Access.OfflinePolicy.Demand(ObserveMode());
+                        if (!IsBackgroundAdmissionCurrent(item.Ticket) || BackgroundHelloConfirmed == null ||
+                            !BackgroundHelloConfirmed(item.Ticket))
+                            throw new IOException("HELLO retired during background admission.");
+                    }
                     if (item.Reply.Ok) lastActivity = Stopwatch.GetTimestamp();
                 }
                 catch (SaveBusyException busy) { item.Reply = new Reply { Ok = false, Game = game, Mode = "singleplayer", ErrorCode = "save_busy", Error = busy.Message }; }
@@ -583,7 +642,16 @@ namespace GarvaRel.Modules
                             Error = exception.Message };
                     }
                 }
-                finally { item.Done.TrySetResult(item.Reply); }
+                finally
+                {
+                    // Runs on every hello outcome, so the background side always learns of a
+                    // failed handshake.
+                    if (item.Request.Type == "hello" && (item.Reply == null || !item.Reply.Ok) && BackgroundHelloFailed != null)
+                        BackgroundHelloFailed(item.Ticket);
+                    ObserveWork(3, item, item.Reply != null && item.Reply.Ok ? 1 : 2);
+                    item.Done.TrySetResult(item.Reply);
+                    ObserveWork(7, item, item.Reply != null && item.Reply.Ok ? 1 : 2);
+                }
             }
         }
 
@@ -607,6 +675,24 @@ namespace GarvaRel.Modules
         public bool IsAdmissionCurrent(AdmissionTicket ticket)
         {
             lock (lifecycleGate) return CurrentLocked(ticket, true);
+        }
+        internal bool IsBackgroundAdmissionCurrent(AdmissionTicket ticket)
+        {
+            lock (lifecycleGate) return CurrentLocked(ticket, true) && Stopwatch.GetTimestamp() <= ticket.Deadline;
+        }
+
+        /// <summary>
+        /// Also requires a successful reply within the last 3 s; now >= lastActivity rejects a
+        /// timestamp in the future.
+        /// </summary>
+        internal bool IsBackgroundConnectionCurrent(AdmissionTicket ticket)
+        {
+            lock (lifecycleGate)
+            {
+                long now = Stopwatch.GetTimestamp();
+                return CurrentLocked(ticket, true) && lastActivity > 0 && now >= lastActivity &&
+                    now - lastActivity <= 3L * Stopwatch.Frequency;
+            }
         }
         public long CurrentActionEpoch { get { lock (lifecycleGate) return actionEpoch; } }
         public bool IsActionCurrent(AdmissionTicket ticket)
@@ -675,6 +761,7 @@ namespace GarvaRel.Modules
             // Cutover: invalidates both existing requests and any future
             // generation minted from a connection created before the boundary.
             admissionEpoch++;
+            if (BackgroundRetired != null) BackgroundRetired();
             handshakeGeneration = 0;
             // Pump sees this flag on the game thread and calls stop there, because RetireLocked
             // can run on any thread.

@@ -22,6 +22,9 @@ namespace UnityEngine
             }
         }
 
+        /// <summary>Whether the player keeps running while its window is not focused; plain: what was last set (default false).</summary>
+        public static bool runInBackground { get; set; }
+
         /// <summary>Unity 4's scene load: here it makes a new scene with that name the active one; the stand-in has no scene content.</summary>
         public static void LoadLevel(string name) { SceneManagement.SceneManager.Load(name); }
     }
