@@ -26,7 +26,7 @@ namespace GarvaRel.Modules
         readonly Func<Request, Reply> execute;
         readonly string game;
         internal readonly ConcurrentQueue<Work> queue = new ConcurrentQueue<Work>();
-        internal Action<Request> ManagedDisarm;
+        public Action<Request> ManagedDisarm;
         readonly Func<GarvaRel.Access.PlayMode> probeMode;
         readonly Func<string, Request> decode;
         readonly Func<Reply, string> encode;

@@ -4,6 +4,7 @@ using System.Linq;
 using GarvaRel.Access;
 using GarvaRel.Modules;
 using Godot;
+using Environment = System.Environment;
 using HarmonyLib;
 using MegaCrit.Sts2.Core.Context;
 using MegaCrit.Sts2.Core.Entities.Creatures;
@@ -72,7 +73,7 @@ public static class Plugin
             MegaCrit.Sts2.Core.Combat.CombatManager.Instance.CombatSetUp += CombatSetUp;
             MegaCrit.Sts2.Core.Combat.CombatManager.Instance.CombatEnded += CombatEnded;
             bridge = new EngineBridge("slaythespire2", Execute, StopWishes, ProbeMode,
-                manageTickManually: true, tickFence: Fence);
+                guardedAdmission: true, effectGate: Fence);
             bridge.ManagedDisarm = ManagedDisarm;
             bridge.TryMarkReady(bridge.AdmissionEpoch);
             tree = installedTree;
@@ -488,13 +489,13 @@ public static class Plugin
             // gets current values.
             if (context.Saving || context.Preparing)
             {
-                var reply = Snapshot(context);
-                reply.Ok = false;
-                reply.ErrorCode = context.Saving ? "save_busy" : "loading";
-                reply.Error = context.Saving ?
+                var busy = Snapshot(context);
+                busy.Ok = false;
+                busy.ErrorCode = context.Saving ? "save_busy" : "loading";
+                busy.Error = context.Saving ?
                     "Spielstand wird gespeichert. / Saving game." :
                     "Spiel wird vorbereitet. / Preparing game.";
-                return reply;
+                return busy;
             }
             if (request.Type == "toggle" && guarded)
             {
