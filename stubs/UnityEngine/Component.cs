@@ -8,6 +8,14 @@ namespace UnityEngine
         /// <summary>The GameObject that AddComponent attached this component to; null for one made with new.</summary>
         public GameObject gameObject { get { return m_GameObject; } }
 
+        /// <summary>There is no Transform hierarchy here, so the parent chain is the component's own GameObject.</summary>
+        public T GetComponentInParent<T>()
+        {
+            if (m_GameObject == null) return default(T);
+            foreach (Component c in m_GameObject.Components()) if (c is T found) return found;
+            return default(T);
+        }
+
         internal void Attach(GameObject owner) { m_GameObject = owner; }
     }
 }

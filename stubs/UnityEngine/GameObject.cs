@@ -10,7 +10,12 @@ namespace UnityEngine
         private readonly List<Component> m_Components = new List<Component>();
         private bool m_Active = true;
 
-        public GameObject(string name) { this.name = name; }
+        private readonly SceneManagement.Scene m_Scene;
+
+        /// <summary>Created in the scene active at the time.</summary>
+        public GameObject(string name) { this.name = name; m_Scene = SceneManagement.SceneManager.GetActiveScene(); }
+
+        public SceneManagement.Scene scene { get { return m_Scene; } }
 
         public bool activeSelf { get { return m_Active; } }
 

@@ -11,5 +11,8 @@ namespace UnityEngine.SceneManagement
         public int handle { get { return m_Handle; } }
 
         public string name { get { return m_Name; } }
+
+        /// <summary>True for a scene the stand-in SceneManager made; false for default(Scene).</summary>
+        public bool isLoaded { get { return m_Handle != 0; } }
     }
 }
