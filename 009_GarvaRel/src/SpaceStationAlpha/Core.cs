@@ -8,7 +8,7 @@ using System.Reflection.Emit;
 using System.Threading;
 using BepInEx;
 using GarvaRel.Access;
-using GarvaRel.SpaceStationAlpha.Wire;
+using GarvaRel.Modules;
 using HarmonyLib;
 using Newtonsoft.Json;
 
@@ -130,7 +130,7 @@ void Retired(){
 }
 internal PlayMode Mode(){
 	if(terminal||Source==null)return PlayMode.Unknown;
-	return CurrentWorld!=null&&Source.Active!=null&&!Source.Active.Bad&&object.ReferenceEquals(CurrentWorld.Wave,Source.Active)&&CurrentWorld.Pure()?PlayMode.Live:PlayMode.Lifecycle;
+	return CurrentWorld!=null&&Source.Active!=null&&!Source.Active.Bad&&object.ReferenceEquals(CurrentWorld.Wave,Source.Active)&&CurrentWorld.Pure()?PlayMode.SinglePlayer:PlayMode.Loading;
 }
 internal void Pump(Scope s){
 	if(terminal||Bridge==null||s==null||!s.Outer||!s.Full||!s.Normal||Source.Stack.Count!=0||!object.ReferenceEquals(s.Wave,Source.Active)||!object.ReferenceEquals(s.Owner,s.Wave.Gm))return;
