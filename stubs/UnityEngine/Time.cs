@@ -4,9 +4,13 @@ namespace UnityEngine
     public static class Time
     {
         private static int s_FrameCount;
+        private static float s_DeltaTime;
 
         /// <summary>The number of frames StandInPlayerLoop.RunFrame has begun.</summary>
         public static int frameCount { get { return s_FrameCount; } }
+
+        /// <summary>Seconds the last frame took: the stand-in's loop keeps no clock, so it stays 0.</summary>
+        public static float deltaTime { get { return s_DeltaTime; } }
 
         internal static void BeginFrame() { System.Threading.Interlocked.Increment(ref s_FrameCount); }
     }
