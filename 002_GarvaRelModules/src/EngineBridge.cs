@@ -27,6 +27,14 @@ namespace GarvaRel.Modules
         readonly string game;
         internal readonly ConcurrentQueue<Work> queue = new ConcurrentQueue<Work>();
         public Action<Request> ManagedDisarm;
+        /// <summary>
+        /// A part that answers during an ordinary save (036) sets these: while a save runs, Serve
+        /// answers hello, read, stop and toggle-off on the pipe thread through them and queues
+        /// nothing. KnownToggleOff names the toggle-offs Pump runs on a consumed ticket even after a save.
+        /// </summary>
+        public Func<Reply> BusyRead;
+        public Action<Request> BusyToggleOff;
+        public Func<Request, bool> KnownToggleOff;
         readonly Func<GarvaRel.Access.PlayMode> probeMode;
         readonly Func<string, Request> decode;
         readonly Func<Reply, string> encode;
@@ -412,7 +420,8 @@ namespace GarvaRel.Modules
                                     : decode(line.ToString());
                                 if (request == null) throw new IOException("Empty request");
                                 Trace("request-decoded");
-                                Work item;
+                                Work item = null;
+                                Reply busyReply = null;
                                 lock (effectGate)
                                 {
                                     lock (lifecycleGate)
@@ -424,6 +433,8 @@ namespace GarvaRel.Modules
                                             connectedGeneration != generation ||
                                             (guardedAdmission && (suspended || current.Epoch != admissionEpoch)))
                                             break;
+                                        if (actionBusy && BusyRead != null) busyReply = AnswerBusy(request, connectedGeneration);
+                                        else {
                                         item = new Work { Request = request, Generation = connectedGeneration };
                                         item.Ticket = new AdmissionTicket(
                                             this, current, connectedGeneration, current.Birth, current.Epoch,
@@ -433,7 +444,15 @@ namespace GarvaRel.Modules
                                         TryDisarmManaged(item.Ticket, request);
                                         queue.Enqueue(item);
                                         ObserveWork(1, item, 0);
+                                        }
                                     }
+                                }
+                                if (busyReply != null)
+                                {
+                                    NoteBusyReplyActivity(current, connectedGeneration, busyReply);
+                                    writer.WriteLine(encode == null ? JsonConvert.SerializeObject(busyReply) : encode(busyReply));
+                                    Trace("busy-reply-written");
+                                    continue;
                                 }
                                 Trace("work-enqueued");
                                 // The 2.5 s wait outlasts the 2 s Work deadline, so a running Pump
@@ -471,6 +490,31 @@ namespace GarvaRel.Modules
                 }
             }
             Trace("pipe-worker-stopped");
+        }
+
+        /// <summary>
+        /// Caller holds both gates, during an ordinary save with BusyRead set. Hello and the rest
+        /// keep their handshake rules; anything but a read, stop or toggle-off is refused as save_busy.
+        /// </summary>
+        Reply AnswerBusy(Request request, int session)
+        {
+            if (request.Type == "hello") { if (request.Game != game || request.Protocol != 2) throw new IOException("protocol"); handshakeGeneration = session; }
+            else if (handshakeGeneration != session) throw new IOException("hello_required");
+            if (request.Type == "hello" || request.Type == "read") return BusyRead();
+            if (request.Type == "stop") { stop(); return BusyRead(); }
+            if (request.Type == "toggle" && !request.Enabled && BusyToggleOff != null) { BusyToggleOff(request); return BusyRead(); }
+            return new Reply { Ok = false, Game = game, Mode = "singleplayer", ErrorCode = "save_busy", Error = "Action discarded during save/source completion." };
+        }
+
+        /// <summary>
+        /// Busy replies refresh the idle timer only for a fully current, handshaken session.
+        /// </summary>
+        void NoteBusyReplyActivity(Connection owned, int session, Reply reply)
+        {
+            lock (effectGate) lock (lifecycleGate)
+            {
+                if (!disposed && actionBusy && reply != null && reply.Ok && reply.Game == game && reply.Mode == "singleplayer" && reply.Protocol == 2 && reply.OfflinePolicyVersion == 1 && owned != null && connection == owned && !owned.Revoked && session > 0 && session == generation && session == owned.Generation && handshakeGeneration == session && owned.Epoch == admissionEpoch && !suspended) lastActivity = Stopwatch.GetTimestamp();
+            }
         }
 
         public bool NeedsPump
@@ -543,6 +587,22 @@ namespace GarvaRel.Modules
                     {
                         lock (lifecycleGate)
                         {
+                            if (guardedAdmission && KnownToggleOff != null && KnownToggleOff(item.Request))
+                            {
+                                // A toggle-off needs an authenticated, unconsumed mutation ticket
+                                // within both deadlines, is consumed once, and runs under both
+                                // gates, so no retire interleaves; a save does not refuse it.
+                                if (!SessionCurrentLocked(item.Ticket, true) || !item.Ticket.Mutation || item.Ticket.Consumed || Stopwatch.GetTimestamp() > item.Ticket.Deadline || Stopwatch.GetTimestamp() > item.Deadline) throw new IOException("off_provenance_expired");
+                                item.Ticket.Consumed = true;
+                                item.Request.AcceptedGeneration = item.Generation;
+                                item.Request.AcceptedTicket = item.Ticket;
+                                item.Reply = execute(item.Request);
+                                GarvaRel.Access.OfflinePolicy.Demand(ObserveMode());
+                                if (!SessionCurrentLocked(item.Ticket, true) || Stopwatch.GetTimestamp() > item.Deadline) throw new IOException("off_reply_retired");
+                                item.Reply.Game = game; item.Reply.Protocol = 2; item.Reply.OfflinePolicyVersion = 1; item.Reply.Mode = "singleplayer";
+                                if (item.Reply.Ok) lastActivity = Stopwatch.GetTimestamp();
+                                continue;
+                            }
                             // Mutations are refused while a save runs, and also when a save began
                             // after the ticket was issued.
                             if (item.Ticket != null && item.Ticket.Mutation && (actionBusy || item.Ticket.ActionEpoch != actionEpoch)) throw new SaveBusyException();
@@ -661,6 +721,15 @@ namespace GarvaRel.Modules
         /// </summary>
         bool CurrentLocked(AdmissionTicket ticket, bool authenticated)
         {
+            return SessionCurrentLocked(ticket, authenticated) &&
+                (!ticket.Mutation || !actionBusy && ticket.ActionEpoch == actionEpoch);
+        }
+
+        /// <summary>
+        /// CurrentLocked without the action check: the session alone.
+        /// </summary>
+        bool SessionCurrentLocked(AdmissionTicket ticket, bool authenticated)
+        {
             return guardedAdmission && !disposed && !suspended && ticket != null && ReferenceEquals(ticket.Owner, this) &&
                 connection != null && !connection.Revoked && ReferenceEquals(ticket.Connection, connection) &&
                 ticket.ConnectionBirth == connection.Birth && ticket.Generation > 0 &&
@@ -668,8 +737,7 @@ namespace GarvaRel.Modules
                 ticket.BirthEpoch == connection.Epoch && ticket.BirthEpoch == admissionEpoch &&
                 ticket.AdmissionEpoch == admissionEpoch && ticket.WorkSerial > 0 &&
                 ticket.AuthorizationEpoch == authorizationEpoch && ticket.AuthorizationEpoch == connection.AuthorizationEpoch &&
-                (!authenticated || handshakeGeneration == ticket.Generation) &&
-                (!ticket.Mutation || !actionBusy && ticket.ActionEpoch == actionEpoch);
+                (!authenticated || handshakeGeneration == ticket.Generation);
         }
 
         public bool IsAdmissionCurrent(AdmissionTicket ticket)
@@ -715,6 +783,24 @@ namespace GarvaRel.Modules
         /// <summary>
         /// Raising actionEpoch makes every ticket issued so far fail the action checks.
         /// </summary>
+        /// <summary>
+        /// A lease is renewed only after the save has ended and exactly one save has started since
+        /// the confirmed ticket (ticket epoch 4 only while actionEpoch is 5). It is created already
+        /// consumed, so TryCommitGuarded rejects it; it passes checks such as IsActionCurrent, for 2 s.
+        /// </summary>
+        public AdmissionTicket RenewOrdinarySaveLease(AdmissionTicket confirmed, long saveOriginEpoch)
+        {
+            lock (effectGate) lock (lifecycleGate)
+            {
+                if (actionBusy || !SessionCurrentLocked(confirmed, true) || !confirmed.Mutation || !confirmed.Consumed || confirmed.ActionEpoch != saveOriginEpoch || actionEpoch != saveOriginEpoch + 1) return null;
+                return new AdmissionTicket(this, connection, generation, connection.Birth, connection.Epoch, admissionEpoch, ++workSerial, Stopwatch.GetTimestamp() + 2 * Stopwatch.Frequency, true, actionEpoch) { Consumed = true };
+            }
+        }
+        public bool IsSaveLeaseBound(AdmissionTicket confirmed, long saveOriginEpoch)
+        {
+            lock (lifecycleGate) return SessionCurrentLocked(confirmed, true) && confirmed.Mutation && confirmed.Consumed && confirmed.ActionEpoch == saveOriginEpoch && actionEpoch == saveOriginEpoch + 1;
+        }
+
         public void RetireActions() { lock (effectGate) lock (lifecycleGate) { actionEpoch++; } }
 
         // Fatal effects are fenced atomically at the same owner boundary used for actions.

@@ -3,8 +3,9 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using BepInEx;
-using GarvaRel.StreamerLifeSimulator2.Access;
-using GarvaRel.StreamerLifeSimulator2.Wire;
+using HarmonyLib;
+using GarvaRel.Access;
+using GarvaRel.Modules;
 
 namespace GarvaRel.StreamerLifeSimulator2
 {
@@ -37,6 +38,7 @@ namespace GarvaRel.StreamerLifeSimulator2
             Bridge = new EngineBridge("streamerlifesimulator2", Execute, StopEffects, Mode, diagnostic, true, Fence);
             Bridge.BusyRead = WorkerBusyRead;
             Bridge.BusyToggleOff = BusyOff;
+            Bridge.KnownToggleOff = IsKnownToggleOff;
         }
         static void StopEffects()
         {
@@ -81,7 +83,7 @@ namespace GarvaRel.StreamerLifeSimulator2
         }
         static PlayMode Mode()
         {
-            return installed && observed != null && observed == SourceGraph.Active && SourceGraph.Pure(observed, false) ? PlayMode.Ready : PlayMode.Loading;
+            return installed && observed != null && observed == SourceGraph.Active && SourceGraph.Pure(observed, false) ? PlayMode.SinglePlayer : PlayMode.Loading;
         }
         internal static void Pump(SourceGraph.Wave w)
         {

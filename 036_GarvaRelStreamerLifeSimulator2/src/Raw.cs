@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
-using GarvaRel.StreamerLifeSimulator2.Access;
+using GarvaRel.Access;
 
 namespace GarvaRel.StreamerLifeSimulator2
 {

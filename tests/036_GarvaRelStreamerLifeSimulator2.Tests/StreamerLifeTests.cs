@@ -1,0 +1,113 @@
+using System;
+using System.IO;
+using System.Reflection;
+using GarvaRel.Access;
+using GarvaRel.Modules;
+using GarvaRel.StreamerLifeSimulator2;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+/// <summary>Execute with no observed wave: nothing was loaded through the hooked game methods.</summary>
+public class ExecuteTests
+{
+    static string Denied(Request r) => Assert.Throws<AdmissionDenied>(() => Plugin.Execute(r)).Code;
+
+    [Fact]
+    public void HelloReadAndStopWaitForALoadedWave()
+    {
+        Assert.Equal("loading", Denied(new Request { Type = "hello", Game = "streamerlifesimulator2", Protocol = 2 }));
+        Assert.Equal("loading", Denied(new Request { Type = "read" }));
+        Assert.Equal("loading", Denied(new Request { Type = "stop" }));
+    }
+
+    [Fact]
+    public void AKnownToggleOffNeedsAPureWave() => Assert.Equal("source_drift", Denied(new Request { Type = "toggle", Id = "clock-flow-hold", Enabled = false }));
+
+    [Fact]
+    public void TogglesOnChangesAndActionsAreRefusedAsSaveBusyWithoutAStrictlyPureWave()
+    {
+        Assert.Throws<SaveBusyException>(() => Plugin.Execute(new Request { Type = "toggle", Id = "energy-loss-protect", Enabled = true }));
+        Assert.Throws<SaveBusyException>(() => Plugin.Execute(new Request { Type = "change", Id = "money-add", Operation = "Add", Amount = 100 }));
+        Assert.Throws<SaveBusyException>(() => Plugin.Execute(new Request { Type = "action", Id = "energy-fill" }));
+        // An unknown toggle-off is no known toggle-off, so it takes the strict path too.
+        Assert.Throws<SaveBusyException>(() => Plugin.Execute(new Request { Type = "toggle", Id = "other", Enabled = false }));
+    }
+
+    [Fact]
+    public void OnlyTheFourTogglesTurnedOffAreKnownToggleOffs()
+    {
+        foreach (var id in new[] { "energy-loss-protect", "clock-flow-hold", "mining-earned-bonus", "movement-speed-factor" })
+            Assert.True(Plugin.IsKnownToggleOff(new Request { Type = "toggle", Id = id, Enabled = false }));
+        Assert.False(Plugin.IsKnownToggleOff(new Request { Type = "toggle", Id = "clock-flow-hold", Enabled = true }));
+        Assert.False(Plugin.IsKnownToggleOff(new Request { Type = "toggle", Id = "money-add", Enabled = false }));
+        Assert.False(Plugin.IsKnownToggleOff(new Request { Type = "change", Id = "clock-flow-hold", Enabled = false }));
+        Assert.False(Plugin.IsKnownToggleOff(null));
+    }
+}
+
+public class IdentityTests
+{
+    [Fact]
+    public void BootstrapRefusesAnyConfigurationWithNoPinnedEntries()
+    {
+        string path = Path.GetTempFileName();
+        try { File.WriteAllText(path, "[Preloader.Entrypoint]\nAssembly = Assembly-CSharp.dll\n"); Assert.False(Bootstrap.Verify(path)); }
+        finally { File.Delete(path); }
+        Assert.False(Bootstrap.Verify(Path.Combine(Path.GetTempPath(), "missing-" + Guid.NewGuid() + ".cfg")));
+    }
+
+    [Fact]
+    public void BindingsRefuseWithNoPinnedRowsAndBindNothing()
+    {
+        var a = typeof(IdentityTests).Assembly;
+        Assert.Equal("native_bindings_missing", Assert.Throws<InvalidOperationException>(() => Bindings.Initialize(a, a)).Message);
+        Assert.Empty(Bindings.Specs);
+        Assert.False(Bindings.IsCallback(1974));
+        Assert.Throws<TypeLoadException>(() => Bindings.Type("GameManager"));
+    }
+}
+
+public class EffectsTests
+{
+    [Fact]
+    public void ALeaseActsOnlyOnItsWaveUntilTurnedOffOrAllAreOff()
+    {
+        var w = new SourceGraph.Wave(); var other = new SourceGraph.Wave();
+        Effects.SetLease(586, true, w, null); Effects.SetLease(1974, true, w, null);
+        Assert.True(Effects.Enabled(586, w));
+        Assert.False(Effects.Enabled(586, other));
+        Assert.False(Effects.Enabled(586, null));
+        Assert.False(Effects.Enabled(2356, w));
+        Effects.SetLease(586, false, null, null);
+        Assert.False(Effects.Enabled(586, w));
+        Effects.Off();
+        Assert.False(Effects.Enabled(1974, w));
+    }
+
+    [Fact]
+    public void OutsideAHookedScopeTheRewrittenStepsKeepTheGamesValues()
+    {
+        Effects.SetLease(586, true, new SourceGraph.Wave(), null);
+        Assert.Equal(5f, Effects.MiningSum(2f, 3f));
+        Assert.Equal(3f, Effects.ScaleCombined(3f));
+        Assert.InRange(Effects.NativeRandom(4, 6), 4, 5);
+        Effects.Off();
+    }
+
+    [Fact]
+    public void AChangeOfAnUnboundRidIsRefused() =>
+        Assert.Equal("effect_unbound", Assert.Throws<AdmissionDenied>(() => Effects.Execute(1990, new object(), 5, new SourceGraph.Wave(), null)).Code);
+}
+
+public class SaveLeaseTests
+{
+    [Fact]
+    public void NoLeaseIsRenewedOrBoundWithoutACurrentSession()
+    {
+        using var bridge = new EngineBridge("streamerlifesimulator2", r => new Reply(), () => { }, () => PlayMode.Loading, null, true, new object());
+        bridge.BeginOrdinarySave(); bridge.EndOrdinarySave();
+        Assert.Null(bridge.RenewOrdinarySaveLease(null, 0));
+        Assert.False(bridge.IsSaveLeaseBound(null, 0));
+    }
+}
