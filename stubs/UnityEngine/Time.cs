@@ -6,6 +6,9 @@ namespace UnityEngine
         private static int s_FrameCount;
         private static float s_DeltaTime;
 
+        /// <summary>What the part set last; 1 at start, as Unity's.</summary>
+        public static float timeScale { get; set; } = 1f;
+
         /// <summary>The number of frames StandInPlayerLoop.RunFrame has begun.</summary>
         public static int frameCount { get { return s_FrameCount; } }
 

@@ -12,7 +12,10 @@ namespace UnityEngine.SceneManagement
 
         public string name { get { return m_Name; } }
 
-        /// <summary>True for a scene the stand-in SceneManager made; false for default(Scene).</summary>
-        public bool isLoaded { get { return m_Handle != 0; } }
+        /// <summary>A scene made by SceneManager has a non-zero handle; default(Scene) is not valid.</summary>
+        public bool IsValid() { return m_Handle != 0; }
+
+        /// <summary>Only the active scene is loaded here: a scene load replaces it.</summary>
+        public bool isLoaded { get { return m_Handle != 0 && m_Handle == SceneManager.GetActiveScene().handle; } }
     }
 }
