@@ -25,6 +25,9 @@ namespace UnityEngine
         /// <summary>The live objects of the type; components only while their GameObject is active.</summary>
         public static Object[] FindObjectsOfType(Type type) { return StandInPlayerLoop.Find(type); }
 
+        /// <summary>Keeps the object across scene loads; the stand-in loads no scenes, so there is nothing to do.</summary>
+        public static void DontDestroyOnLoad(Object target) { }
+
         static bool IsNull(Object o) { return ReferenceEquals(o, null) || !o.IsAlive; }
 
         public static bool operator ==(Object x, Object y)
