@@ -9,7 +9,6 @@ namespace UnityEngine
     {
         private readonly List<Component> m_Components = new List<Component>();
         private bool m_Active = true;
-        private readonly UnityEngine.SceneManagement.Scene m_Scene = UnityEngine.SceneManagement.SceneManager.GetActiveScene();
 
         private readonly SceneManagement.Scene m_Scene;
 
@@ -17,9 +16,6 @@ namespace UnityEngine
         public GameObject(string name) { this.name = name; m_Scene = SceneManagement.SceneManager.GetActiveScene(); }
 
         public SceneManagement.Scene scene { get { return m_Scene; } }
-
-        /// <summary>The scene that was active when this GameObject was made.</summary>
-        public UnityEngine.SceneManagement.Scene scene { get { return m_Scene; } }
 
         public bool activeSelf { get { return m_Active; } }
 
