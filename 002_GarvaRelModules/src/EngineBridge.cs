@@ -60,6 +60,8 @@ namespace GarvaRel.Modules
         int blockedGeneration = -1;
         GarvaRel.Access.PlayMode blockedMode = GarvaRel.Access.PlayMode.Unknown;
         readonly Action stop;
+        /// <summary>RDR2 (015): runs before stop on a client's "stop".</summary>
+        readonly Action userStop;
         readonly string name;
         volatile bool disposed;
         volatile int generation;
@@ -129,9 +131,11 @@ namespace GarvaRel.Modules
             Func<GarvaRel.Access.PlayMode> probeMode, Action<string> diagnostic = null,
             bool guardedAdmission = false, object effectGate = null, Func<string, Request> decode = null,
             Func<Reply, string> encode = null, Func<Request, bool> saveWaitAllowed = null,
-            Func<Func<bool>> captureSaveContext = null, WorkObservation workObservation = null)
+            Func<Func<bool>> captureSaveContext = null, WorkObservation workObservation = null,
+            Action userStop = null)
         {
             this.workObservation = workObservation;
+            this.userStop = userStop;
             this.game = game;
             this.execute = execute;
             this.stop = stop;
@@ -435,7 +439,10 @@ namespace GarvaRel.Modules
                                             break;
                                         if (actionBusy && BusyRead != null) busyReply = AnswerBusy(request, connectedGeneration);
                                         else {
-                                        item = new Work { Request = request, Generation = connectedGeneration };
+                                        // WasHandshaken is captured now: RebindBeforeExecution needs it after the
+                                        // session may already have moved on.
+                                        item = new Work { Request = request, Generation = connectedGeneration,
+                                            WasHandshaken = handshakeGeneration == connectedGeneration && current.ConfirmedHello };
                                         item.Ticket = new AdmissionTicket(
                                             this, current, connectedGeneration, current.Birth, current.Epoch,
                                             admissionEpoch, ++workSerial, item.Deadline, IsMutation(request), actionEpoch);
@@ -562,6 +569,8 @@ namespace GarvaRel.Modules
                     // This runs before the generation check, so a new hello raises the
                     // authorization epoch and makes any ticket issued earlier stale.
                     WithdrawHello(item);
+                    RevokeHelloBeforeExecution(item);
+                    RebindBeforeExecution(item);
                     // First cheap check; the same conditions are rechecked under the locks below,
                     // because a retire can happen after this point.
                     if (item.Generation != generation || Stopwatch.GetTimestamp() > item.Deadline)
@@ -574,6 +583,7 @@ namespace GarvaRel.Modules
                     // mode.
                     if (item.Request.Type == "stop")
                     {
+                        if (userStop != null) userStop();
                         stop();
                         item.Reply = new Reply { Game = game, Mode = Access.OfflinePolicy.Wire(mode) };
                         continue;
@@ -587,6 +597,7 @@ namespace GarvaRel.Modules
                     {
                         lock (lifecycleGate)
                         {
+                            RebindBeforeExecution(item);
                             if (guardedAdmission && KnownToggleOff != null && KnownToggleOff(item.Request))
                             {
                                 // A toggle-off needs an authenticated, unconsumed mutation ticket
@@ -663,7 +674,48 @@ namespace GarvaRel.Modules
                             !BackgroundHelloConfirmed(item.Ticket))
                             throw new IOException("HELLO retired during background admission.");
                     }
-                    if (item.Reply.Ok) lastActivity = Stopwatch.GetTimestamp();
+                    if (item.Reply.Ok)
+                    {
+                        if (game == "rdr2" && item.Reply.Rdr2Resume != null)
+                        {
+                            var resumeReply = item.Reply.Rdr2Resume;
+                            lock (lifecycleGate)
+                            {
+                                // Confirmation needs a ticket still authenticated for the live
+                                // session, the same client series, a positive story epoch, and
+                                // both values passing the nonce check.
+                                if (CurrentLocked(item.Ticket, true)
+                                    && resumeReply.ClientSeries == item.Request.ClientSeries
+                                    && resumeReply.StoryEpoch > 0
+                                    && Nonce(resumeReply.Boot)
+                                    && Nonce(resumeReply.Proof))
+                                {
+                                    Connection owner = (Connection)item.Ticket.Connection;
+                                    if (item.Request.Type == "hello") owner.ConfirmedHello = true;
+                                    // A non-hello reply refreshes the series only after a hello
+                                    // confirmed this connection.
+                                    if (owner.ConfirmedHello) owner.ConfirmedSeries = resumeReply.ClientSeries;
+                                }
+                            }
+                        }
+                        lastActivity = Stopwatch.GetTimestamp();
+                    }
+                }
+                catch (Rdr2PreExecutionWaiting)
+                {
+                    mode = ObserveMode();
+                    // The request was rebindable but the session had moved on. Only an online mode
+                    // blocks the generation; otherwise the client is told to wait.
+                    if (mode == GarvaRel.Access.PlayMode.Online)
+                    {
+                        blockedGeneration = item.Generation;
+                        blockedMode = mode;
+                        handshakeGeneration = 0;
+                        stop();
+                        item.Reply = new Reply { Ok = false, Game = game, Mode = "online", ErrorCode = "offline_only" };
+                    }
+                    else
+                        item.Reply = new Reply { Ok = false, Game = game, Mode = Access.OfflinePolicy.Wire(mode), ErrorCode = "rdr2_preexecute_waiting" };
                 }
                 catch (SaveBusyException busy) { item.Reply = new Reply { Ok = false, Game = game, Mode = "singleplayer", ErrorCode = "save_busy", Error = busy.Message }; }
                 catch (GarvaRel.Access.OfflineOnlyException exception)
@@ -714,6 +766,98 @@ namespace GarvaRel.Modules
                 }
             }
         }
+
+        /// <summary>
+        /// RDR2 (015): a new hello first clears its connection's confirmed state, so a failed hello
+        /// leaves nothing confirmed.
+        /// </summary>
+        void RevokeHelloBeforeExecution(Work work)
+        {
+            if (game != "rdr2" || !guardedAdmission || work.Request.Type != "hello") return;
+            lock (lifecycleGate)
+            {
+                AdmissionTicket ticket = work.Ticket;
+                if (!CurrentLocked(ticket, false) || ticket.Consumed
+                    || ticket.Generation != work.Generation || ticket.Deadline != work.Deadline) return;
+                Connection owner = (Connection)ticket.Connection;
+                owner.ConfirmedHello = false;
+                owner.ConfirmedSeries = null;
+            }
+        }
+
+        /// <summary>
+        /// RDR2 (015): stale work (another generation, or past its deadline) that could be bound
+        /// again is answered "waiting" (or offline_only when online) instead of ending the session.
+        /// Everything else returns, and the checks after it refuse stale work as before.
+        /// </summary>
+        void RebindBeforeExecution(Work work)
+        {
+            if (game != "rdr2" || !guardedAdmission) return;
+            if (work.Generation == generation && Stopwatch.GetTimestamp() <= work.Deadline) return;
+            AdmissionTicket stale = work.Ticket;
+            Connection owner = stale == null ? null : stale.Connection as Connection;
+            Request request = work.Request;
+            bool rebindHello = request.Type == "hello"
+                && request.Game == "rdr2" && request.Protocol == 2;
+            // Reads are rebindable only for a connection whose hello was confirmed and whose
+            // series matches.
+            bool rebindRead = work.WasHandshaken && owner != null && owner.ConfirmedHello
+                && request.ClientSeries == owner.ConfirmedSeries
+                && (request.Type == "read"
+                    || request.Type == "inspect");
+            // Only enabling these hold toggles is rebindable. The schema, mode and nonce
+            // conditions bind by && precedence to the weapon-current-refill-auto id alone.
+            bool rebindDepletionOff = work.WasHandshaken && owner != null && owner.ConfirmedHello
+                && request.Type == "toggle" && request.Enabled
+                && (request.Id == "stamina-hold" || request.Id == "horse-stamina-hold"
+                    || request.Id == "core-health-hold" || request.Id == "core-stamina-hold"
+                    || request.Id == "horse-core-health-hold" || request.Id == "horse-core-stamina-hold"
+                    || request.Id == "core-deadeye-hold"
+                    || request.Id == "horse-health-hold" || request.Id == "health-core-hold"
+                    || request.Id == "deadeye-hold"
+                    || request.Id == "weapon-current-refill-auto"
+                        && request.WeaponSchema == 1
+                        && request.WeaponMode == "REARM" && Nonce(request.WeaponNonce));
+            // The client series must pass the nonce check. A resume claim is allowed only on hello
+            // with a valid proof; without a claim the proof must be empty.
+            bool authenticatedArea = Nonce(request.ClientSeries)
+                && (request.ClaimResume
+                    ? rebindHello && Nonce(request.ResumeProof)
+                    : string.IsNullOrEmpty(request.ResumeProof));
+            // Every ticket field must still match its owning connection as it was at enqueue time.
+            if ((rebindHello || rebindRead || rebindDepletionOff) && authenticatedArea
+                && stale != null && stale.Owner == this && !stale.Consumed
+                && stale.Generation == work.Generation && stale.Deadline == work.Deadline
+                && stale.WorkSerial > 0 && stale.ConnectionBirth > 0 && stale.BirthEpoch > 0
+                && stale.AdmissionEpoch == stale.BirthEpoch && owner != null
+                && owner.Birth == stale.ConnectionBirth && owner.Epoch == stale.BirthEpoch
+                && owner.Generation == stale.Generation)
+            {
+                // A changed generation, or the same live connection past its deadline, gets
+                // "waiting". A connection replaced within the same generation falls through to the
+                // session-ended error.
+                if (work.Generation != generation || connection == owner)
+                {
+                    if (GarvaRel.Access.OfflinePolicy.Probe(probeMode) == GarvaRel.Access.PlayMode.Online)
+                        throw new GarvaRel.Access.OfflineOnlyException(GarvaRel.Access.PlayMode.Online, "");
+                    throw new Rdr2PreExecutionWaiting();
+                }
+            }
+        }
+
+        /// <summary>
+        /// Accepts exactly 32 lowercase hex characters, the shape Guid.ToString("N") produces (the
+        /// lines of 015's Rdr2PauseResume.Nonce).
+        /// </summary>
+        static bool Nonce(string value)
+        {
+            if (value == null || value.Length != 32) return false;
+            foreach (char c in value)
+                if ((c < '0' || c > '9') && (c < 'a' || c > 'f')) return false;
+            return true;
+        }
+
+        sealed class Rdr2PreExecutionWaiting : IOException { }
 
         /// <summary>
         /// Caller must hold lifecycleGate. Authenticated also requires the hello of this
@@ -1040,6 +1184,7 @@ namespace GarvaRel.Modules
             public Reply Reply;
             public int Generation;
             public AdmissionTicket Ticket;
+            public bool WasHandshaken;
             /// <summary>
             /// Continuations run asynchronously, so completing on the game thread never runs waiter
             /// code inline.
@@ -1064,6 +1209,7 @@ namespace GarvaRel.Modules
             public int Generation;
             public bool Revoked;
             public bool ConfirmedHello;
+            public string ConfirmedSeries;
             public bool SaveRetired;
             public Func<bool> SaveContext;
         }

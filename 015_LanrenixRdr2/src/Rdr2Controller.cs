@@ -295,9 +295,9 @@ public sealed class Rdr2Controller : IDisposable {
         this.frequency=clockFrequency>0?clockFrequency:Stopwatch.Frequency;
         pauseResume=new Rdr2PauseResume(frequency);
         bridge=new EngineBridge("rdr2",Execute,DisarmManaged,ProbeMode,diagnostic,
-            admissionReady:true,effectGate:effectGate,
-            encodeResponse:moduleIdentity==null?null:(reply => Rdr2Wire.Encode(reply,moduleIdentity)),
-            onVeto:() => {pauseResume.Veto();weaponLedger.StopAll();});
+            guardedAdmission:true,effectGate:effectGate,
+            encode:moduleIdentity==null?null:(reply => {diagnostic?.Invoke(Rdr2WeaponDiagnosticLog.Status(reply));return Rdr2Wire.Encode(reply,moduleIdentity);}),
+            userStop:() => {pauseResume.Veto();weaponLedger.StopAll();});
     }
     public bool Ready { get { return !disposed&&bridge.AdmissionReady; } }
     public EngineBridge Transport { get { return bridge; } }

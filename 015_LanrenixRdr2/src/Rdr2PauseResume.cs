@@ -4,17 +4,6 @@ using GarvaRel.Modules;
 
 namespace Lanrenix.Rdr2
 {
-    public sealed class Rdr2ResumeReply
-    {
-        public int Schema = 1;
-        public string Boot;
-        public string ClientSeries;
-        public string Proof;
-        public long StoryEpoch;
-        public long Episode;
-        public bool ResumeGranted;
-    }
-
     /// <summary>
     /// Tracks pause-menu episodes. An episode begins when the menu opens after a full frame and
     /// completes on the next full frame. Any inconsistency vetoes: the epoch is bumped and every

@@ -14,5 +14,8 @@ public sealed class Reply {
     public string[] Active = System.Array.Empty<string>(), Selected = System.Array.Empty<string>();
     public Dictionary<string, double> Values = new();
     public ResourceChoice[] Resources = System.Array.Empty<ResourceChoice>();
+    /// <summary>RDR2 (015) only; left out of the JSON when not set.</summary>
+    [Newtonsoft.Json.JsonProperty(NullValueHandling = Newtonsoft.Json.NullValueHandling.Ignore)] public Lanrenix.Rdr2.Rdr2ResumeReply Rdr2Resume;
+    [Newtonsoft.Json.JsonProperty(NullValueHandling = Newtonsoft.Json.NullValueHandling.Ignore)] public Lanrenix.Rdr2.Rdr2WeaponStatus Rdr2Weapon;
 }
 public sealed class ResourceChoice { public int Id; public string Name; public double Quantity; public double Capacity; }

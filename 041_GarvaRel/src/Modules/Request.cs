@@ -9,6 +9,10 @@ public sealed class Request {
     public double Amount;
     public int? ResourceId;
     public string ResourceSource = "";
+    /// <summary>RDR2 (015): the client's series and resume claim, and the current-weapon wish.</summary>
+    public string ClientSeries, ResumeProof, WeaponMode, WeaponNonce;
+    public bool ClaimResume;
+    public int WeaponSchema;
     /// <summary>
     /// Set only through internal setters after admission; JsonIgnore keeps incoming JSON from
     /// supplying them.
