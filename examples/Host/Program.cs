@@ -14,7 +14,7 @@ namespace GarvaRel.Host
     internal static class Program
     {
         /// <summary>The host kinds, asked in order. A new kind is a class implementing IHostKind, added here.</summary>
-        static readonly IHostKind[] Kinds = { new BepInExHost(), new GodotHost(), new RimWorldModHost(), new AppDomainManagerHost(), new Rdr2ScriptHost() };
+        static readonly IHostKind[] Kinds = { new BepInExHost(), new GodotHost(), new RimWorldModHost(), new AppDomainManagerHost(), new Rdr2ScriptHost(), new CityLoadModHost() };
 
         internal static void Say(string line) { Console.Out.WriteLine("[Host] " + line); }
 

@@ -25,7 +25,9 @@ namespace UnityEngine
         /// <summary>The live objects of the type; components only while their GameObject is active.</summary>
         public static Object[] FindObjectsOfType(Type type) { return StandInPlayerLoop.Find(type); }
 
-        /// <summary>Keeps the object across scene loads; the stand-in loads no scenes, so there is nothing to do.</summary>
+        public static T[] FindObjectsOfType<T>() where T : Object { return Array.ConvertAll(StandInPlayerLoop.Find(typeof(T)), o => (T)o); }
+
+        /// <summary>There are no scene loads here, so every object already outlives them.</summary>
         public static void DontDestroyOnLoad(Object target) { }
 
         static bool IsNull(Object o) { return ReferenceEquals(o, null) || !o.IsAlive; }

@@ -15,6 +15,11 @@ namespace UnityEngine
         /// <summary>Seconds the last frame took: the stand-in's loop keeps no clock, so it stays 0.</summary>
         public static float deltaTime { get { return s_DeltaTime; } }
 
+        private static readonly System.Diagnostics.Stopwatch s_Clock = System.Diagnostics.Stopwatch.StartNew();
+
+        /// <summary>Real seconds since the stand-in's first use.</summary>
+        public static float unscaledTime { get { return (float)s_Clock.Elapsed.TotalSeconds; } }
+
         internal static void BeginFrame() { System.Threading.Interlocked.Increment(ref s_FrameCount); }
     }
 }

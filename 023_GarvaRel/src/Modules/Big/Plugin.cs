@@ -263,8 +263,8 @@ namespace GarvaRel.Modules.Big
             try
             {
                 MethodInfo timeTick = typeof(GameManager).GetMethod("RunMainGameTick", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public, null, new Type[] { typeof(float) }, null);
-                MethodInfo miniGames = typeof(GameManager).GetMethod("IsAnyMiniGameActive", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public, null, Type.EmptyTypes, null);
-                MethodInfo casinoBoat = typeof(CasinoBoatManager).GetMethod("get_IsOnCasinoBoat", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public, null, Type.EmptyTypes, null);
+                MethodInfo miniGames = typeof(GameManager).GetMethod("IsAnyMiniGameActive", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Static, null, Type.EmptyTypes, null);
+                MethodInfo casinoBoat = typeof(CasinoBoatManager).GetMethod("get_IsOnCasinoBoat", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Static, null, Type.EmptyTypes, null);
                 // The prefix calls IsAnyMiniGameActive and IsOnCasinoBoat on every tick, so those
                 // two getters are hashed as well.
                 if (Match(timeTick, "83C8134EBFBC353762C362FBBA5ED669D7677ED6C728B512B1CF3B9A76395548") && Match(miniGames, "840E1258247E380CFBB3DFB04DE59141D84B7F6EEC41887F7EB3FEF4B9BA89E4") && Match(casinoBoat, "782EE664E8D17848BBE57AEE637503A9205D0A117C9717157219870583EE162E"))

@@ -1,0 +1,56 @@
+using System;
+using System.Linq;
+using System.Reflection;
+using System.Threading.Tasks;
+using UnityEngine;
+
+namespace GarvaRel.Host
+{
+    /// <summary>
+    /// Big Ambitions' own mod API (023): once a city has loaded, the game creates each class marked
+    /// [ModEntryOnCityLoad] and awaits OnLoadAsync with a ModContext; its frames run; unloading awaits
+    /// OnUnloadAsync. Everything is reached by reflection over the part's references (the mod API
+    /// stand-in), so the host references no game stand-in. The mod id is the part's assembly name.
+    /// </summary>
+    internal sealed class CityLoadModHost : IHostKind
+    {
+        public string Name { get { return "Big Ambitions mod API (ModEntryOnCityLoad)"; } }
+
+        public bool Recognizes(Assembly part) { return Entries(part).Any(); }
+
+        public void Run(Assembly part, int frames)
+        {
+            foreach (Type type in Entries(part))
+            {
+                object entry = Activator.CreateInstance(type);
+                MethodInfo load = type.GetMethod("OnLoadAsync"), unload = type.GetMethod("OnUnloadAsync");
+                object context = Activator.CreateInstance(load.GetParameters()[0].ParameterType, part.GetName().Name);
+                Program.Say(type.FullName + ".OnLoadAsync(context ModId " + part.GetName().Name + ")");
+                try
+                {
+                    ((Task)load.Invoke(entry, new[] { context })).GetAwaiter().GetResult();
+                    for (int frame = 1; frame <= frames; frame++)
+                    {
+                        StandInPlayerLoop.RunFrame();
+                        Program.Say("frame " + Time.frameCount + " done");
+                    }
+                    Program.Say(type.FullName + ".OnUnloadAsync()");
+                    ((Task)unload.Invoke(entry, null)).GetAwaiter().GetResult();
+                }
+                finally
+                {
+                    Program.Say("shutting down");
+                    StandInPlayerLoop.Shutdown();
+                }
+            }
+        }
+
+        static Type[] Entries(Assembly part)
+        {
+            Type[] types;
+            try { types = part.GetTypes(); }
+            catch (ReflectionTypeLoadException e) { types = e.Types.Where(t => t != null).ToArray(); }
+            return types.Where(t => t.IsClass && !t.IsAbstract && t.GetCustomAttributesData().Any(a => a.AttributeType.Name == "ModEntryOnCityLoad")).ToArray();
+        }
+    }
+}
