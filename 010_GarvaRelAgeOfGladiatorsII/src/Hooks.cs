@@ -24,7 +24,7 @@ internal static class Hooks
     private static readonly Dictionary<short, OpCode> Ops = new Dictionary<short, OpCode>();
     private static MethodInfo Own(string name) => typeof(Hooks).GetMethod(name, BindingFlags.Static | BindingFlags.NonPublic);
 
-    private static void Patch(Harmony h, int token, string pre, string post, string trans, string final)
+    internal static void Patch(Harmony h, int token, string pre, string post, string trans, string final)
     {
         MethodBase m = NativeContract.Method(token);
         MethodInfo[] methods = { pre == null ? null : Own(pre), post == null ? null : Own(post), trans == null ? null : Own(trans), final == null ? null : Own(final) };
