@@ -17,7 +17,7 @@ namespace GarvaRel.Modules.Grave
             if (!schema || foreign) return Access.PlayMode.Unknown;
             if (network || server || client || debugMultiplayer || players > 1) return Access.PlayMode.Online;
             return started && !loading && ownPlayer && players == 1 && proofAge >= 0 && proofAge <= 1000
-                ? Access.PlayMode.Singleplayer : Access.PlayMode.Unknown;
+                ? Access.PlayMode.SinglePlayer : Access.PlayMode.Unknown;
         }
         public static float Full(float current, float maximum)
         {
