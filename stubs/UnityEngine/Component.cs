@@ -15,6 +15,8 @@ namespace UnityEngine
             foreach (Component c in m_GameObject.Components()) if (c is T found) return found;
             return default(T);
         }
+        /// <summary>A Transform itself, else its GameObject's Transform; null for a component made with new.</summary>
+        public Transform transform { get { return this as Transform ?? (m_GameObject == null ? null : m_GameObject.transform); } }
 
         internal void Attach(GameObject owner) { m_GameObject = owner; }
     }

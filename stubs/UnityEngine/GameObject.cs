@@ -9,6 +9,7 @@ namespace UnityEngine
     {
         private readonly List<Component> m_Components = new List<Component>();
         private bool m_Active = true;
+        private Transform m_Transform;
 
         private readonly SceneManagement.Scene m_Scene;
 
@@ -16,6 +17,9 @@ namespace UnityEngine
         public GameObject(string name) { this.name = name; m_Scene = SceneManagement.SceneManager.GetActiveScene(); }
 
         public SceneManagement.Scene scene { get { return m_Scene; } }
+
+        /// <summary>The GameObject's Transform, made on first use (it is not among the added components).</summary>
+        public Transform transform { get { if (m_Transform == null) { m_Transform = new Transform(); m_Transform.Attach(this); } return m_Transform; } }
 
         public bool activeSelf { get { return m_Active; } }
 
