@@ -144,7 +144,7 @@ namespace GarvaRel.EndlessSpace2
         /// <summary>
         /// SingleMatch is reported only with a snapshot and an intact active wave.
         /// </summary>
-        internal static PlayMode Mode() { return !Terminal && cached != null && SourceGraph.Authority.Identity(SourceGraph.Authority.Active) ? PlayMode.SingleMatch : PlayMode.Offline; }
+        internal static PlayMode Mode() { return !Terminal && cached != null && SourceGraph.Authority.Identity(SourceGraph.Authority.Active) ? PlayMode.SinglePlayer : PlayMode.Unknown; }
         internal static void SourceChanged() { CurrentWorld = null; cached = null; if (Bridge != null) Bridge.SuspendUntilReady(null); }
         internal static void Busy() { if (Bridge != null) Bridge.BeginOrdinarySave(); }
         internal static void Stop() { if (Bridge != null) { Bridge.BeginOrdinarySave(); Bridge.EndOrdinarySave(); } }
