@@ -131,7 +131,7 @@ namespace GarvaRel.Modules.Rim
 		/// </summary>
 		internal static Reply Execute(Request request)
 		{
-			if (request.Type == "toggle") Toggle(request.Id, request.Enabled, request.AcceptedTicket);
+			if (request.Type == "toggle") lock (EffectGate) Toggle(request.Id, request.Enabled, request.AcceptedTicket);
 			else if (request.Type != "hello" && request.Type != "read") throw new ArgumentException("Unbekannte RimWorld-Anfrage: " + request.Type);
 			return new Reply { Version = Version, Capabilities = Capabilities(), Active = RestGainDispatch.ActiveIds(active, rateLease, restLease, Generation, CurrentTicket) };
 		}
