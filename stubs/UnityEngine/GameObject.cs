@@ -57,6 +57,13 @@ namespace UnityEngine
             return component;
         }
 
+        /// <summary>The first attached component of the type (or derived from it), or null.</summary>
+        public Component GetComponent(Type type)
+        {
+            foreach (Component c in Components()) if (type.IsInstanceOfType(c)) return c;
+            return null;
+        }
+
         internal List<Component> Components() { lock (m_Components) return new List<Component>(m_Components); }
 
         internal void Detach(Component component) { lock (m_Components) m_Components.RemoveAll(x => ReferenceEquals(x, component)); }

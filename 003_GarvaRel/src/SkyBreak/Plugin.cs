@@ -3,7 +3,8 @@ using System;
 using System.Reflection;
 using System.IO;
 using GarvaRel.Access;
-using GarvaRel.SkyBreak.Wire;
+using GarvaRel.Modules;
+using HarmonyLib;
 
 namespace GarvaRel.SkyBreak
 {
@@ -85,7 +86,7 @@ namespace GarvaRel.SkyBreak
 
         static PlayMode Mode()
         {
-            return installed && CurrentWorld != null && CurrentWorld.Pure(false) ? PlayMode.SingleSave : PlayMode.NoOpenSave;
+            return installed && CurrentWorld != null && CurrentWorld.Pure(false) ? PlayMode.SinglePlayer : PlayMode.Loading;
         }
 
         internal static void Pump(SourceGraph.Scope frame)

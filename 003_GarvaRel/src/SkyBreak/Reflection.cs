@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
-using GarvaRel.SkyBreak.Wire;
+using GarvaRel.Modules;
 
 namespace GarvaRel.SkyBreak
 {
