@@ -8,7 +8,7 @@ using System.Threading;
 using BepInEx;
 using BepInEx.Logging;
 using GarvaRel.Access;
-using GarvaRel.OilEnterprise.Wire;
+using GarvaRel.Modules;
 using HarmonyLib;
 
 namespace GarvaRel.OilEnterprise {
@@ -63,7 +63,7 @@ public sealed class Plugin : BaseUnityPlugin {
         if (terminal || Source == null || Source.Foreign) return PlayMode.Unknown;
         // Reports Singleplayer only when the world is pure, belongs to the active Wave's game, and
         // the Wave is not bad.
-        return CurrentWorld != null && CurrentWorld.Pure() && Raw.Same(CurrentWorld.Game,Source.Active.Game) && !Source.Active.Bad ? PlayMode.Singleplayer : PlayMode.Busy;
+        return CurrentWorld != null && CurrentWorld.Pure() && Raw.Same(CurrentWorld.Game,Source.Active.Game) && !Source.Active.Bad ? PlayMode.SinglePlayer : PlayMode.Loading;
     }
     internal void Pump(Scope frame) {
         // Runs only on the ledger thread, for the outermost scope of the active Wave, once the
