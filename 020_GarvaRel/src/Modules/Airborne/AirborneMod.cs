@@ -317,13 +317,13 @@ namespace GarvaRel.Modules.Airborne {
                     leaseSession = Bridge.SessionGeneration; resourceActive = true;
                 }))
                 throw new InvalidOperationException("Die Anfrage ist nicht mehr gültig.");
-            Reply state = Snapshot();
+            Reply reply = Snapshot();
             // If the check after the commit fails, both effects are stopped.
             if (!arm.Pure() || !LeasePure() || !Bridge.IsAdmissionCurrent(r.AcceptedTicket)) {
                 Stop();
                 throw new InvalidOperationException("Die Aktivierung wurde beendet; bitte erneut ausdrücklich anfordern.");
             }
-            return state;
+            return reply;
         }
         void StopResources() {
             resourceActive = false; lease = null;
@@ -354,7 +354,7 @@ namespace GarvaRel.Modules.Airborne {
                         Array.IndexOf(NativeHooks.Targets, token),
                         token, row.Key);
                     try {
-                        if (!NativeHooks.Clean(row.Key, row.Value, validate: false))
+                        if (!NativeHooks.Clean(row.Key, row.Value, own: false))
                             StartupDiagnostics.Log(
                                 delegate(string line) { Logger.LogWarning(line); },
                                 "Eigene Hookreste: " +
