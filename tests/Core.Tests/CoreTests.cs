@@ -147,6 +147,16 @@ public class EngineBridgeTests
     }
 
     [Fact]
+    public void ABackgroundHelloNeedsACurrentTicket()
+    {
+        int failed = 0, taken = 0;
+        using var bridge = new EngineBridge("g", r => new Reply(), () => { }, () => PlayMode.SinglePlayer);
+        bridge.BackgroundHello = t => taken++; bridge.BackgroundHelloFailed = t => failed++; bridge.BackgroundHelloConfirmed = t => true;
+        var reply = Submit(bridge, new Request { Type = "hello", Game = "g", Protocol = 2 });
+        Assert.Equal((false, "HELLO expired before background admission.", 0, 1), (reply.Ok, reply.Error, taken, failed));
+    }
+
+    [Fact]
     public void GuardedAdmissionWaitsForReady()
     {
         using var bridge = new EngineBridge("g", r => new Reply(), () => { }, () => PlayMode.SinglePlayer, null, true);
