@@ -37,7 +37,7 @@ namespace Lanrenix.Universim {
 		/// <summary>
 		/// An exception while checking the world reports Unknown instead of reaching the bridge.
 		/// </summary>
-		internal static PlayMode Mode(){if(!Installed||!Lifecycle.ThreadOK||!Lifecycle.Idle||Lifecycle.World==null)return PlayMode.Loading;try{return Lifecycle.World.Current()&&NativeContract.Intact()?PlayMode.SinglePlayer:PlayMode.Terminal;}catch{return PlayMode.Unknown;}}
+		internal static PlayMode Mode(){if(!Installed||!Lifecycle.ThreadOK||!Lifecycle.Idle||Lifecycle.World==null)return PlayMode.Loading;try{return Lifecycle.World.Current()&&NativeContract.Intact()?PlayMode.SinglePlayer:PlayMode.Unknown;}catch{return PlayMode.Unknown;}}
 		/// <summary>
 		/// stop, hello and read need no admission. toggle and action run under EffectGate and need
 		/// a world, SinglePlayer mode and a current admission ticket.
