@@ -1,3 +1,5 @@
+using System;
+
 namespace GarvaRel.Modules.CarTrader
 {
     /// <summary>
@@ -14,13 +16,14 @@ namespace GarvaRel.Modules.CarTrader
         internal const string PlayerField = "player", Money = "<Money>k__BackingField", Reserved = "reservedMoney", Scrap = "scrap", Lawfulness = "lawfulness", Reputation = "reputation";
         internal object Root, Player;
         /// <summary>
-        /// Null while there is no live root or player.
+        /// Null while there is no live root or player, or the root has no player field.
         /// </summary>
         internal static World Take()
         {
             var source = Lifecycle.Active; object root = source == null ? null : source.Root;
             if (!Raw.Alive(root)) return null;
-            object player = Raw.Get(root, PlayerField);
+            object player;
+            try { player = Raw.Get(root, PlayerField); } catch (MissingFieldException) { return null; }
             return Raw.Alive(player) ? new World { Root = root, Player = player } : null;
         }
         /// <summary>

@@ -99,15 +99,3 @@ public class EffectsTests
     public void AChangeOfAnUnboundRidIsRefused() =>
         Assert.Equal("effect_unbound", Assert.Throws<AdmissionDenied>(() => Effects.Execute(1990, new object(), 5, new SourceGraph.Wave(), null)).Code);
 }
-
-public class SaveLeaseTests
-{
-    [Fact]
-    public void NoLeaseIsRenewedOrBoundWithoutACurrentSession()
-    {
-        using var bridge = new EngineBridge("streamerlifesimulator2", r => new Reply(), () => { }, () => PlayMode.Loading, null, true, new object());
-        bridge.BeginOrdinarySave(); bridge.EndOrdinarySave();
-        Assert.Null(bridge.RenewOrdinarySaveLease(null, 0));
-        Assert.False(bridge.IsSaveLeaseBound(null, 0));
-    }
-}

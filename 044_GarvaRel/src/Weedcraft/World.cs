@@ -31,17 +31,21 @@ namespace GarvaRel.Weedcraft
 
         /// <summary>
         /// The campaign a hooked manager instance stands for, before its research bar must exist.
-        /// Null when the instance is not a live manager with a state.
+        /// Null when the instance is not a live manager with a state, or a member cannot be read.
         /// </summary>
         internal static World SourceCampaign(object manager)
         {
             WOW.WOWManager m = manager as WOW.WOWManager;
             if (!Raw.Alive(m)) return null;
-            object state = Raw.Get(m, "_GameState");
-            if (state == null) return null;
-            Source s = Lifecycle.Active;
-            World w = new World { Manager = m, State = state, Bar = Raw.Get(m, BarField), Serialization = s == null ? null : s.Serialization, GameTime = Raw.Get(state, TimeField) };
-            return w.CampaignCurrent(false) ? w : null;
+            try
+            {
+                object state = Raw.Get(m, "_GameState");
+                if (state == null) return null;
+                Source s = Lifecycle.Active;
+                World w = new World { Manager = m, State = state, Bar = Raw.Get(m, BarField), Serialization = s == null ? null : s.Serialization, GameTime = Raw.Get(state, TimeField) };
+                return w.CampaignCurrent(false) ? w : null;
+            }
+            catch (MissingFieldException) { return null; }
         }
 
         internal bool CampaignCurrent() { return CampaignCurrent(true); }
