@@ -142,7 +142,7 @@ internal static IEnumerable<CodeInstruction> Transform(IEnumerable<CodeInstructi
     // with a worker that is counted but never queued.
     if (kind == 11 && (newWorkers != 1 || queued != 1)) throw new InvalidOperationException("Save queue anchor mismatch");
     CodeInstruction loadFault = new CodeInstruction(OpCodes.Ldloc, scope);
-    loadFault.blocks.Add(new ExceptionBlock(ExceptionBlockType.BeginFaultBlock, null));
+    loadFault.blocks.Add(new ExceptionBlock(ExceptionBlockType.BeginFinallyBlock, null));
     result.Add(loadFault);
     result.Add(new CodeInstruction(OpCodes.Ldloc, success));
     result.Add(new CodeInstruction(OpCodes.Call, typeof(HookRuntime).GetMethod("End", AnyMember)));
