@@ -21,13 +21,24 @@ namespace GarvaRel.Host
         {
             var plugins = Chainloader.LoadFrom(part);
             Program.Say(plugins.Count + " plugin(s) created: " + string.Join(", ", plugins.ConvertAll(p => p.GetType().FullName)));
+            RunFrames(frames);
+        }
+
+        /// <summary>
+        /// Runs before, the frames of the stand-in's player loop, then after; whatever happens, shuts
+        /// the loop down. The other Unity-based host kinds run their frames through this too.
+        /// </summary>
+        internal static void RunFrames(int frames, Action before = null, Action after = null)
+        {
             try
             {
+                if (before != null) before();
                 for (int frame = 1; frame <= frames; frame++)
                 {
                     StandInPlayerLoop.RunFrame();
                     Program.Say("frame " + Time.frameCount + " done");
                 }
+                if (after != null) after();
             }
             finally
             {

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
-using UnityEngine;
 
 namespace GarvaRel.Host
 {
@@ -26,22 +25,11 @@ namespace GarvaRel.Host
                 MethodInfo load = type.GetMethod("OnLoadAsync"), unload = type.GetMethod("OnUnloadAsync");
                 object context = Activator.CreateInstance(load.GetParameters()[0].ParameterType, part.GetName().Name);
                 Program.Say(type.FullName + ".OnLoadAsync(context ModId " + part.GetName().Name + ")");
-                try
+                BepInExHost.RunFrames(frames, () => ((Task)load.Invoke(entry, new[] { context })).GetAwaiter().GetResult(), () =>
                 {
-                    ((Task)load.Invoke(entry, new[] { context })).GetAwaiter().GetResult();
-                    for (int frame = 1; frame <= frames; frame++)
-                    {
-                        StandInPlayerLoop.RunFrame();
-                        Program.Say("frame " + Time.frameCount + " done");
-                    }
                     Program.Say(type.FullName + ".OnUnloadAsync()");
                     ((Task)unload.Invoke(entry, null)).GetAwaiter().GetResult();
-                }
-                finally
-                {
-                    Program.Say("shutting down");
-                    StandInPlayerLoop.Shutdown();
-                }
+                });
             }
         }
 

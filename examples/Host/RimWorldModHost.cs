@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Reflection;
-using UnityEngine;
 
 namespace GarvaRel.Host
 {
@@ -43,19 +42,7 @@ namespace GarvaRel.Host
             }
             Verse(part, "Verse.LongEventHandler").GetMethod("RunQueuedStandIn").Invoke(null, null);
             Program.Say("queued long events run");
-            try
-            {
-                for (int frame = 1; frame <= frames; frame++)
-                {
-                    StandInPlayerLoop.RunFrame();
-                    Program.Say("frame " + Time.frameCount + " done");
-                }
-            }
-            finally
-            {
-                Program.Say("shutting down");
-                StandInPlayerLoop.Shutdown();
-            }
+            BepInExHost.RunFrames(frames);
         }
     }
 }
