@@ -105,7 +105,7 @@ public class EngineBridgeTests
     public void ChangeRefuses(string operation, double amount) =>
         Assert.Throws<ArgumentException>(() => EngineBridge.Change(10, new Request { Operation = operation, Amount = amount }, 0, 12, true));
 
-    static Reply Submit(EngineBridge bridge, Request request)
+    internal static Reply Submit(EngineBridge bridge, Request request)
     {
         var work = new EngineBridge.Work { Request = request, Generation = bridge.SessionGeneration };
         bridge.queue.Enqueue(work);

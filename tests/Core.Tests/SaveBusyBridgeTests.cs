@@ -5,21 +5,13 @@ using Xunit;
 /// <summary>The members part 036 brought into the core: the known toggle-off path and the save lease.</summary>
 public class SaveBusyBridgeTests
 {
-    static Reply Submit(EngineBridge bridge, Request request)
-    {
-        var work = new EngineBridge.Work { Request = request, Generation = bridge.SessionGeneration };
-        bridge.queue.Enqueue(work);
-        bridge.Pump();
-        return work.Done.Task.Result;
-    }
-
     [Fact]
     public void AKnownToggleOffNeedsAnAuthenticatedUnconsumedTicketAndNeverReachesExecute()
     {
         int executed = 0;
         using var bridge = new EngineBridge("g", r => { executed++; return new Reply(); }, () => { }, () => PlayMode.SinglePlayer, null, true, new object());
         bridge.KnownToggleOff = r => r.Type == "toggle" && !r.Enabled;
-        var reply = Submit(bridge, new Request { Type = "toggle", Id = "x", Enabled = false });
+        var reply = EngineBridgeTests.Submit(bridge, new Request { Type = "toggle", Id = "x", Enabled = false });
         Assert.Equal((false, "off_provenance_expired", 0), (reply.Ok, reply.Error, executed));
     }
 
