@@ -87,12 +87,4 @@ namespace GarvaRel.AgeOfGladiatorsII {
  /// bound.
  /// </summary>
  internal static class NativeHashes{internal static readonly string[] Rows=new string[0];}
- /// <summary>
- /// A Unity engine method with no IL body (implemented natively) cannot be pinned by an IL hash; its
- /// row names it instead, as "declaring type full name::method name".
- /// </summary>
- internal static class UnityStartupLeaf{
-  internal static System.Reflection.MethodBase Resolve(System.Reflection.Assembly assembly,int token,string name){System.Reflection.MethodBase m=assembly.ManifestModule.ResolveMethod(token);
-   if(m.GetMethodBody()!=null||m.DeclaringType==null||m.DeclaringType.FullName+"::"+m.Name!=name)throw new InvalidOperationException("Startup leaf changed: "+name);return m;}
- }
 }
