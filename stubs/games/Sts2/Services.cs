@@ -20,7 +20,7 @@ namespace MegaCrit.Sts2.Core.Multiplayer.Game
 
     public class NetSingleplayerGameService : INetGameService
     {
-        public NetGameType Type { get { return NetGameType.Singleplayer; } }
+        public NetGameType Type { get; private set; }
         public ulong NetId { get; private set; }
         public bool IsGameLoading { get; private set; }
     }
