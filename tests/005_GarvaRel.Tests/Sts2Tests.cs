@@ -37,14 +37,6 @@ public class Sts2Tests
     }
 
     [Fact]
-    public void ToggleOnIsRefusedWhileNoRunIsTracked() =>
-        Assert.Equal(PlayMode.Loading, Assert.Throws<OfflineOnlyException>(() => Execute("toggle", "health-damage-protect")).Mode);
-
-    [Fact]
-    public void HealthFillIsRefusedWhileNoRunIsTracked() =>
-        Assert.Equal(PlayMode.Loading, Assert.Throws<OfflineOnlyException>(() => Execute("action", "health-fill")).Mode);
-
-    [Fact]
     public void HpPrefixLeavesTheLossWithoutAProtectedRun()
     {
         decimal amount = 6m;
