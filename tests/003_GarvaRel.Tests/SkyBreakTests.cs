@@ -29,16 +29,10 @@ public class StartTests
     }
 
     [Fact]
-    public void EntrypointRefusesEveryConfigurationWithoutAPinnedEntrypoint() =>
-        Assert.False(Bootstrap.VerifyText("[Preloader.Entrypoint]\nAssembly = UnityEngine.CoreModule.dll\nType = Application\nMethod = .cctor\n"));
-
-    [Fact]
-    public void EntrypointRefusesARepeatedKey() =>
-        Assert.False(Bootstrap.VerifyText("[Preloader.Entrypoint]\nAssembly = A.dll\nAssembly = B.dll\nType = T\nMethod = M\n"));
-
-    [Fact]
-    public void EntrypointRefusesAFileThatIsNotUtf8()
+    public void EntrypointRefusesEveryConfigurationWithoutAPinnedEntrypoint()
     {
+        Assert.False(Bootstrap.VerifyText("[Preloader.Entrypoint]\nAssembly = UnityEngine.CoreModule.dll\nType = Application\nMethod = .cctor\n"));
+        Assert.False(Bootstrap.VerifyText("[Preloader.Entrypoint]\nAssembly = A.dll\nAssembly = B.dll\nType = T\nMethod = M\n"));
         var path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "BepInEx.cfg");
         File.WriteAllBytes(path, new byte[] { 0x5B, 0xFF, 0x5D });
         Assert.False(Bootstrap.Verify(path));
