@@ -345,7 +345,7 @@ namespace GarvaRel.Modules.Airborne {
                         delegate(string line) { Logger.LogWarning(line); },
                         Diagnostics.Separate(exception));
                 }
-                // Every planned hook is checked with validate false. Leftovers are logged with
+                // Every planned hook is checked with own false. Leftovers are logged with
                 // their token, and an exception on one hook does not stop the loop.
                 foreach (KeyValuePair<MethodBase, MethodBase[]> row
                     in NativeHooks.Plan) {
