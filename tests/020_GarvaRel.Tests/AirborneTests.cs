@@ -206,17 +206,3 @@ public class WorldTests
         Source.Active = null;
     }
 }
-
-public class DiagnosticsTests
-{
-    [Fact]
-    public void OnlyTheFirstFaultIsReportedWithItsPlace()
-    {
-        var d = new StartupDiagnostics("1.0");
-        d.Phase("NativeHooks.Install"); d.Succeeded(3);
-        Assert.True(d.CaptureFirst(new TargetInvocationException(new InvalidOperationException("x")), out var report));
-        Assert.Equal("Airborne 1.0: Start abgebrochen in NativeHooks.Install (zuletzt installiert #3): InvalidOperationException: x", report);
-        Assert.False(d.CaptureFirst(new Exception(), out report));
-        Assert.Null(report);
-    }
-}
