@@ -359,3 +359,28 @@ public class CurrentWeaponTests
         Assert.StartsWith("Waffe geholstert.", state.Detail);
     }
 }
+
+public class PauseResumeTests
+{
+    static readonly string Series = Guid.NewGuid().ToString("N"), Proof = Guid.NewGuid().ToString("N");
+
+    [Fact]
+    public void AResumeClaimNeedsAHelloWithSeriesAndProof()
+    {
+        var resume = new Rdr2PauseResume(1000);
+        Assert.Throws<ArgumentException>(() => resume.PrepareHello(new Request { Type = "hello", ClaimResume = true, ClientSeries = Series }, null));
+        Assert.Throws<ArgumentException>(() => resume.PrepareHello(new Request { Type = "hello", ClientSeries = Series, ResumeProof = Proof }, null));
+        Assert.Equal("Resume claim is only valid on hello.", Assert.Throws<ArgumentException>(() => resume.PrepareRequest(new Request { Type = "read", ClaimResume = true, ClientSeries = Series, ResumeProof = Proof }, null)).Message);
+        Assert.False(resume.Claim(new Request { Type = "hello" }, null, 0));
+    }
+
+    [Fact]
+    public void APauseMenuWithoutAnIssuedProofVetoes()
+    {
+        var resume = new Rdr2PauseResume(1000);
+        Assert.True(resume.Observe(true, false, 1, 10, 100, 0, false));
+        long revision = resume.Revision;
+        Assert.False(resume.Observe(false, true, 1, 10, 101, 1, false));
+        Assert.True(resume.Revision > revision && !resume.Pending);
+    }
+}
