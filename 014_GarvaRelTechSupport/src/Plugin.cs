@@ -27,7 +27,6 @@ namespace GarvaRel.TechSupport {
                 NativeContract.Verify();
                 harmony = new Harmony(NativeContract.Id);
                 LifecycleHooks.Install(harmony);
-                if (!NativeContract.Intact()) throw new InvalidOperationException("Hook installation incomplete.");
                 Bridge = new EngineBridge("techsupport", Execute, Stop, Mode, null, true, null);
                 Logger.LogInfo("Hooks installed; waiting for a completed new game or load.");
             } catch (Exception error) {
