@@ -34,7 +34,6 @@ namespace GarvaRel.TrainValley
                 NativeContract.Verify();
                 harmony = new Harmony(NativeContract.Id);
                 LifecycleHooks.Install(harmony);
-                if (!NativeContract.Intact()) throw new InvalidOperationException("Hook installation incomplete.");
                 Bridge = new EngineBridge("trainvalley", Execute, Stop, Mode, null, true, EffectGate);
                 Logger.LogInfo("Hooks installed; waiting for a started game.");
             }
