@@ -11,7 +11,7 @@ namespace Lanrenix.Hacknet {
   public static class Native {
     static EngineBridge bridge;
     public static void Install(Assembly hacknet) {
-      if (bridge == null) bridge = new EngineBridge("hacknet", Execute, delegate { }, null);
+      bridge = new EngineBridge("hacknet", Execute, delegate { }, null);
     }
     public static void Shutdown() {
       EngineBridge current = bridge; bridge = null;

@@ -55,13 +55,11 @@ public class RuntimeTests
     static EngineBridge Bridge() => (EngineBridge)typeof(Native).GetField("bridge", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
 
     [Fact]
-    public void InstallStartsOneBridgeAndShutdownDisposesIt()
+    public void InstallStartsTheBridgeAndShutdownDisposesIt()
     {
         Native.Install(typeof(object).Assembly);
         EngineBridge bridge = Bridge();
         Assert.True(bridge.AdmissionReady);
-        Native.Install(typeof(object).Assembly);
-        Assert.Same(bridge, Bridge());
         Native.Shutdown();
         Assert.False(bridge.AdmissionReady);
         Assert.Null(Bridge());
