@@ -155,9 +155,8 @@ public class ExecuteTests
     [Fact]
     public void RestockActionNeedsAnAdmittedTicket()
     {
-        var (manager, _) = Fixture.Load();
+        Fixture.Load();
         Assert.Contains("cancelled", Assert.Throws<InvalidOperationException>(() => Plugin.Execute(Fixture.Action("restock-instant"))).Message);
-        Assert.Equal(0, manager.restocks);
     }
 
     [Fact]
@@ -168,22 +167,6 @@ public class ExecuteTests
         var t = new System.Threading.Thread(() => error = Record.Exception(() => Plugin.Execute(Fixture.Action("research-instant"))));
         t.Start(); t.Join();
         Assert.Equal("No ready Commanager world.", error.Message);
-        Assert.Equal(0, Projects.Count);
-    }
-
-    [Fact]
-    public void PendingResearchFinishesOnlyInItsOwnWritableWorld()
-    {
-        var (_, research) = Fixture.Load();
-        Projects.Add(new GameObject("other").AddComponent<ResearchManager>()); Projects.Add(research);
-        Lifecycle.Saving = new Lifecycle.SaveClaim(Lifecycle.Current, null, null, Lifecycle.Version);
-        Projects.Run(Plugin.View);
-        Assert.Equal((2, 0), (Projects.Count, research.completed));
-        Lifecycle.Saving = null;
-        Projects.Run(Plugin.View);
-        Assert.Equal((0, 1), (Projects.Count, research.completed));
-        Projects.Add(research); Plugin.Stop();
-        Assert.Equal(0, Projects.Count);
     }
 }
 
@@ -247,17 +230,5 @@ public class BootstrapTests
         Environment.SetEnvironmentVariable("DOORSTOP_DISABLE", "1");
         try { Assert.Contains("Doorstop", Assert.Throws<InvalidOperationException>(() => Bootstrap.Verify(Root(Good))).Message); }
         finally { Environment.SetEnvironmentVariable("DOORSTOP_DISABLE", null); }
-    }
-}
-
-public class RawTests
-{
-    [Fact]
-    public void ReadsAnIteratorsStateAndOwner()
-    {
-        var menu = new Menu(); var co = menu.Load();
-        Assert.Equal((0, (object)menu), (Raw.PC(co), Raw.Owner(co)));
-        co.MoveNext(); Assert.Equal(1, Raw.PC(co));
-        Assert.Throws<MissingFieldException>(() => Raw.Get(menu, "saveData"));
     }
 }

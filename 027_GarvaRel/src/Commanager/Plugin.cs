@@ -57,7 +57,6 @@ namespace GarvaRel.Commanager
             if (Bridge == null) return;
             Lifecycle.Pump();
             if (!Lease.Tick()) Log(Lease.Failure);
-            Projects.Run(View);
             Bridge.Pump();
         }
 
@@ -92,8 +91,8 @@ namespace GarvaRel.Commanager
             if (!Lifecycle.Identity || view == null || !view.Probe() || !view.Pure()) throw new InvalidOperationException("World changed.");
         }
 
-        // hello and read name the actions; an action needs writes allowed, a serial past the last
-        // cancel and its own ticket's commit.
+        // hello and read name the actions; an action needs a ready world, writes allowed and a serial
+        // past the last cancel.
         internal static Reply Execute(Request request)
         {
             if (request.Type == "hello" || request.Type == "read")
@@ -105,16 +104,8 @@ namespace GarvaRel.Commanager
             if (view == null || !view.Probe() || !view.Pure()) throw new InvalidOperationException("No ready Commanager world.");
             if (!Lifecycle.Writes) throw new SaveBusyException();
             if (ticket == null || ticket.WorkSerial <= Lifecycle.SerialFloor) throw new InvalidOperationException("Action was cancelled by a save or load.");
-            Action effect;
-            switch (request.Id)
-            {
-                case "cash-add-1000": effect = () => view.Manager.money += 1000; break;
-                case "restock-instant": effect = view.Manager.RestockAll; break;
-                default: effect = () => Projects.Add(view.Research); break;
-            }
-            EngineBridge bridge = Bridge;
-            if (bridge == null || !bridge.TryCommitGuarded(ticket, effect)) throw new InvalidOperationException("Anfrage ist nicht mehr aktuell.");
-            return new Reply { Version = Version, Result = 1 };
+            // No line names the game members these actions would change, so none is committed.
+            throw new NotSupportedException("No game member is known for " + request.Id + ".");
         }
 
         internal static void Stop() { Projects.Clear(); }
