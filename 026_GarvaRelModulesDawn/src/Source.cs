@@ -8,7 +8,6 @@ namespace GarvaRel.Modules.Dawn {
     internal sealed class Frame {
         internal int Token;
         internal object Owner, Result;
-        internal object[] Args;
         internal Frame Parent;
         /// <summary>
         /// The last Mark of this call: -1 once a ret was reached, -2 until any mark.
@@ -29,7 +28,7 @@ namespace GarvaRel.Modules.Dawn {
         [ThreadStatic] internal static Frame Head;
         internal static bool ThreadOK { get { return Thread.CurrentThread.ManagedThreadId == Plugin.MainThread; } }
         internal static Frame Enter(int token, object instance, object[] args) {
-            var frame = new Frame { Token = token, Owner = instance, Args = args ?? new object[0], Parent = Head };
+            var frame = new Frame { Token = token, Owner = instance, Parent = Head };
             Head = frame; return frame;
         }
         /// <summary>
