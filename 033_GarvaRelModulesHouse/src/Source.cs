@@ -3,7 +3,7 @@ namespace GarvaRel.Modules.House {
  /// <summary>
  /// One call of a hooked method, from its prefix to its finalizer.
  /// </summary>
- internal sealed class Frame { internal int Token; internal object Owner, Result; internal object[] Args; internal Frame Parent; internal int Offset = -1; internal bool Ret; }
+ internal sealed class Frame { internal int Token; internal object Owner, Result; internal Frame Parent; internal int Offset = -1; internal bool Ret; }
  /// <summary>
  /// The hooked calls of each thread as a stack, and what they show of the running game: the
  /// manager whose call pumps, the profile the watched constructors made, and the owners of the
@@ -15,7 +15,7 @@ namespace GarvaRel.Modules.House {
   internal static object Profile, Budget, Fuel;
   internal static readonly List<object> Managers = new List<object>();
   internal static bool Started;
-  internal static Frame Enter(int token, object instance, object[] args){var f=new Frame{Token=token,Owner=instance,Args=args??new object[0],Parent=Head};Head=f;return f;}
+  internal static Frame Enter(int token, object instance, object[] args){var f=new Frame{Token=token,Owner=instance,Parent=Head};Head=f;return f;}
   /// <summary>
   /// Pops the frame. A pump call records its owner as a manager (each distinct one once) and marks
   /// the profile started.
