@@ -157,7 +157,7 @@ namespace GarvaRel.Modules.Rim
 
 		/// <summary>
 		/// One frame's effect of an active feature. Recruit resistance and rest gain act in their
-		/// patches instead.
+		/// patches instead. A full rest level is 1, the top of the range RestGainLease accepts.
 		/// </summary>
 		static void Tick(string id)
 		{
@@ -167,7 +167,7 @@ namespace GarvaRel.Modules.Rim
 			foreach (Pawn pawn in map.mapPawns.FreeColonists.ToArray())
 			{
 				if (!OwnPawn(pawn)) continue;
-				if (id == Rest && pawn.needs?.rest != null && pawn.needs.rest.GetType() == typeof(Need_Rest)) pawn.needs.rest.CurLevel = pawn.needs.rest.MaxLevel;
+				if (id == Rest && pawn.needs?.rest != null && pawn.needs.rest.GetType() == typeof(Need_Rest)) pawn.needs.rest.CurLevel = 1f;
 				else if (id == ItemMaintenance.WeaponId) ItemMaintenance.RepairWeapon(weaponLease, CurrentTicket, () => OwnPawn(pawn), pawn.equipment?.Primary);
 				else if (id == ItemMaintenance.ApparelId && pawn.apparel != null) foreach (Apparel item in pawn.apparel.WornApparel.ToArray()) ItemMaintenanceNative.CleanApparel(apparelLease, CurrentTicket, () => OwnPawn(pawn), pawn, item);
 			}

@@ -23,8 +23,7 @@ namespace RimWorld
         protected float curLevelInt;
         private bool frozen;
         public Need(Pawn pawn) { this.pawn = pawn; }
-        public virtual float CurLevel { get { return curLevelInt; } set { curLevelInt = value < 0f ? 0f : value > MaxLevel ? MaxLevel : value; } }
-        public virtual float MaxLevel { get { return 1f; } }
+        public virtual float CurLevel { get { return curLevelInt; } set { curLevelInt = value; } }
         protected bool IsFrozen { get { return frozen; } }
         public virtual void NeedInterval() { }
     }
