@@ -131,11 +131,10 @@ public class LifecycleTests
 public class ExecuteTests
 {
     [Fact]
-    public void HelloAndReadNameTheActions()
+    public void HelloAndReadOfferNoAction()
     {
-        var reply = Plugin.Execute(new Request { Type = "hello" });
-        Assert.Equal(new[] { "cash-add-1000", "restock-instant", "research-instant" }, reply.Capabilities);
-        Assert.Equal(reply.Capabilities, Plugin.Execute(new Request { Type = "read" }).Capabilities);
+        Assert.Empty(Plugin.Execute(new Request { Type = "hello" }).Capabilities);
+        Assert.Empty(Plugin.Execute(new Request { Type = "read" }).Capabilities);
     }
 
     [Fact]

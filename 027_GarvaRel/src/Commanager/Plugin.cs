@@ -91,12 +91,12 @@ namespace GarvaRel.Commanager
             if (!Lifecycle.Identity || view == null || !view.Probe() || !view.Pure()) throw new InvalidOperationException("World changed.");
         }
 
-        // hello and read name the actions; an action needs a ready world, writes allowed and a serial
-        // past the last cancel.
+        // hello and read offer no action, since none has its effect; an action the bridge names needs
+        // a ready world, writes allowed and a serial past the last cancel.
         internal static Reply Execute(Request request)
         {
             if (request.Type == "hello" || request.Type == "read")
-                return new Reply { Version = Version, Capabilities = (string[])Actions.Clone() };
+                return new Reply { Version = Version };
             if (request.Type != "action") throw new ArgumentException("Unknown Commanager request: " + request.Type);
             if (Array.IndexOf(Actions, request.Id) < 0) throw new ArgumentException("Unknown Commanager action: " + request.Id);
             AdmissionTicket ticket = request.AcceptedTicket;
