@@ -12,7 +12,6 @@ namespace GarvaRel.Turmoil
     internal static class TownLifecycle
     {
         private static readonly HashSet<object> towns=new HashSet<object>();
-        internal static int Count{get{return towns.Count;}}
         internal static void External(Kind kind)
         {
             if(kind==Kind.Source||kind==Kind.Reset||kind==Kind.Profile||kind==Kind.Exit||kind==Kind.Destroy)towns.Clear();
