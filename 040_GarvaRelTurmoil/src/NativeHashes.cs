@@ -10,7 +10,8 @@ namespace GarvaRel.Turmoil
         internal static readonly string[] Rows=new string[0];
     }
     /// <summary>
-    /// Rows in NativeHashes' form for the town methods TownLifecycle hooks. Not known here: no rows.
+    /// Rows in NativeHashes' form for the town methods (Verify checks them with NativeHashes). Not
+    /// known here: no rows.
     /// </summary>
     internal static class TownHashes
     {
