@@ -8,7 +8,6 @@ namespace GarvaRel.ESport
     /// </summary>
     internal sealed class DebitScope
     {
-        internal int Requested;
         internal bool Protected, Written;
         internal DebitScope Parent;
     }
@@ -32,7 +31,7 @@ namespace GarvaRel.ESport
 
         internal static DebitScope Begin(ref int amount)
         {
-            var scope = new DebitScope { Requested = amount, Parent = current };
+            var scope = new DebitScope { Parent = current };
             current = scope;
             var bridge = Plugin.Bridge;
             if (world != null && amount > 0 && Lifecycle.Current(world) && bridge != null && bridge.IsAdmissionCurrent(ticket))

@@ -20,7 +20,7 @@ public class CashProtectionTests
         CashProtection.Disarm();
         int amount = 250;
         var scope = CashProtection.Begin(ref amount);
-        Assert.Equal((250, 250, false), (amount, scope.Requested, scope.Protected));
+        Assert.Equal((250, false), (amount, scope.Protected));
         CashProtection.End(scope);
         Assert.Null(CashProtection.Current);
     }
