@@ -46,7 +46,10 @@ private void Update() {
     EngineBridge b = Bridge; Lifecycle life = HookRuntime.Life;
     if (b == null || life == null || Thread.CurrentThread.ManagedThreadId != life.MainThread) return;
     if (!NativeContract.Intact()) { life.Fail(); Close(); Diagnostic("Rise of Industry disabled: patch state changed."); return; }
-    if (!b.AdmissionReady && life.Ready(CurrentWorld())) b.TryMarkReady(b.AdmissionEpoch);
+    // The epoch is read before the ready check, so a retire between the two (hooks also run off the
+    // main thread) makes TryMarkReady refuse.
+    long epoch = b.AdmissionEpoch;
+    if (!b.AdmissionReady && life.Ready(CurrentWorld())) b.TryMarkReady(epoch);
     b.Pump();
 }
 
