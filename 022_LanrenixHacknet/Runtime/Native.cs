@@ -5,8 +5,8 @@ namespace Lanrenix.Hacknet {
   /// <summary>
   /// The runtime the Manager installs once Hacknet.exe has loaded: it starts the core bridge for the
   /// game and disposes it at process exit. The first commit holds no feature for this game, so the
-  /// bridge is given no mode probe (its mode stays Unknown, which admits no request) and offers no
-  /// capability.
+  /// bridge is given no mode probe (its mode stays Unknown, which admits no request) and nothing
+  /// pumps it, so every request times out; Execute refuses whatever reaches it.
   /// </summary>
   public static class Native {
     static EngineBridge bridge;
@@ -18,7 +18,6 @@ namespace Lanrenix.Hacknet {
       if (current != null) current.Dispose();
     }
     static Reply Execute(Request request) {
-      if (request.Type == "hello" || request.Type == "read") return new Reply();
       return new Reply { Ok = false, Error = "Unbekannter Auftrag." };
     }
   }
