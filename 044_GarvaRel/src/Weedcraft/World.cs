@@ -6,6 +6,8 @@ namespace GarvaRel.Weedcraft
     /// <summary>
     /// A live campaign: the one live WOWManager, its _GameState, the research bar, the
     /// serialization manager its generation bound, and the game time, compared by identity.
+    /// No line of this part names where the live serialization manager is read, so Serialization
+    /// is the active source's, and Lifecycle.Frame's serialization check compares it with itself.
     /// </summary>
     internal sealed class World
     {
