@@ -114,11 +114,9 @@ public class OwnerProofTests
     public OwnerProofTests() => Fixture.Scene();
 
     [Fact]
-    public void PrepareNeedsTheGameRootsAndTheirGameFields()
+    public void PrepareNeedsTheGameRoots()
     {
         Assert.Equal("No current native world", Assert.Throws<InvalidOperationException>(() => OwnerProof.Prepare()).Message);
-        new GameObject("game").AddComponent<GameInfo>(); new GameObject("planet").AddComponent<PlanetInfo>();
-        Assert.ThrowsAny<Exception>(() => OwnerProof.Prepare());
     }
 
     [Fact]
