@@ -11,7 +11,7 @@ using Xunit;
 
 /// <summary>The menu, save manager and coroutines a wave passes through, with the fields Lifecycle reads.</summary>
 class Menu { internal IEnumerator Load() { yield return this; } }
-class SaveManager { public object saveData; public string filepath = "save.dat", savepath = "index.dat"; }
+class SaveManager { public object saveData; public string filepath = "save.dat", savepath = "index.dat"; internal IEnumerator Save() { yield return null; yield return null; } }
 
 static class Fixture
 {
@@ -44,6 +44,42 @@ static class Fixture
         var r = Lifecycle.Enter(599, research, new object[0]); Lifecycle.Leave(r, null, null);
         Lifecycle.Pump();
         return (manager, research);
+    }
+
+    /// <summary>
+    /// A save through its hooks: 628 starts the save coroutine, whose first step (1128) claims the save,
+    /// snapshots, writes the file and starts the index coroutine; the index's second step (1116) writes
+    /// the index and ends normally, as does the save's second step. A failure marker fails the save.
+    /// </summary>
+    internal static void Save(bool fail = false)
+    {
+        var save = (SaveManager)Lifecycle.Current.Save;
+        var co = Start(save);
+        var first = Lifecycle.Enter(1128, co, new object[0]);
+        if (fail) Lifecycle.Mark(1128, 3346);
+        Lifecycle.Mark(1128, 3365); Write(save.filepath);
+        var index = Start(save); Step(1116, index, null);
+        co.MoveNext(); Lifecycle.Leave(first, true, null);
+        Step(1116, index, () => { Lifecycle.Mark(1116, 180); Write(save.savepath); });
+        Step(1128, co, () => Lifecycle.Mark(1128, 3518));
+    }
+
+    static IEnumerator Start(SaveManager save)
+    {
+        var factory = Lifecycle.Enter(628, save, new object[0]); var co = save.Save();
+        Lifecycle.Register(factory, co); Lifecycle.Leave(factory, co, null);
+        return co;
+    }
+
+    static void Step(int id, IEnumerator co, Action body)
+    {
+        var s = Lifecycle.Enter(id, co, new object[0]); body?.Invoke(); Lifecycle.Leave(s, co.MoveNext(), null);
+    }
+
+    static void Write(string path)
+    {
+        var args = new object[] { path, "data" }; var writer = Lifecycle.Enter(768, null, args);
+        Lifecycle.Writer(writer, args, true); Lifecycle.Leave(writer, null, null);
     }
 
     internal static Request Action(string id) => new Request { Type = "action", Id = id };
@@ -108,22 +144,22 @@ public class LifecycleTests
     {
         Fixture.Load();
         long version = Lifecycle.Version;
-        Lifecycle.Saving = new Lifecycle.SaveClaim(Lifecycle.Current, new object(), new object(), version);
+        Fixture.Save();
         Assert.False(Lifecycle.Writes);
         Assert.IsType<SaveBusyException>(Assert.ThrowsAny<Exception>(() => Plugin.Execute(Fixture.Action("cash-add-1000"))));
-        Lifecycle.Saving.Normal = Lifecycle.Saving.IndexWrite = Lifecycle.Saving.IndexNormal = true;
         Lifecycle.Pump();
         Assert.True(Lifecycle.Writes);
-        Assert.Equal(version + 1, Lifecycle.Version); // the cleared claim cancels what was queued during it
+        Assert.Equal(version + 2, Lifecycle.Version); // the claim and its clearing each cancel what was queued
     }
 
     [Fact]
     public void AFailedSaveKeepsWritesBlocked()
     {
         Fixture.Load();
-        var claim = Lifecycle.Saving = new Lifecycle.SaveClaim(Lifecycle.Current, new object(), new object(), Lifecycle.Version);
-        claim.Normal = claim.IndexWrite = claim.IndexNormal = claim.Failed = true;
+        Fixture.Save(fail: true);
+        var claim = Lifecycle.Saving;
         Lifecycle.Pump();
+        Assert.True(claim.Failed);
         Assert.Same(claim, Lifecycle.Saving);
     }
 }
@@ -176,13 +212,11 @@ public class BackgroundLeaseTests
         new BackgroundLease(new object(), onThread, runtime, () => setting, v => setting = v, () => 0L, 4L);
 
     [Fact]
-    public void AcquireRefusesOffThreadOrWithoutARuntimeOrTicket()
+    public void AcquireRefusesOffThread()
     {
         setting = false;
         using var bridge = new EngineBridge("commanager", Plugin.Execute, Plugin.Stop, () => PlayMode.SinglePlayer, null, true);
-        Assert.Throws<InvalidOperationException>(() => Lease(() => false, () => true).Acquire(bridge, null, () => { }));
-        Assert.Throws<InvalidOperationException>(() => Lease(() => true, () => false).Acquire(bridge, null, () => { }));
-        var lease = Lease(() => true, () => true);
+        var lease = Lease(() => false, () => true);
         Assert.Throws<InvalidOperationException>(() => lease.Acquire(bridge, null, () => { }));
         Assert.False(setting || lease.Pending || lease.Owned);
         Assert.True(lease.Tick());

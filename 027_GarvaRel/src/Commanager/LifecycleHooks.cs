@@ -18,11 +18,11 @@ namespace GarvaRel.Commanager
         /// stands for is not known here, so the table has no rows and nothing is patched.
         /// </summary>
         internal static readonly string[] Rows = new string[0];
-        // The IL offsets Lifecycle.Mark reads, per id; 768 is marked where it starts.
+        // The IL offsets Lifecycle.Mark reads, per id.
         internal static readonly Dictionary<int, int[]> Marks = new Dictionary<int, int[]>
         {
             { 622, new[] { 2424, 2429 } }, { 625, new[] { 57, 62, 67 } }, { 1116, new[] { 180, 185 } },
-            { 1128, new[] { 3346, 3365, 3518, 3523 } }, { 768, new[] { 0 } }
+            { 1128, new[] { 3346, 3365, 3518, 3523 } }
         };
         sealed class Row { internal string Kind; internal int Id; }
         static readonly Dictionary<MethodBase, Row> rows = new Dictionary<MethodBase, Row>();
