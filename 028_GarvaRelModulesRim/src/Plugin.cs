@@ -141,6 +141,7 @@ namespace GarvaRel.Modules.Rim
 			if (id == RestGain.Id) { RestGainDispatch.ToggleGain(active, restLease, enabled, ticket, CurrentTicket, () => Validate(id), (t, commit) => { if (!Bridge.TryCommitGuarded(t, commit)) throw new InvalidOperationException("Anfrage ist nicht mehr aktuell."); }); return; }
 			RestGainDispatch.ToggleOther(active, rateLease, restLease, id, enabled, Generation, CurrentTicket, () => Validate(id), x =>
 			{
+				if (x == Growth && !active.Contains(x)) lastGrowthTick = -1;
 				var lease = x == ItemMaintenance.WeaponId ? weaponLease : x == ItemMaintenance.ApparelId ? apparelLease : null;
 				if (lease == null) return;
 				if (active.Contains(x)) lease.Enable(ticket); else lease.Disable();
@@ -153,7 +154,7 @@ namespace GarvaRel.Modules.Rim
 		/// <summary>
 		/// The bridge's stop and the lifecycle's disarm: every feature off.
 		/// </summary>
-		static void Stop() { lock (EffectGate) { RestGainDispatch.StopAll(active, rateLease, restLease); weaponLease.Disable(); apparelLease.Disable(); } }
+		static void Stop() { lock (EffectGate) { RestGainDispatch.StopAll(active, rateLease, restLease); weaponLease.Disable(); apparelLease.Disable(); lastGrowthTick = -1; } }
 
 		/// <summary>
 		/// One frame's effect of an active feature. Recruit resistance and rest gain act in their
@@ -201,8 +202,7 @@ namespace GarvaRel.Modules.Rim
 			if (!EffectTickReady() || GrowthForeign(id)) return;
 			Map map = Current.Game.CurrentMap;
 			if (id == Joy) { foreach (Pawn pawn in map.mapPawns.FreeColonists.ToArray()) { var s = NewEffectEnvironment(); if (OwnNewPawn(pawn) && OwnTolerance(s, pawn)) MaintainTolerance(s, pawn.needs.joy); } return; }
-			int now = Find.TickManager.TicksGame, elapsed = lastGrowthTick < 0 ? 0 : now - lastGrowthTick;
-			lastGrowthTick = now;
+			int elapsed = GrowthElapsed(Find.TickManager.TicksGame);
 			if (elapsed <= 0) return;
 			var env = NewEffectEnvironment();
 			var lists = ColonyOwnerBindings.Raw(map.listerThings, "listsByDef") as Dictionary<ThingDef, List<Thing>>;
@@ -213,6 +213,10 @@ namespace GarvaRel.Modules.Rim
 				if (things != null) foreach (Thing thing in things.ToArray()) if (thing is Plant plant && OwnPlant(env, plant)) plant.Growth = SelectGrowth(plant.Growth, plant.GrowthRate * elapsed / (60000f * def.plant.growDays));
 			}
 		}
+		/// <summary>
+		/// The ticks since growth last acted: none on its first frame after it was switched on or stopped.
+		/// </summary>
+		internal static int GrowthElapsed(int now) { int elapsed = lastGrowthTick < 0 ? 0 : now - lastGrowthTick; lastGrowthTick = now; return elapsed; }
 		/// <summary>
 		/// The plant's extra growth on top of the game's own: four times the native delta, so the
 		/// plant grows five times as fast, never past fully grown. Anything not finite or not

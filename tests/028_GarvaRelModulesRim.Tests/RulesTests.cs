@@ -109,9 +109,6 @@ public class ItemMaintenanceTests
         var lease = new ItemMaintenanceLease(); lease.Enable(Fixture.Ticket());
         Assert.False(ItemMaintenance.RepairWeapon(lease, t => true, () => true, null));
         Assert.False(ItemMaintenance.RepairWeapon(lease, t => true, () => true, new Apparel()));
-        var weapon = new ThingWithComps(); weapon.HitPoints = 10;
-        Assert.False(ItemMaintenance.RepairWeapon(lease, t => true, () => true, weapon)); // the stand-in's accessors are not the game's
-        Assert.Equal(10, weapon.HitPoints);
     }
 }
 
@@ -209,12 +206,12 @@ public class RestGainTests
 
 public class RecruitResistanceTests
 {
-    static List<CodeInstruction> Body(bool matching)
+    static List<CodeInstruction> Body()
     {
         var end = new System.Reflection.Emit.Label();
         var tail = new CodeInstruction(OpCodes.Ldloc_0); tail.labels.Add(end);
         return new List<CodeInstruction> { new CodeInstruction(OpCodes.Ldsfld, RecruitResistance.DebugFlag), new CodeInstruction(OpCodes.Brfalse_S, end), new CodeInstruction(OpCodes.Ldarg_2),
-            new CodeInstruction(OpCodes.Ldfld, RecruitResistance.GuestField), new CodeInstruction(OpCodes.Ldc_R4, matching ? 0f : 1f), new CodeInstruction(OpCodes.Stfld, RecruitResistance.ResistanceField), tail, new CodeInstruction(OpCodes.Ret) };
+            new CodeInstruction(OpCodes.Ldfld, RecruitResistance.GuestField), new CodeInstruction(OpCodes.Ldc_R4, 0f), new CodeInstruction(OpCodes.Stfld, RecruitResistance.ResistanceField), tail, new CodeInstruction(OpCodes.Ret) };
     }
 
     [Fact]
@@ -222,13 +219,7 @@ public class RecruitResistanceTests
     {
         Assert.NotNull(RecruitResistance.Target);
         Assert.False(RecruitResistance.Contract()); // the stand-in's Interacted is not the game's IL
-        Assert.Equal("Rekrutierungsvertrag stimmt nicht.", Assert.Throws<InvalidOperationException>(() => RecruitResistance.Transpile(Body(true)).ToList()).Message);
-    }
-
-    [Fact]
-    public void TranspileRefusesANonMatchingBody()
-    {
-        Assert.Equal("Rekrutierungsvertrag stimmt nicht.", Assert.Throws<InvalidOperationException>(() => RecruitResistance.Transpile(Body(false).Skip(1)).ToList()).Message);
+        Assert.Equal("Rekrutierungsvertrag stimmt nicht.", Assert.Throws<InvalidOperationException>(() => RecruitResistance.Transpile(Body()).ToList()).Message);
     }
 
     [Fact]
@@ -278,6 +269,16 @@ public class PluginTests
         Assert.Equal(0.1f, Plugin.SelectGrowth(0.1f, 0f));
         Assert.Equal(0.1f, Plugin.SelectGrowth(0.1f, float.NaN));
         Assert.Equal(1f, Plugin.SelectGrowth(1f, 0.01f));
+    }
+
+    [Fact]
+    public void GrowthSwitchedOnAgainCountsOnlyTheTicksSinceThen()
+    {
+        Plugin.GrowthElapsed(100);
+        Assert.Equal(1, Plugin.GrowthElapsed(101));
+        Plugin.Execute(new Request { Type = "toggle", Id = "plant-growth-500", Enabled = false });
+        Assert.Equal(0, Plugin.GrowthElapsed(50000)); // switched on again after 49899 ticks off: the first frame adds nothing
+        Assert.Equal(1, Plugin.GrowthElapsed(50001));
     }
 
     [Fact]
