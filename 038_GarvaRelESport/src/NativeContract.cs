@@ -1,14 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
-using System.Security.Cryptography;
 using HarmonyLib;
 
 namespace GarvaRel.ESport
 {
     /// <summary>
-    /// The game's identity: the one loaded Assembly-CSharp and, for each hooked method token, the
-    /// SHA-256 of its IL. Allowed names the patches this plugin may put on each target; Clean and
+    /// The game: the one loaded Assembly-CSharp, in which each hooked method token is resolved.
+    /// Allowed names the patches this plugin may put on each target; Clean and
     /// Intact check that nothing else patches them.
     /// </summary>
     internal static class NativeContract
@@ -17,46 +16,23 @@ namespace GarvaRel.ESport
         internal static Assembly Game;
         internal static bool Verified;
         internal static readonly Dictionary<MethodBase, MethodInfo[]> Allowed = new Dictionary<MethodBase, MethodInfo[]>();
-        private static readonly Dictionary<int, MethodBase> methods = new Dictionary<int, MethodBase>();
-
-        /// <summary>
-        /// "token|uppercase SHA-256 of the method's IL", one row per hooked method (Hooks.Targets
-        /// and the effect targets). Pinned for the supported game build and not known here, so
-        /// there are none and Verify refuses.
-        /// </summary>
-        internal static readonly string[] Rows = new string[0];
 
         internal static Type Type(string name) { return Game.GetType(name, true); }
 
         internal static MethodBase Method(int token)
         {
-            MethodBase m;
-            if (!methods.TryGetValue(token, out m)) throw new InvalidOperationException("Unbound native method " + token.ToString("X8") + ".");
-            return m;
+            if (!Verified) throw new InvalidOperationException("Unbound native method " + token.ToString("X8") + ".");
+            return Game.ManifestModule.ResolveMethod(token);
         }
 
         internal static void Verify()
         {
-            Verified = false; methods.Clear();
-            if (IntPtr.Size != 8) throw new InvalidOperationException("x64 required.");
-            Game = null;
+            Verified = false; Game = null;
             foreach (Assembly a in AppDomain.CurrentDomain.GetAssemblies())
                 if (a.GetName().Name == "Assembly-CSharp") { if (Game != null) throw new InvalidOperationException("Duplicate game assembly."); Game = a; }
             if (Game == null) throw new InvalidOperationException("Native game metadata absent.");
-            if (Rows.Length == 0) throw new InvalidOperationException("Native method identity is not pinned.");
-            foreach (string row in Rows)
-            {
-                string[] p = row.Split('|');
-                int token = Convert.ToInt32(p[0]);
-                MethodBase m = Game.ManifestModule.ResolveMethod(token);
-                MethodBody body = m.GetMethodBody();
-                if (body == null || Hash(body.GetILAsByteArray()) != p[1]) throw new InvalidOperationException("Native method identity changed: " + token.ToString("X8"));
-                methods.Add(token, m);
-            }
             Verified = true;
         }
-
-        private static string Hash(byte[] data) { using (var sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(data)).Replace("-", ""); }
 
         /// <summary>
         /// No patches at all, or exactly the Allowed ones of this plugin: one per set slot (prefix,

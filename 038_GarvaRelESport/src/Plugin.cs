@@ -120,12 +120,14 @@ namespace GarvaRel.ESport
         }
 
         /// <summary>
-        /// The counter routine's (100663637) owner, just before its store; it is checked as a step.
+        /// The counter routine's (100663637) owner, just before its store. Only the step is checked:
+        /// no line says which game object owns that routine, so the owner is not compared.
         /// </summary>
         private static void CounterOwner(object owner) { EffectStep(); }
 
         /// <summary>
-        /// 0: the debit routine's store ran; 1: the counter routine's store ran.
+        /// 0: the debit routine's store ran; 1: the counter routine's store ran, which is not
+        /// recorded: no line says what that store counts.
         /// </summary>
         private static void EffectWritten(int kind) { if (kind == 0) Progress.DebitWritten(); }
     }
