@@ -61,14 +61,16 @@ namespace GarvaRel.Turmoil
         }
 
         /// <summary>
-        /// hello/read report the freeze; toggle time-freeze arms it only in the current world with
-        /// its HUD and finance complete, under the request's own ticket; off is always allowed.
+        /// hello/read offer and report the freeze only once TimeFreeze.Install has patched a time
+        /// method; otherwise time-freeze is refused as unknown. Toggle time-freeze arms it only in the
+        /// current world with its HUD and finance complete, under the request's own ticket; off is
+        /// always allowed.
         /// </summary>
         internal static Reply Execute(Request request)
         {
             if(request.Type=="hello"||request.Type=="read")
-                return new Reply{Version=Version,Capabilities=new[]{"time-freeze"},Active=TimeFreeze.Armed?new[]{"time-freeze"}:new string[0]};
-            if(request.Type!="toggle"||request.Id!="time-freeze")throw new ArgumentException("Unknown Turmoil request: "+request.Type+" "+request.Id);
+                return new Reply{Version=Version,Capabilities=TimeFreeze.Offered?new[]{"time-freeze"}:new string[0],Active=TimeFreeze.Armed?new[]{"time-freeze"}:new string[0]};
+            if(request.Type!="toggle"||request.Id!="time-freeze"||!TimeFreeze.Offered)throw new ArgumentException("Unknown Turmoil request: "+request.Type+" "+request.Id);
             if(!request.Enabled){TimeFreeze.Disarm();return new Reply{Version=Version};}
             if(!OnThread||!Lifecycle.Admitted||!Lifecycle.Current(World.Take()))throw new InvalidOperationException("No ready Turmoil level.");
             object hud=Hud();

@@ -15,6 +15,10 @@ namespace GarvaRel.Turmoil
         /// those are in this game's build is not known here, so the table has no rows.
         /// </summary>
         internal static readonly string[] Rows=new string[0];
+        /// <summary>
+        /// Set once Install has patched a time method; only then is the toggle offered.
+        /// </summary>
+        internal static bool Offered;
         private static volatile bool armed;
         internal static bool Armed{get{return armed;}}
         internal static void Arm(){armed=true;}
@@ -29,7 +33,7 @@ namespace GarvaRel.Turmoil
                 if(!NativeContract.Clean(method))throw new InvalidOperationException("Foreign time patch.");
                 NativeContract.Patched.Add(method);
                 NativeContract.Allowed.Add(method,new[]{skip,null,null,null});
-                harmony.Patch(method,new HarmonyMethod(skip));
+                harmony.Patch(method,new HarmonyMethod(skip));Offered=true;
             }
         }
         /// <summary>

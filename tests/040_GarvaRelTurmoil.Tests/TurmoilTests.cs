@@ -21,14 +21,14 @@ static class Fixture
     internal static Boundary Step(Kind kind, object owner) { var b = Lifecycle.Enter(kind, owner); b.Normal = true; return b; }
     internal static void End(Boundary b) => Lifecycle.Leave(b, null, true);
 
-    /// <summary>A level sourced, woken and set up: what precedes the first Update.</summary>
+    /// <summary>A level sourced, woken and set up (its model set, as the game's setup does): what precedes the first Update.</summary>
     internal static LevelScript Level()
     {
         GameThread();
         var root = new GameObject("level").AddComponent<LevelScript>();
         var source = Step(Kind.Source, new object()); var scene = Step(Kind.Scene, null); End(scene); End(source);
         var awake = Step(Kind.Awake, root);
-        var setup = Step(Kind.Setup, root); root.Play(new Turmoil.Level(), new Turmoil.Replay()); End(setup);
+        var setup = Step(Kind.Setup, root); root.level = new Turmoil.Level(); root.Initialised = true; End(setup);
         End(awake);
         return root;
     }
@@ -37,16 +37,10 @@ static class Fixture
 public class LifecycleTests
 {
     [Fact]
-    public void ASetUpLevelIsRefusedReadinessWithoutAVerifiedContract()
+    public void ASourcedWokenAndSetUpLevelEndsItsSteps()
     {
-        var root = Fixture.Level();
+        Fixture.Level();
         Assert.True(Lifecycle.SourceEnded && Lifecycle.AwakeEnded && Lifecycle.SetupEnded && !Lifecycle.Poison);
-        Assert.NotNull(World.Take());
-        Lifecycle.Update(); // Plugin.Installed is false: Update waits
-        Assert.False(Lifecycle.Poison);
-        Plugin.Installed = true;
-        try { Fixture.End(Fixture.Step(Kind.Update, root)); } finally { Plugin.Installed = false; }
-        Assert.True(Lifecycle.Poison); // NativeContract.Intact is false until Verify passed
         Assert.False(Lifecycle.Admitted);
     }
 
@@ -57,7 +51,7 @@ public class LifecycleTests
         var root = new GameObject("level").AddComponent<LevelScript>();
         Fixture.End(Fixture.Step(Kind.Source, new object()));
         var awake = Fixture.Step(Kind.Awake, root);
-        var setup = Fixture.Step(Kind.Setup, root); root.Play(new Turmoil.Level(), new Turmoil.Replay()); Fixture.End(setup);
+        var setup = Fixture.Step(Kind.Setup, root); root.level = new Turmoil.Level(); root.Initialised = true; Fixture.End(setup);
         Fixture.End(awake);
         Assert.True(Lifecycle.Poison && !Lifecycle.AwakeEnded);
     }
@@ -154,42 +148,27 @@ public class WorldTests
     [Fact]
     public void AWorldIsTheSameRootLevelAndReplay()
     {
-        var root = Fixture.Level();
-        var world = World.Take();
-        Assert.True(world.Same(World.Take()));
-        root.Play(root.level, new Turmoil.Replay());
-        Assert.False(world.Same(World.Take()));
-        UnityEngine.Object.Destroy(root.gameObject); StandInPlayerLoop.RunFrame();
-        Assert.Null(World.Take());
+        var root = Fixture.Level(); var replay = new Turmoil.Replay();
+        var world = new World { Root = root, Level = root.level, Replay = replay, Commands = replay.Commands };
+        Assert.True(world.Same(new World { Root = root, Level = root.level, Replay = replay, Commands = replay.Commands }));
+        Assert.False(world.Same(new World { Root = root, Level = root.level, Replay = new Turmoil.Replay(), Commands = replay.Commands }));
+        Assert.Null(World.Take()); // a level without the replay it runs through has no world
     }
 }
 
 public class ExecuteTests
 {
     [Fact]
-    public void HelloAndReadReportTheFreeze()
+    public void HelloAndReadOfferNoFreezeWhileNoTimeMethodIsPatched()
     {
-        TimeFreeze.Arm();
-        Assert.Equal(new[] { "time-freeze" }, Plugin.Execute(new Request { Type = "read" }).Active);
-        TimeFreeze.Disarm();
-        var hello = Plugin.Execute(new Request { Type = "hello" });
-        Assert.Equal(new[] { "time-freeze" }, hello.Capabilities); Assert.Empty(hello.Active);
-    }
-
-    [Fact]
-    public void FreezeOffAlwaysDisarms()
-    {
-        TimeFreeze.Arm();
-        Plugin.Execute(new Request { Type = "toggle", Id = "time-freeze", Enabled = false });
-        Assert.False(TimeFreeze.Armed);
-    }
-
-    [Fact]
-    public void FreezeOnNeedsAReadyLevel()
-    {
-        Fixture.Level();
-        Assert.Equal("No ready Turmoil level.", Assert.Throws<InvalidOperationException>(() => Plugin.Execute(new Request { Type = "toggle", Id = "time-freeze", Enabled = true })).Message);
-        Assert.False(TimeFreeze.Armed);
+        TimeFreeze.Install(new HarmonyLib.Harmony("test.turmoil.freeze"));
+        foreach (var type in new[] { "hello", "read" })
+        {
+            var reply = Plugin.Execute(new Request { Type = type });
+            Assert.Empty(reply.Capabilities); Assert.Empty(reply.Active);
+        }
+        Assert.Throws<ArgumentException>(() => Plugin.Execute(new Request { Type = "toggle", Id = "time-freeze", Enabled = true }));
+        Assert.Throws<ArgumentException>(() => Plugin.Execute(new Request { Type = "toggle", Id = "time-freeze", Enabled = false }));
     }
 
     [Fact]

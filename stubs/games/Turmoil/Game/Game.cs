@@ -1,5 +1,5 @@
 // Stand-in for Turmoil's Assembly-CSharp types that part 040 names: plain. LevelScript's replay and
-// loadingError are private in the game (read by reflection); the stand-in sets them through Play.
+// loadingError are private in the game (read by reflection); nothing sets them here.
 using Turmoil;
 using UnityEngine;
 
@@ -9,9 +9,6 @@ public class LevelScript : MonoBehaviour
     public Level level;
     private Replay replay;
     private bool loadingError;
-
-    /// <summary>Sets up the level as the game's setup does: its model and the replay it runs through.</summary>
-    public void Play(Level model, Replay run) { level = model; replay = run; Initialised = true; }
 }
 
 public class MainMenu : MonoBehaviour { }
