@@ -26,14 +26,14 @@ namespace GarvaRel.Modules
         readonly Func<Request, Reply> execute;
         readonly string game;
         internal readonly ConcurrentQueue<Work> queue = new ConcurrentQueue<Work>();
-        public Action<Request> ManagedDisarm;
+        internal Action<Request> ManagedDisarm;
         /// <summary>
         /// A part that answers during an ordinary save (036) sets these: while a save runs, Serve
         /// answers hello, read, stop and toggle-off on the pipe thread through them and queues
         /// nothing. KnownToggleOff names the toggle-offs Pump runs on a consumed ticket even after a save.
         /// </summary>
-        public Func<Reply> BusyRead;
-        public Action<Request> BusyToggleOff;
+        internal Func<Reply> BusyRead;
+        internal Action<Request> BusyToggleOff;
         public Func<Request, bool> KnownToggleOff;
         readonly Func<GarvaRel.Access.PlayMode> probeMode;
         readonly Func<string, Request> decode;
@@ -77,6 +77,7 @@ namespace GarvaRel.Modules
         long workSerial;
         bool suspended;
         long actionEpoch;
+        long retireEpoch;
         bool actionBusy;
         long authorizationEpoch;
         AdmissionTicket pendingHello;
@@ -119,6 +120,8 @@ namespace GarvaRel.Modules
         /// The authorization epoch a new ticket starts with; only a save-aware hello moves it on.
         /// </summary>
         internal long AuthorityEpoch { get { lock (lifecycleGate) return authorizationEpoch; } }
+        /// <summary>The RetireActions epoch a new ticket is stamped with.</summary>
+        internal long RetireEpoch { get { lock (lifecycleGate) return retireEpoch; } }
         public bool AdmissionReady
         {
             get
@@ -585,7 +588,8 @@ namespace GarvaRel.Modules
                     {
                         if (userStop != null) userStop();
                         stop();
-                        item.Reply = new Reply { Game = game, Mode = Access.OfflinePolicy.Wire(mode) };
+                        // A save-aware bridge (024) names its version here, as 024's did.
+                        item.Reply = new Reply { Game = game, Mode = Access.OfflinePolicy.Wire(mode), Version = saveAware ? "0.2.5" : "" };
                         continue;
                     }
                     // Any non-single value is a mutating veto before execution.
@@ -787,8 +791,8 @@ namespace GarvaRel.Modules
 
         /// <summary>
         /// RDR2 (015): stale work (another generation, or past its deadline) that could be bound
-        /// again is answered "waiting" (or offline_only when online) instead of ending the session.
-        /// Everything else returns, and the checks after it refuse stale work as before.
+        /// again is answered "waiting" (or offline_only when online) instead of ending the session;
+        /// other stale work is told its session has ended. Current work returns.
         /// </summary>
         void RebindBeforeExecution(Work work)
         {
@@ -843,6 +847,7 @@ namespace GarvaRel.Modules
                     throw new Rdr2PreExecutionWaiting();
                 }
             }
+            throw new IOException("Anfrage gehört zu einer beendeten Sitzung. Erneut verbinden.");
         }
 
         /// <summary>
@@ -908,7 +913,7 @@ namespace GarvaRel.Modules
         }
         public long CurrentActionEpoch { get { lock (lifecycleGate) return actionEpoch; } }
         public bool IsActionCurrent(AdmissionTicket ticket)
-        { lock (lifecycleGate) return CurrentLocked(ticket, true) && Stopwatch.GetTimestamp() <= ticket.Deadline; }
+        { lock (lifecycleGate) return CurrentLocked(ticket, true) && ticket.RetireEpoch == retireEpoch && Stopwatch.GetTimestamp() <= ticket.Deadline; }
         /// <summary>
         /// Anything other than "hello", "read" or "stop" counts as a mutation, including unknown
         /// types.
@@ -925,14 +930,11 @@ namespace GarvaRel.Modules
         { lock (effectGate) lock (lifecycleGate) { actionBusy = false; } }
 
         /// <summary>
-        /// Raising actionEpoch makes every ticket issued so far fail the action checks.
-        /// </summary>
-        /// <summary>
         /// A lease is renewed only after the save has ended and exactly one save has started since
         /// the confirmed ticket (ticket epoch 4 only while actionEpoch is 5). It is created already
         /// consumed, so TryCommitGuarded rejects it; it passes checks such as IsActionCurrent, for 2 s.
         /// </summary>
-        public AdmissionTicket RenewOrdinarySaveLease(AdmissionTicket confirmed, long saveOriginEpoch)
+        internal AdmissionTicket RenewOrdinarySaveLease(AdmissionTicket confirmed, long saveOriginEpoch)
         {
             lock (effectGate) lock (lifecycleGate)
             {
@@ -940,12 +942,16 @@ namespace GarvaRel.Modules
                 return new AdmissionTicket(this, connection, generation, connection.Birth, connection.Epoch, admissionEpoch, ++workSerial, Stopwatch.GetTimestamp() + 2 * Stopwatch.Frequency, true, actionEpoch) { Consumed = true };
             }
         }
-        public bool IsSaveLeaseBound(AdmissionTicket confirmed, long saveOriginEpoch)
+        internal bool IsSaveLeaseBound(AdmissionTicket confirmed, long saveOriginEpoch)
         {
             lock (lifecycleGate) return SessionCurrentLocked(confirmed, true) && confirmed.Mutation && confirmed.Consumed && confirmed.ActionEpoch == saveOriginEpoch && actionEpoch == saveOriginEpoch + 1;
         }
 
-        public void RetireActions() { lock (effectGate) lock (lifecycleGate) { actionEpoch++; } }
+        /// <summary>
+        /// Raising retireEpoch makes every ticket issued so far fail TryCommitGuarded and
+        /// IsActionCurrent; its admission and save epoch stay as they are.
+        /// </summary>
+        public void RetireActions() { lock (effectGate) lock (lifecycleGate) { retireEpoch++; } }
 
         // Fatal effects are fenced atomically at the same owner boundary used for actions.
         internal bool TryDisarmManaged(AdmissionTicket ticket, Request request)
@@ -970,7 +976,7 @@ namespace GarvaRel.Modules
             {
                 lock (lifecycleGate)
                 {
-                    if (!CurrentLocked(ticket, true) || ticket.Consumed ||
+                    if (!CurrentLocked(ticket, true) || ticket.Consumed || ticket.RetireEpoch != retireEpoch ||
                         Stopwatch.GetTimestamp() > ticket.Deadline) return false;
                     ticket.Consumed = true;
                     commit();

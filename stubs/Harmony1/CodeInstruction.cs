@@ -36,7 +36,5 @@ namespace Harmony
             opcode = instruction.opcode; operand = instruction.operand;
             labels = new List<Label>(instruction.labels); blocks = new List<ExceptionBlock>(instruction.blocks);
         }
-
-        public override string ToString() { return opcode + " " + operand; }
     }
 }

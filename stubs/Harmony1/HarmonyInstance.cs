@@ -22,11 +22,10 @@ namespace Harmony
 
     public class Patch
     {
-        public readonly int index;
         public readonly string owner;
         public readonly MethodInfo patch;
 
-        public Patch(MethodInfo patch, int index, string owner) { this.patch = patch; this.index = index; this.owner = owner; }
+        public Patch(MethodInfo patch, string owner) { this.patch = patch; this.owner = owner; }
     }
 
     public class Patches
@@ -87,13 +86,11 @@ namespace Harmony
             return new Patches(Own(info.Prefixes, method), Own(info.Postfixes, method), Own(info.Transpilers, method));
         }
 
-        public IEnumerable<MethodBase> GetPatchedMethods() { return HarmonyLib.Harmony.GetAllPatchedMethods(); }
-
         private static HarmonyLib.HarmonyMethod Lib(HarmonyMethod method) { return method == null ? null : new HarmonyLib.HarmonyMethod(method.method); }
 
         private static Patch[] Own(IEnumerable<HarmonyLib.Patch> patches, MethodBase original)
         {
-            return patches.Select(p => new Patch(p.PatchMethod == s_Adapter ? Registered(original) : p.PatchMethod, p.index, p.owner)).ToArray();
+            return patches.Select(p => new Patch(p.PatchMethod == s_Adapter ? Registered(original) : p.PatchMethod, p.owner)).ToArray();
         }
 
         private static MethodInfo Registered(MethodBase original) { lock (s_Transpilers) { MethodInfo m; return s_Transpilers.TryGetValue(original, out m) ? m : s_Adapter; } }

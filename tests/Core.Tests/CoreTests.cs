@@ -105,9 +105,9 @@ public class EngineBridgeTests
     public void ChangeRefuses(string operation, double amount) =>
         Assert.Throws<ArgumentException>(() => EngineBridge.Change(10, new Request { Operation = operation, Amount = amount }, 0, 12, true));
 
-    internal static Reply Submit(EngineBridge bridge, Request request)
+    internal static Reply Submit(EngineBridge bridge, Request request, AdmissionTicket ticket = null)
     {
-        var work = new EngineBridge.Work { Request = request, Generation = bridge.SessionGeneration };
+        var work = new EngineBridge.Work { Request = request, Generation = bridge.SessionGeneration, Ticket = ticket };
         bridge.queue.Enqueue(work);
         bridge.Pump();
         return work.Done.Task.Result;
@@ -154,6 +154,27 @@ public class EngineBridgeTests
         bridge.BackgroundHello = t => taken++; bridge.BackgroundHelloFailed = t => failed++; bridge.BackgroundHelloConfirmed = t => true;
         var reply = Submit(bridge, new Request { Type = "hello", Game = "g", Protocol = 2 });
         Assert.Equal((false, "HELLO expired before background admission.", 0, 1), (reply.Ok, reply.Error, taken, failed));
+    }
+
+    [Fact]
+    public void WorkWhoseExecuteThrowsSaveBusyIsAnsweredSaveBusy()
+    {
+        using var bridge = new EngineBridge("g", r => r.Type == "hello" ? new Reply() : throw new SaveBusyException(), () => { }, () => PlayMode.SinglePlayer);
+        Submit(bridge, new Request { Type = "hello", Game = "g", Protocol = 2 });
+        var reply = Submit(bridge, new Request { Type = "change" });
+        Assert.Equal((false, "save_busy", "singleplayer"), (reply.Ok, reply.ErrorCode, reply.Mode));
+    }
+
+    [Fact]
+    public void AToggleTicketOutlivesRetireActionsButNoLongerCommits()
+    {
+        EngineBridge bridge = null; AdmissionTicket ticket = null; bool? committed = null;
+        using var owned = bridge = new EngineBridge("g", r => { if (r.Type == "toggle") committed = bridge.TryCommitGuarded(ticket, () => { }); return new Reply(); }, () => { }, () => PlayMode.SinglePlayer);
+        Submit(bridge, new Request { Type = "hello", Game = "g", Protocol = 2 });
+        ticket = new AdmissionTicket(bridge, null, bridge.SessionGeneration, 1, 0, 0, 1, long.MaxValue, true, bridge.CurrentActionEpoch);
+        bridge.RetireActions();
+        var reply = Submit(bridge, new Request { Type = "toggle", Id = "x", Enabled = true }, ticket);
+        Assert.Equal((true, "", (bool?)false), (reply.Ok, reply.ErrorCode, committed));
     }
 
     [Fact]

@@ -25,6 +25,7 @@ public sealed class Request {
 /// Binds one admission to its owner, connection, generation and epochs. Only Consumed and
 /// AuthorizationEpoch can change after construction; AuthorizationEpoch starts at the owner's
 /// AuthorityEpoch when the ticket is issued, and a save-aware bridge's hello moves it on.
+/// RetireEpoch is the owner's RetireEpoch at issue.
 /// </summary>
 public sealed class AdmissionTicket {
     internal readonly EngineBridge Owner;
@@ -32,8 +33,8 @@ public sealed class AdmissionTicket {
     public readonly long Deadline;
     internal bool Consumed;
     internal long AuthorizationEpoch;
-    public readonly bool Mutation;
-    public readonly long ActionEpoch;
+    internal readonly bool Mutation;
+    internal readonly long ActionEpoch, RetireEpoch;
     public readonly int Generation;
     public readonly long ConnectionBirth, BirthEpoch, AdmissionEpoch, WorkSerial;
     internal AdmissionTicket(EngineBridge owner, object connection, int generation, long birth,
@@ -41,5 +42,6 @@ public sealed class AdmissionTicket {
         Owner = owner; Connection = connection; Generation = generation; ConnectionBirth = birth;
         BirthEpoch = birthEpoch; AdmissionEpoch = epoch; WorkSerial = serial; Deadline = deadline;
         Mutation = mutation; ActionEpoch = actionEpoch; AuthorizationEpoch = owner.AuthorityEpoch;
+        RetireEpoch = owner.RetireEpoch;
     }
 }
