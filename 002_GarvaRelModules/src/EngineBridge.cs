@@ -721,6 +721,7 @@ namespace GarvaRel.Modules
                     else
                         item.Reply = new Reply { Ok = false, Game = game, Mode = Access.OfflinePolicy.Wire(mode), ErrorCode = "rdr2_preexecute_waiting" };
                 }
+                catch (TerminalPartial partial) { item.Reply = new Reply { Ok = false, Game = game, Mode = Access.OfflinePolicy.Wire(ObserveMode()), ErrorCode = "terminal_partial", Error = partial.Message }; }
                 catch (SaveBusyException busy) { item.Reply = new Reply { Ok = false, Game = game, Mode = "singleplayer", ErrorCode = "save_busy", Error = busy.Message }; }
                 catch (GarvaRel.Access.OfflineOnlyException exception)
                 {
@@ -1323,4 +1324,9 @@ namespace GarvaRel.Modules
     /// Thrown when a change is refused because a save is still being written.
     /// </summary>
     public sealed class SaveBusyException : InvalidOperationException { public SaveBusyException() : base("Spielstand wird gespeichert; diese Aktion wurde verworfen.") { } }
+
+    /// <summary>
+    /// Thrown when an effect was partly applied: the reply is terminal_partial and must not be repeated.
+    /// </summary>
+    public sealed class TerminalPartial : InvalidOperationException { public TerminalPartial(string message) : base(message) { } }
 }

@@ -14,8 +14,8 @@ namespace GarvaRel.StreamerLifeSimulator2 {
 internal static class Effects {
     internal sealed class Context { internal SourceGraph.Scope Scope; internal bool Marked; internal double Value; internal Run Run; internal Context Parent; }
     internal sealed class Run { internal int Rid; internal object Target; internal double Amount; internal SourceGraph.Wave Wave; internal AdmissionTicket Ticket; }
-    sealed class Lease { internal SourceGraph.Wave Wave; internal AdmissionTicket Ticket; }
-    sealed class Binding { internal FieldInfo Field; internal int Rid, Offset; }
+    sealed class Lease { internal SourceGraph.Wave Wave; }
+    sealed class Binding { internal FieldInfo Field; internal int Rid; }
     /// <summary>
     /// movement-speed-factor multiplies the combined speed by 2; mining-earned-bonus doubles what a
     /// mining step earns.
@@ -27,13 +27,16 @@ internal static class Effects {
     [ThreadStatic] static Context current;
     internal static Context Current { get { return current; } }
     internal static void Off() { leases.Clear(); }
-    internal static void SetLease(int rid, bool on, SourceGraph.Wave w, AdmissionTicket ticket) { if (on) leases[rid] = new Lease { Wave = w, Ticket = ticket }; else leases.Remove(rid); }
-    internal static bool Enabled(int rid, SourceGraph.Wave w) { Lease l; return w != null && leases.TryGetValue(rid, out l) && l.Wave == w; }
+    internal static void SetLease(int rid, bool on, SourceGraph.Wave w, AdmissionTicket ticket) { if (on) leases[rid] = new Lease { Wave = w }; else leases.Remove(rid); }
+    /// <summary>
+    /// Read under Plugin.Fence, the lock every lease write holds (the pipe thread's BusyOff too).
+    /// </summary>
+    internal static bool Enabled(int rid, SourceGraph.Wave w) { Lease l; lock (Plugin.Fence) return w != null && leases.TryGetValue(rid, out l) && l.Wave == w; }
     /// <summary>
     /// The key is the index into the bound fields and is baked into the emitted IL, so entries are
     /// never removed.
     /// </summary>
-    internal static int Bind(FieldInfo field, int rid, int offset) { bound.Add(new Binding { Field = field, Rid = rid, Offset = offset }); return bound.Count - 1; }
+    internal static int Bind(FieldInfo field, int rid, int offset) { bound.Add(new Binding { Field = field, Rid = rid }); return bound.Count - 1; }
     internal static double Execute(int rid, object target, double amount, SourceGraph.Wave w, AdmissionTicket ticket) {
         Spec spec; if (target == null || !Bindings.ById.TryGetValue(rid, out spec)) throw new AdmissionDenied("effect_unbound");
         ParameterInfo[] parameters = spec.Method.GetParameters(); object[] args = new object[parameters.Length];
@@ -43,9 +46,10 @@ internal static class Effects {
         try { spec.Method.Invoke(target, args); }
         catch (TargetInvocationException e) { if (e.InnerException != null) ExceptionDispatchInfo.Capture(e.InnerException).Throw(); throw; }
         finally { running = previous; }
-        // The game method must have stored through a rewritten field of this invocation.
+        // The game method must have stored through a rewritten field of this invocation. It has
+        // run, so an unmarked change fails the wave and is answered terminal_partial.
         Context c = finished; finished = null;
-        if (c == null || !c.Marked) throw new AdmissionDenied("effect_unmarked");
+        if (c == null || !c.Marked) { SourceGraph.Partial(w); throw new TerminalPartial("effect_unmarked"); }
         return c.Value;
     }
     /// <summary>

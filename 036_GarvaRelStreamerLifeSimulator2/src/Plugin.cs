@@ -156,10 +156,12 @@ namespace GarvaRel.StreamerLifeSimulator2
                 if (!Bridge.TryCommitGuarded(request.AcceptedTicket, delegate { if (!SourceGraph.Pure(w,true)) throw new AdmissionDenied("source_drift"); })) throw new AdmissionDenied("ticket_expired");
                 object target = rid == 1990 ? w.Game : (rid == 2357 || rid == 2363) ? w.Player : rid == 1219 ? Raw.Field(w.Save, "moodController") : Raw.Field(w.Game, "streamEventManager");
                 double result = Effects.Execute(rid, target, rid == 2357 ? 1 : request.Amount, w, request.AcceptedTicket);
-                var snap = Snapshot(w); snap.Result = result;
                 // The new snapshot replaces the cache only if the wave is still clean and the
-                // ticket is still current after the effect ran.
-                if (!SourceGraph.Pure(w,true) || !Bridge.IsActionCurrent(request.AcceptedTicket)) throw new AdmissionDenied("reply_drift");
+                // ticket is still current after the effect ran. The effect has run, so a read-back
+                // that is not confirmed fails the wave and is answered terminal_partial.
+                Reply snap;
+                try { snap = Snapshot(w); snap.Result = result; if (!SourceGraph.Pure(w,true) || !Bridge.IsActionCurrent(request.AcceptedTicket)) throw new AdmissionDenied("reply_drift"); }
+                catch (AdmissionDenied e) { SourceGraph.Partial(w); throw new TerminalPartial(e.Code); }
                 cached = snap; return snap;
             }
         }

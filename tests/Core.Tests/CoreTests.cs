@@ -166,6 +166,15 @@ public class EngineBridgeTests
     }
 
     [Fact]
+    public void WorkWhoseExecuteThrowsTerminalPartialIsAnsweredTerminalPartial()
+    {
+        using var bridge = new EngineBridge("g", r => r.Type == "hello" ? new Reply() : throw new TerminalPartial("effect_unmarked"), () => { }, () => PlayMode.SinglePlayer);
+        Submit(bridge, new Request { Type = "hello", Game = "g", Protocol = 2 });
+        var reply = Submit(bridge, new Request { Type = "change" });
+        Assert.Equal((false, "terminal_partial", "effect_unmarked", "singleplayer"), (reply.Ok, reply.ErrorCode, reply.Error, reply.Mode));
+    }
+
+    [Fact]
     public void AToggleTicketOutlivesRetireActionsButNoLongerCommits()
     {
         EngineBridge bridge = null; AdmissionTicket ticket = null; bool? committed = null;
