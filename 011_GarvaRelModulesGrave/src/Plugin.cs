@@ -33,20 +33,21 @@ namespace GarvaRel.Modules.Grave {
   static string Hash(byte[] bytes){using(SHA256 sha=SHA256.Create())return BitConverter.ToString(sha.ComputeHash(bytes)).Replace("-","");}
   /// <summary>
   /// Runs after a clean MainGame update with no lifecycle frame open: a ready wave's world is taken
-  /// (a new one restarts the proof age and is marked ready), then the bridge is pumped.
+  /// (a new one replaces Current; each renews the proof) and marked ready, then the bridge is pumped.
   /// </summary>
   internal void Pump(Frame frame){if(Bridge==null||!OnThread)return;
    if(!NativeHooks.Intact()){Close();Log("Graveyard Keeper disabled: hook state changed.");return;}
    World w=Source.Ready(Source.Active)?World.Take(Source.Active):null;
    if(w==null){if(Current!=null)Retired();}
-   else{if(!w.Same(Current)){Current=w;proof=Stopwatch.GetTimestamp();}if(!Bridge.AdmissionReady)Bridge.TryMarkReady(epoch);}
+   else{if(!w.Same(Current))Current=w;proof=Stopwatch.GetTimestamp();if(!Bridge.AdmissionReady)Bridge.TryMarkReady(epoch);}
    Bridge.Pump();}
   void Retired(){Current=null;Morning.Disarm();if(Bridge!=null)epoch=Bridge.SuspendUntilReady(Stop);}
   internal static void Stop(){Morning.Disarm();}
   long ProofAge{get{return Current==null?-1:(Stopwatch.GetTimestamp()-proof)*1000/Stopwatch.Frequency;}}
   /// <summary>
   /// The network flags are Unity's multiplayer HLAPI statics (read by name); the player is the
-  /// wave's one local player; the proof is the world Pump last took.
+  /// wave's one local player; the proof is the world Pump last took. No line names the game's debug
+  /// multiplayer flag or a player count, so debug stays false and the count is the own player.
   /// </summary>
   internal PlayMode Mode(){if(Source==null)return PlayMode.Unknown;Wave w=Source.Active;bool own=Current!=null&&w!=null&&w.Local&&w.Player!=null&&w.LocalPlayer!=null;
    return GraveRules.Mode(NativeHooks.Intact(),!OnThread,Hlapi("NetworkClient","allClients") is System.Collections.ICollection c&&c.Count>0,Hlapi("NetworkServer","active") is bool s&&s,Hlapi("NetworkClient","active") is bool k&&k,false,Current!=null&&Source.Ready(w),!Source.DispatchClear,own,own?1:0,ProofAge);}

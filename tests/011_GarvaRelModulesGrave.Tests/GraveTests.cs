@@ -218,6 +218,19 @@ public class PluginTests
     }
 
     [Fact]
+    public void Mode_StaysSinglePlayerAcrossPumpsMoreThanASecondApart()
+    {
+        var p = Game.Pumped(Game.LoadedFile());
+        try
+        {
+            Assert.Equal(SinglePlayer, p.Mode());
+            System.Threading.Thread.Sleep(1100); p.Pump(null);
+            Assert.Equal(SinglePlayer, p.Mode());
+        }
+        finally { p.Bridge.Dispose(); }
+    }
+
+    [Fact]
     public void VerifyFiles_RefusesAnInstallWithoutThePinnedFiles()
     {
         Assert.Throws<InvalidOperationException>(() => Plugin.VerifyFiles(System.IO.Path.GetTempPath()));

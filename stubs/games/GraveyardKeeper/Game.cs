@@ -53,8 +53,6 @@ public class PlatformSpecific
 public class EnvironmentEngine : UnityEngine.MonoBehaviour
 {
     private float _cur_time;
-    private bool m_Stopped;
-    public bool IsTimeStopped() { return m_Stopped; }
 }
 
 /// <summary>The time of day in -1..1.</summary>
