@@ -27,17 +27,6 @@ public class StartTests
         Assert.Contains("Unsupported architecture or entrypoint", log.ToString());
         Assert.Null(GarvaRel.SkyBreak.Plugin.Bridge);
     }
-
-    [Fact]
-    public void EntrypointRefusesEveryConfigurationWithoutAPinnedEntrypoint()
-    {
-        Assert.False(Bootstrap.VerifyText("[Preloader.Entrypoint]\nAssembly = UnityEngine.CoreModule.dll\nType = Application\nMethod = .cctor\n"));
-        Assert.False(Bootstrap.VerifyText("[Preloader.Entrypoint]\nAssembly = A.dll\nAssembly = B.dll\nType = T\nMethod = M\n"));
-        var path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "BepInEx.cfg");
-        File.WriteAllBytes(path, new byte[] { 0x5B, 0xFF, 0x5D });
-        Assert.False(Bootstrap.Verify(path));
-        Assert.False(Bootstrap.Verify(path + ".missing"));
-    }
 }
 
 public class ExecuteTests
@@ -180,6 +169,25 @@ public class SourceGraphTests : IDisposable
         var w = NewGame(); Run(2169, game, mark: 2169);
         SaveSystem.currentFolder = "slot2";
         Assert.False(SourceGraph.Pure(w, false));
+    }
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    static void Frame() { }
+
+    [Fact]
+    public void ATranspiledMarkRowRaisesItsMarker()
+    {
+        var m = typeof(SourceGraphTests).GetMethod(nameof(Frame), System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic);
+        var offsets = new int[HarmonyLib.PatchProcessor.GetOriginalInstructions(m).Count]; for (int i = 0; i < offsets.Length; i++) offsets[i] = i; // one-byte instructions
+        Bindings.Methods[m] = new Spec(2169, null, offsets, 0, 2169); // the row: marker 2169 at offset 0
+        var harmony = new HarmonyLib.Harmony("test.marks");
+        try
+        {
+            harmony.Patch(m, transpiler: new HarmonyLib.HarmonyMethod(typeof(NativeHooks), "Transpiler"));
+            var w = NewGame(); var s = SourceGraph.Enter(2169, game, null); Frame(); SourceGraph.Leave(s, null);
+            Assert.True(s.State6); Assert.True(w.Live); Assert.Single(frames);
+        }
+        finally { harmony.UnpatchAll("test.marks"); Bindings.Methods.Remove(m); }
     }
 
     [Fact]

@@ -37,8 +37,9 @@ namespace GarvaRel.SkyBreak
 
     /// <summary>
     /// Game types by name, and game methods by rid. A method is bound only through its pinned Spec (rid, SHA-256
-    /// of its IL, the IL offset of each instruction): the one method of Assembly-CSharp whose IL has that hash.
-    /// The rows are not known here, so Specs is empty, no method is bound, and every Call or hook of a rid refuses.
+    /// of its IL, the IL offset of each instruction, its marks): the method of Assembly-CSharp with that rid, whose
+    /// IL must have that hash. The rows are not known here, so Specs is empty, no method is bound, and every Call
+    /// or hook of a rid refuses.
     /// </summary>
     internal static class Bindings
     {
@@ -49,21 +50,15 @@ namespace GarvaRel.SkyBreak
 
         internal static void Initialize(Assembly assembly)
         {
-            game = assembly; ById.Clear(); Methods.Clear(); if (Specs.Length == 0) return;
-            var found = new Dictionary<string, List<MethodBase>>(StringComparer.Ordinal);
-            const BindingFlags all = BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
-            foreach (var type in assembly.GetTypes())
+            game = assembly; ById.Clear(); Methods.Clear();
+            foreach (var spec in Specs)
             {
-                var methods = new List<MethodBase>(type.GetMethods(all)); methods.AddRange(type.GetConstructors(all));
-                foreach (var m in methods)
-                {
-                    var body = m.GetMethodBody(); if (body == null) continue;
-                    string hash; using (var sha = SHA256.Create()) hash = BitConverter.ToString(sha.ComputeHash(body.GetILAsByteArray())).Replace("-", "");
-                    List<MethodBase> list; if (!found.TryGetValue(hash, out list)) found.Add(hash, list = new List<MethodBase>()); list.Add(m);
-                }
+                // The rid is a MethodDef row (rid 5 resolves token 0x06000005). A method whose IL has another hash
+                // refuses the whole binding.
+                var m = assembly.ManifestModule.ResolveMethod(0x06000000 + spec.Rid); var body = m.GetMethodBody();
+                string hash = null; if (body != null) using (var sha = SHA256.Create()) hash = BitConverter.ToString(sha.ComputeHash(body.GetILAsByteArray())).Replace("-", "");
+                if (hash != spec.Hash) throw new InvalidOperationException("Unbound method " + spec.Rid); spec.Method = m; ById.Add(spec.Rid, m); Methods.Add(m, spec);
             }
-            // A row whose hash names no method, or more than one, refuses the whole binding.
-            foreach (var spec in Specs) { List<MethodBase> list; if (!found.TryGetValue(spec.Hash, out list) || list.Count != 1) throw new InvalidOperationException("Unbound method " + spec.Rid); spec.Method = list[0]; ById.Add(spec.Rid, spec.Method); Methods.Add(spec.Method, spec); }
         }
         /// <summary>Nested types are named with '+', e.g. "ItemProperty+Name".</summary>
         internal static Type Type(string name) { var t = game == null ? null : game.GetType(name, false); if (t == null) throw new TypeLoadException("Unbound type " + name); return t; }

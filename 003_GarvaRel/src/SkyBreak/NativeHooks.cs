@@ -27,7 +27,9 @@ namespace GarvaRel.SkyBreak
     /// Patches every bound method (Bindings.Specs): each call is a SourceGraph scope, entered in the prefix and
     /// left in the finalizer with the call's exception. Rid 2395 hands its result to ReadValue, rid 3019 its
     /// loaded value to TypedValue. The transpiler refuses a body whose instruction count differs from the Spec's
-    /// offsets, and routes the stores an action or the endurance lease answers for through Store/Endurance.
+    /// offsets, raises the Spec's marks at their offsets, rechecks the save job's writer (WriterPhase) before each
+    /// read of a SavingThread's path or data, and routes the stores an action or the endurance lease answers for
+    /// through Store/Endurance.
     /// </summary>
     internal static class NativeHooks
     {
@@ -52,9 +54,13 @@ namespace GarvaRel.SkyBreak
         {
             var spec = Bindings.Methods[__originalMethod]; var code = new List<CodeInstruction>(input);
             if (code.Count != spec.Offsets.Length) throw new InvalidOperationException("native_shape");
-            foreach (var i in code)
+            var worker = Bindings.Type("SavingThread");
+            for (int n = 0; n < code.Count; n++)
             {
-                var f = i.operand as FieldInfo; string hook = null;
+                var i = code[n]; var f = i.operand as FieldInfo; string hook = null;
+                for (int k = 0; k + 1 < spec.Marks.Length; k += 2)
+                    if (spec.Marks[k] == spec.Offsets[n]) { var load = new CodeInstruction(OpCodes.Ldc_I4, spec.Marks[k + 1]); Transfer(i, load); yield return load; yield return new CodeInstruction(OpCodes.Call, AccessTools.Method(typeof(SourceGraph), "Mark")); }
+                if (i.opcode == OpCodes.Ldfld && f != null && f.DeclaringType == worker && (f.Name == "path" || f.Name == "data")) { var phase = new CodeInstruction(OpCodes.Call, AccessTools.Method(typeof(SourceGraph), "WriterPhase")); Transfer(i, phase); yield return phase; }
                 if (i.opcode == OpCodes.Stfld && f != null)
                 {
                     if (spec.Rid == 3034 && f.Name == "nbOfChips" && f.FieldType == typeof(int)) hook = "Chips";
@@ -65,6 +71,15 @@ namespace GarvaRel.SkyBreak
                 if (hook != null) { var call = new CodeInstruction(OpCodes.Call, AccessTools.Method(typeof(NativeHooks), hook)); call.labels.AddRange(i.labels); i.labels.Clear(); yield return call; }
                 yield return i;
             }
+        }
+        /// <summary>
+        /// Labels and exception-block starts move to the inserted instruction, so jumps and try entries run it too;
+        /// block ends stay on the original.
+        /// </summary>
+        static void Transfer(CodeInstruction original, CodeInstruction first)
+        {
+            first.labels.AddRange(original.labels); original.labels.Clear();
+            for (int i = original.blocks.Count - 1; i >= 0; i--) if (original.blocks[i].blockType != ExceptionBlockType.EndExceptionBlock) { first.blocks.Insert(0, original.blocks[i]); original.blocks.RemoveAt(i); }
         }
         static int Chips(int offered) { return (int)Store(offered); }
         static float Heal(float offered) { return (float)Store(offered); }

@@ -5,12 +5,17 @@ namespace GarvaRel.SkyBreak
 {
     internal sealed class Spec
     {
-        internal Spec(int r, string h, int[] o) { Rid = r; Hash = h; Offsets = o; }
+        internal Spec(int r, string h, int[] o, params int[] m) { Rid = r; Hash = h; Offsets = o; Marks = m; }
         internal int Rid;
         internal string Hash;
         internal int[] Offsets;
         /// <summary>
-        /// The constructor leaves Method null; only the other three fields are set.
+        /// (IL offset, marker) pairs: the transpiler raises SourceGraph.Mark(marker) before the instruction at
+        /// that offset.
+        /// </summary>
+        internal int[] Marks;
+        /// <summary>
+        /// The constructor leaves Method null; only the other four fields are set.
         /// </summary>
         internal MethodBase Method;
     }
