@@ -1,5 +1,7 @@
 using System;
 using System.Diagnostics;
+using System.Reflection;
+using System.Reflection.Emit;
 using System.Threading;
 using Amplitude;
 using Amplitude.Unity.Simulation;
@@ -116,6 +118,25 @@ public class AuthorityTests
         Assert.False(a.TicketCurrent(a.Admit(physical, Stopwatch.GetTimestamp() - 1), physical));
         a.SaveBirth(w, new object(), "s");
         Assert.False(a.TicketCurrent(t, physical));
+    }
+}
+
+public class SourceGraphTests
+{
+    /// <summary>A creation iterator as the game's compiler emits it: its owner in a field named $this.</summary>
+    static readonly Type Iterator = Emit();
+    static Type Emit() { var t = AssemblyBuilder.DefineDynamicAssembly(new AssemblyName("Iterators"), AssemblyBuilderAccess.Run).DefineDynamicModule("Iterators").DefineType("Iterator", TypeAttributes.Public); t.DefineField("$this", typeof(object), FieldAttributes.Public); return t.CreateType(); }
+    static object Of(object manager) { object it = Activator.CreateInstance(Iterator); Iterator.GetField("$this").SetValue(it, manager); return it; }
+
+    [Fact]
+    public void ACreationIteratorOfAnotherManagerFailsTheWave()
+    {
+        Plugin.GameThread = Environment.CurrentManagedThreadId; object manager = new object();
+        var game = SourceGraph.Enter(0x2048, manager, new object[0]);
+        Assert.True(SourceGraph.Enter(0x3DD2, Of(manager), new object[0]).Subtree && SourceGraph.Authority.Identity(game.Wave));
+        var other = SourceGraph.Enter(0x12001, Of(new object()), new object[0]);
+        SourceGraph.Head = null;
+        Assert.False(other.Subtree || SourceGraph.Authority.Identity(game.Wave));
     }
 }
 

@@ -29,6 +29,7 @@ namespace GarvaRel.EndlessSpace2
             Register = 0x20F7, SetActive = 0x20F8, Launch = 0x11FB8, SaveGame = 0x7CA8, Job = 0x34D4, JobProviders = 0x34E0, JobRun = 0x34E2,
             Request = 0x50E, RequestProcess = 0x510, ArchiveOpen = 0x62, ArchiveTryGet = 0x66, ArchiveDispose = 0x67, ArchiveDisposing = 0x69;
         static readonly int[] Subtrees = { CreateGame, 0x3DD2, 0x3DD8, 0x12001, 0x12006, 0x11FC4, 0x11FCC, Launch, 0xEC76, 0xEA8C, 0xEC78, 0xEA8E };
+        static readonly int[] Creations = { 0x3DD2, 0x3DD8, 0x12001 };
         static readonly int[] Ingresses = { 0x281C, 0xEBD2, 0x2823, 0xEBD9 };
         static readonly int[] Producers = { 0x555, 0x4C8, 0x50C };
         internal static readonly Authority Authority = new Authority();
@@ -49,6 +50,8 @@ namespace GarvaRel.EndlessSpace2
             if (!Plugin.OnThread && !Anywhere(id)) { Fail(Authority.Active); s.Failed = true; return s; }
             if (s.Parent != null) { s.Frame = s.Parent.Frame; s.Save = s.Parent.Save; }
             if (id == CreateGame) { s.Wave = Authority.Birth(Session, instance, Thread.CurrentThread.ManagedThreadId); launched = null; Plugin.SourceChanged(); }
+            // GameManager's creation iterators belong to the wave only when their $this is its GameManager.
+            if (Is(Creations, id) && s.Wave != null && Raw.Parent(instance) != s.Wave.Game) Fail(s.Wave);
             if (Is(Subtrees, id) && Authority.Identity(s.Wave)) { lock (Authority.Fence) s.Wave.OpenSubtrees++; s.Subtree = true; }
             // Only a single-player session (the first SessionMode) may open.
             if (id == SessionOpen) { OpeningSession = instance; if (Raw.Ordinal(args[0]) != 0) Fail(Authority.Active); }
