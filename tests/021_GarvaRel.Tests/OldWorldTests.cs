@@ -224,3 +224,10 @@ public class WorldTests
         Assert.False(world.Available(null, 0));
     }
 }
+
+public class NativeHooksTests
+{
+    [Fact]
+    public void InstallRefusesAnIdWithoutABoundRow() =>
+        Assert.Throws<System.Collections.Generic.KeyNotFoundException>(() => NativeHooks.Install(new HarmonyLib.Harmony("test.oldworld")));
+}

@@ -7,10 +7,11 @@ using HarmonyLib;
 namespace GarvaRel.OldWorld
 {
     /// <summary>
-    /// Hooks every bound game method (but the startup row) with Prefix, Result or VoidResult,
-    /// Final and, where SourceLedger reads IL marks, Transform; each call becomes a SourceLedger
-    /// scope under the method's id (the low 16 bits of its token). A hook failure retires the wave
-    /// instead of reaching the game.
+    /// Hooks the game methods of the ids SourceLedger, NativePhase and this class name (Ids and the
+    /// Roles rows), each looked up in NativeIdentity.Methods, so that a missing row refuses the
+    /// start, with Prefix, Result or VoidResult, Final and, where SourceLedger reads IL marks,
+    /// Transform; each call becomes a SourceLedger scope under the method's id (the low 16 bits of
+    /// its token). A hook failure retires the wave instead of reaching the game.
     /// </summary>
     static class NativeHooks
     {
@@ -45,14 +46,15 @@ namespace GarvaRel.OldWorld
         internal static bool NeedsTransform(int id) { return marks.ContainsKey(id); }
         static string Role(int id) { foreach (string row in Roles) { var f = row.Split('|'); if (int.Parse(f[1]) == id) return f[0]; } return null; }
         static HarmonyMethod Hook(string name) { return new HarmonyMethod(typeof(NativeHooks).GetMethod(name, BindingFlags.Static | BindingFlags.NonPublic)); }
+        static readonly int[] Ids = { 197, 203, 206, 210, 418, 423, 461, 462, 468, 546, 557, 561, 563, 576, 578, 2846, 3008, 3082, 6442, 6491, 6492, 6540, 12195, 12202, 12208, 12542, 12544, 12603, 12606, 13944, 13946, 13947, 13949, 14165, 14196, 15971, 16788 };
         internal static void Install(Harmony harmony)
         {
-            foreach (var entry in NativeIdentity.Methods)
+            var ids = new List<int>(Ids); foreach (string row in Roles) { int id = int.Parse(row.Split('|')[1]); if (!ids.Contains(id)) ids.Add(id); }
+            foreach (int id in ids)
             {
-                if (entry.Key == 0x060000A4) continue;
-                var method = entry.Value; var info = method as MethodInfo;
+                var method = NativeIdentity.Methods[0x06000000 | id]; var info = method as MethodInfo;
                 Surface.Add(method);
-                harmony.Patch(method, Hook("Prefix"), Hook(info != null && info.ReturnType != typeof(void) ? "Result" : "VoidResult"), NeedsTransform(entry.Key & 0xffff) ? Hook("Transform") : null, Hook("Final"));
+                harmony.Patch(method, Hook("Prefix"), Hook(info != null && info.ReturnType != typeof(void) ? "Result" : "VoidResult"), NeedsTransform(id) ? Hook("Transform") : null, Hook("Final"));
             }
         }
         sealed class Frame { internal int Id; internal SourceLedger.Scope Scope; internal SourceLedger.Save Save, Previous; internal object Result; }
