@@ -7,9 +7,10 @@ namespace GarvaRel.Host
 {
     /// <summary>
     /// Big Ambitions' own mod API (023): once a city has loaded, the game creates each class marked
-    /// [ModEntryOnCityLoad] and awaits OnLoadAsync with a ModContext; its frames run; unloading awaits
-    /// OnUnloadAsync. Everything is reached by reflection over the part's references (the mod API
-    /// stand-in), so the host references no game stand-in. The mod id is the part's assembly name.
+    /// [ModEntryOnCityLoad] and awaits OnLoadAsync with a ModContext, its loader having marked the mod
+    /// active (ModLifecycleLoader.MarkActive); its frames run; unloading awaits OnUnloadAsync.
+    /// Everything is reached by reflection over the part's references (the mod API stand-in), so the
+    /// host references no game stand-in. The mod id (and name) is the part's assembly name.
     /// </summary>
     internal sealed class CityLoadModHost : IHostKind
     {
@@ -24,6 +25,7 @@ namespace GarvaRel.Host
                 object entry = Activator.CreateInstance(type);
                 MethodInfo load = type.GetMethod("OnLoadAsync"), unload = type.GetMethod("OnUnloadAsync");
                 object context = Activator.CreateInstance(load.GetParameters()[0].ParameterType, part.GetName().Name);
+                load.GetParameters()[0].ParameterType.Assembly.GetType("BigAmbitions.ModsInternal.ModLifecycleLoader", true).GetMethod("MarkActive").Invoke(null, new object[] { part.GetName().Name, part.GetName().Name });
                 Program.Say(type.FullName + ".OnLoadAsync(context ModId " + part.GetName().Name + ")");
                 BepInExHost.RunFrames(frames, () => ((Task)load.Invoke(entry, new[] { context })).GetAwaiter().GetResult(), () =>
                 {

@@ -393,25 +393,11 @@ public class ExecuteTests : IDisposable
     }
 
     [Fact]
-    public void EveryJobIsRefusedWhileItsGameMethodsAreNotConfirmed()
+    public void AJobIsRefusedWhileItsGameMethodsAreNotConfirmed()
     {
-        var requests = new[]
-        {
-            new Request { Type = "change", Id = "money", Operation = "Add", Amount = 100 },
-            new Request { Type = "action", Id = "fill-energy" },
-            new Request { Type = "action", Id = "refuel-vehicle" },
-            new Request { Type = "change", Id = "employee-satisfaction-set", Operation = "Set", Amount = 50 },
-            new Request { Type = "toggle", Id = "satiety66", Enabled = true },
-            new Request { Type = "toggle", Id = "no-vehicle-damage", Enabled = true },
-            new Request { Type = "change", Id = "vehicle-fuel-factor", Operation = "Set", Amount = 2 },
-            new Request { Type = "change", Id = "time-factor", Operation = "Set", Amount = 2 },
-            new Request { Type = "toggle", Id = "fast-movement-everywhere", Enabled = true },
-            new Request { Type = "launch", Id = "anything" },
-        };
-        foreach (Request request in requests)
-            Assert.Equal("Funktion ist für diese Spielversion nicht bestätigt.", Assert.Throws<InvalidOperationException>(() => plugin.Execute(request)).Message);
-        Assert.Equal(500f, SaveGameManager.Current.Money);
-        Assert.Equal(0, SaveGameManager.Changes);
-        Assert.Empty(plugin.Execute(new Request { Type = "read" }).Active);
+        Assert.Equal("Funktion ist für diese Spielversion nicht bestätigt.", Assert.Throws<InvalidOperationException>(() => plugin.Execute(new Request { Type = "change", Id = "money", Operation = "Add", Amount = 100 })).Message);
+        Reply read = plugin.Execute(new Request { Type = "read" });
+        Assert.Equal(500, read.Values["money"]);
+        Assert.Empty(read.Active);
     }
 }

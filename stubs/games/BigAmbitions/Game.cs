@@ -37,9 +37,7 @@ public static class SaveGameManager
 
     public static bool SavingGameInProgress;
 
-    public static int Changes { get; private set; }
-
-    public static void MarkChange() { Changes++; }
+    public static void MarkChange() { }
 }
 
 public class GameManager : MonoBehaviour

@@ -32,11 +32,7 @@ namespace Helpers
 
     public class DistributedWork<T>
     {
-        private readonly Queue<T> pending = new Queue<T>();
-
-        public bool HasPendingWork { get { return pending.Count != 0; } }
-
-        public void Add(T item) { pending.Enqueue(item); }
+        public bool HasPendingWork { get; set; }
     }
 
     public static class FuneralHelper
