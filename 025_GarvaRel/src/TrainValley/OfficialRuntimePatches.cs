@@ -8,11 +8,13 @@ namespace GarvaRel.TrainValley
 {
     /// <summary>
     /// The loader's own runtime patches, as they were when the identity check passed: the patches on
-    /// protected methods whose patch method comes from a file under BepInEx/core of the game root.
-    /// Current() holds while every one of them is still in place; Accepts names them.
+    /// protected methods whose patch method is declared by one of BepInEx.Preloader's RuntimeFixes
+    /// types (Fixes), from a file under BepInEx/core of the game root. Current() holds while every
+    /// one of them is still in place; Accepts names them.
     /// </summary>
     internal sealed class OfficialRuntimePatches
     {
+        private static readonly string[] Fixes = { "BepInEx.Preloader.RuntimeFixes.UnityPatches", "BepInEx.Preloader.RuntimeFixes.HarmonyInteropFix", "BepInEx.Preloader.RuntimeFixes.ConsoleSetOutFix" };
         private readonly List<KeyValuePair<MethodBase, Patch>> rows = new List<KeyValuePair<MethodBase, Patch>>();
         private static IEnumerable<Patch> All(Patches info)
         {
@@ -30,8 +32,8 @@ namespace GarvaRel.TrainValley
                 if (NativeContract.Protected(method))
                     foreach (Patch patch in All(Harmony.GetPatchInfo(method)))
                     {
-                        string file = patch.PatchMethod.Module.Assembly.Location;
-                        if (!string.IsNullOrEmpty(file) && Path.GetFullPath(file).StartsWith(core, StringComparison.OrdinalIgnoreCase))
+                        string file = patch.PatchMethod.Module.Assembly.Location; Type type = patch.PatchMethod.DeclaringType;
+                        if (!string.IsNullOrEmpty(file) && Path.GetFullPath(file).StartsWith(core, StringComparison.OrdinalIgnoreCase) && type != null && type.Assembly.GetName().Name == "BepInEx.Preloader" && Array.IndexOf(Fixes, type.FullName) >= 0)
                             snapshot.rows.Add(new KeyValuePair<MethodBase, Patch>(method, patch));
                     }
             return snapshot;

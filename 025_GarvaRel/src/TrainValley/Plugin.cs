@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using BepInEx;
-using BepInEx.Logging;
 using HarmonyLib;
 using GarvaRel.Access;
 using GarvaRel.Modules;
@@ -22,13 +21,12 @@ namespace GarvaRel.TrainValley
         internal static readonly object EffectGate = new object();
         internal static EngineBridge Bridge;
         private static int gameThread;
-        private static ManualLogSource log;
         private Harmony harmony;
         internal static bool OnThread { get { return gameThread != 0 && Thread.CurrentThread.ManagedThreadId == gameThread; } }
 
         private void Awake()
         {
-            gameThread = Thread.CurrentThread.ManagedThreadId; log = Logger;
+            gameThread = Thread.CurrentThread.ManagedThreadId;
             try
             {
                 NativeContract.Verify();
@@ -44,8 +42,6 @@ namespace GarvaRel.TrainValley
                 Logger.LogError(error);
             }
         }
-
-        internal static void Log(string text) { if (log != null) log.LogInfo(text); }
 
         internal static void NativeUpdate(Game game)
         {

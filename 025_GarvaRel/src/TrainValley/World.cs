@@ -9,12 +9,11 @@ namespace GarvaRel.TrainValley
     internal sealed class World
     {
         internal Game Game { get; private set; }
-        /// <summary>With report, a missing or ambiguous Game is logged.</summary>
+        /// <summary>Null unless exactly one Game lives. The flag its callers pass asks for nothing here.</summary>
         internal static World Take(bool report)
         {
             UnityEngine.Object[] games = UnityEngine.Object.FindObjectsOfType(typeof(Game));
             if (games.Length == 1) return new World { Game = (Game)games[0] };
-            if (report) Plugin.Log("world: " + games.Length + " live Game objects");
             return null;
         }
         internal bool Same(World other) { return other != null && (object)other.Game == Game && Game != null; }
