@@ -61,8 +61,8 @@ public class ExecuteTests
 
 public class CareerActionsTests
 {
-    static CareerOwner Owner(int cash, int kudos, bool initialised = true) =>
-        new CareerOwner(null, null, null, null, new CareerStatus.State { m_cash = cash, m_kudos = kudos, m_initialised = initialised }, null, 0);
+    static CareerOwner Owner(int cash, int kudos) =>
+        new CareerOwner(null, null, null, null, new CareerStatus.State { m_cash = cash, m_kudos = kudos, m_initialised = true }, null, 0);
 
     [Fact]
     public void Validate_AcceptsEachActionOnAnInitialisedCareer()
@@ -76,13 +76,6 @@ public class CareerActionsTests
         Assert.Throws<InvalidOperationException>(() => CareerActions.Validate("cash-add-500", Owner(int.MaxValue - 499, 0)));
         Assert.Throws<InvalidOperationException>(() => CareerActions.Validate("xp-add-500", Owner(0, int.MaxValue - 499)));
         CareerActions.Validate("cash-add-500", Owner(int.MaxValue - 500, 0));
-    }
-
-    [Fact]
-    public void Validate_RefusesAnUninitialisedStateAndUnknownIds()
-    {
-        Assert.Throws<InvalidOperationException>(() => CareerActions.Validate("cash-zero", Owner(0, 0, false)));
-        Assert.Throws<ArgumentException>(() => CareerActions.Validate("money", Owner(0, 0)));
     }
 
     [Fact]

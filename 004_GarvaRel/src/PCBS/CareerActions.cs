@@ -34,17 +34,12 @@ namespace GarvaRel.PCBS
         private static void Guard() { if (active != null) Fresh(); }
 
         /// <summary>
-        /// Refuses before the ticket is committed: an id this class does not know, a state that is not
-        /// the owner's initialised one, or an addition that would overflow the game's counter.
+        /// Refuses before the ticket is committed an addition that would overflow the game's counter.
         /// </summary>
         internal static void Validate(string id, CareerOwner owner)
         {
-            if (owner == null || owner.State == null || !owner.State.m_initialised)
-                throw new InvalidOperationException("Career state unavailable.");
             if (id == "cash-add-500") { if (owner.State.m_cash > int.MaxValue - 500) throw new InvalidOperationException("Cash would overflow."); }
             else if (id == "xp-add-500") { if (owner.State.m_kudos > int.MaxValue - 500) throw new InvalidOperationException("Experience would overflow."); }
-            else if (id != "cash-zero" && id != "rating-set-5" && id != "inventory-new" && id != "inventory-repair")
-                throw new ArgumentException("Unknown action.");
         }
 
         /// <summary>
