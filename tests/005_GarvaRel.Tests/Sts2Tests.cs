@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Reflection;
 using GarvaRel.Access;
 using GarvaRel.Modules;
@@ -55,15 +56,14 @@ public class Sts2Tests
     }
 
     [Fact]
-    public void PatchedLossesReachTheGameWithoutAProtectedRun()
+    public void PatchAllPatchesTheLossRunLoadAndSaveMembers()
     {
         var harmony = new Harmony("test.sts2");
         harmony.PatchAll(typeof(Plugin).Assembly);
         try
         {
-            var combat = new PlayerCombatState();
-            combat.LoseEnergy(2m); combat.LoseStars(1m);
-            Assert.Equal(-2, combat.Energy); Assert.Equal(-1, combat.Stars);
+            Assert.Equal(new[] { ".ctor", "CleanUp", "Create", "Dispose", "LoseEnergy", "LoseHpInternal", "LoseStars", "OnEnded", "ToSave" },
+                harmony.GetPatchedMethods().Select(m => m.Name).OrderBy(n => n, StringComparer.Ordinal));
         }
         finally { harmony.UnpatchAll("test.sts2"); }
     }

@@ -11,13 +11,15 @@ namespace MegaCrit.Sts2.Core.Combat
     public class CombatState
     {
         private readonly List<Player> players = new List<Player>();
+        private bool isLive;
         public RunState RunState { get; private set; }
         public IReadOnlyList<Player> Players { get { return players; } }
-        public bool IsLiveCombat() { return false; }
+        public bool IsLiveCombat() { return isLive; }
     }
 
     public class CombatManager
     {
+        private readonly HashSet<Player> executing = new HashSet<Player>();
         public static CombatManager Instance { get; } = new CombatManager();
         public event Action<CombatState> CombatSetUp;
         public event Action<CombatRoom> CombatEnded;
@@ -27,7 +29,7 @@ namespace MegaCrit.Sts2.Core.Combat
         public bool IsOverOrEnding { get; private set; }
         public bool IsPaused { get; private set; }
 
-        public bool IsExecutingCardOrPotionEffect(Player player) { return false; }
+        public bool IsExecutingCardOrPotionEffect(Player player) { return executing.Contains(player); }
     }
 }
 
