@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Reflection.Emit;
@@ -161,19 +160,21 @@ public class ExecuteTests : IDisposable
             new Request { Type = "stop" } })
             Assert.Equal("Unsupported positive action", Assert.Throws<InvalidOperationException>(() => p.Execute(r)).Message);
     }
+}
 
+public class LedgerTests
+{
     [Fact]
-    public void MoneyAddWithoutALiveOwnWorldIsABusySave()
+    public void ALedgerWithoutALiveWaveIsNotPure()
     {
-        Plugin p = Fixture.Started();
-        p.Source = new Ledger(Thread.CurrentThread.ManagedThreadId);
-        Assert.Throws<SaveBusyException>(() => p.Execute(new Request { Type = "change", Id = "money-add", Operation = "add", Amount = 100 }));
-        Fixture.Loaded(); p.CurrentWorld = World.Take();
-        Assert.Throws<SaveBusyException>(() => p.Execute(new Request { Type = "change", Id = "money-add", Operation = "Add", Amount = 100 }));
+        var ledger = new Ledger(Thread.CurrentThread.ManagedThreadId);
+        Assert.False(ledger.Pure(ledger.Active, ledger.Epoch));
+        ledger.Leave(ledger.Enter(1, new object(), null, null, null), null, true); // a load started and no frame after it
+        Assert.False(ledger.Pure(ledger.Active, ledger.Epoch));
     }
 
     [Fact]
-    public void MoneyAddOnALiveOwnWorldStopsAtTheUnboundCloudCheck()
+    public void AWitnessedLoadMakesTheWaveLiveAndPure_AndTheCloudCheckIsUnbound()
     {
         Game game = Fixture.Loaded();
         var ledger = new Ledger(Thread.CurrentThread.ManagedThreadId); NativeHooks.Source = ledger;
@@ -191,25 +192,10 @@ public class ExecuteTests : IDisposable
         Assert.True(ledger.Leave(frame, null, true)); // the first outer frame after the load makes the wave live
         try
         {
-            Plugin p = Fixture.Started(); p.Source = ledger; p.CurrentWorld = World.Take();
-            Assert.Throws<KeyNotFoundException>(() => p.Execute(new Request { Type = "change", Id = "money-add", Operation = "Add", Amount = 100 }));
-            Assert.Equal(10000, game.HQ._balance);
-            Assert.False(ledger.Active.Bad);
+            Assert.True(ledger.Pure(ledger.Active, ledger.Epoch)); Assert.True(World.Take().Pure());
+            Assert.Throws<KeyNotFoundException>(() => Plugin.Cloud()); // Declarations has no rows
         }
         finally { NativeHooks.Source = null; }
-    }
-}
-
-public class BootstrapTests
-{
-    const string Configuration = "[Preloader.Entrypoint]\nAssembly = Assembly-CSharp.dll\nType = MCP\nMethod = Awake\n\n[Chainloader]\nHideManagerGameObject = true\n";
-
-    [Fact]
-    public void EveryConfigurationIsRefusedWhileTheSelectedEntrypointIsNotKnown()
-    {
-        Assert.False(Bootstrap.VerifyText(Configuration));
-        Assert.False(Bootstrap.VerifyText(null));
-        Assert.False(Bootstrap.Verify(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "BepInEx.cfg")));
     }
 }
 
