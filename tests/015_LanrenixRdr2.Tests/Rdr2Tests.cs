@@ -175,6 +175,31 @@ public class ControllerTests : IDisposable
     }
 
     [Fact]
+    public void CoreFillAndHoldsNeedTheirOwnRequestTypeAndAValidCore()
+    {
+        Assert.Throws<ArgumentException>(() => InTick(new Request { Type = "toggle", Id = "horse-core-stamina-fill", Enabled = true }));
+        Assert.Throws<ArgumentException>(() => InTick(new Request { Type = "action", Id = "core-health-hold" }));
+        native.Cores[0] = 101;
+        var reply = InTick(new Request { Type = "toggle", Id = "core-health-hold", Enabled = true });
+        Assert.Equal("action_denied", reply.ErrorCode); Assert.Equal("Ungültiger Kernwert.", reply.Error);
+    }
+
+    [Fact]
+    public void HorseHealthHoldStopsAtItsCommitWithoutAnAdmission()
+    {
+        Assert.Throws<ArgumentException>(() => InTick(new Request { Type = "action", Id = "horse-health-hold" }));
+        Assert.Equal("Pferdeheilung nicht mehr freigegeben.", Assert.Throws<IOException>(() => InTick(new Request { Type = "toggle", Id = "horse-health-hold", Enabled = true })).Message);
+    }
+
+    [Fact]
+    public void HealthComboRefusesAPlayerWithoutHealth() =>
+        Assert.StartsWith("Pferdegesundheit außerhalb", Assert.Throws<IOException>(() => InTick(new Request { Type = "toggle", Id = "health-core-hold", Enabled = true })).Message);
+
+    [Fact]
+    public void DeadEyeNeedsTheFrameNatives() =>
+        Assert.Equal("Dead-Eye-Frameschnittstelle nicht vorhanden.", Assert.Throws<IOException>(() => InTick(new Request { Type = "toggle", Id = "deadeye-hold", Enabled = true })).Message);
+
+    [Fact]
     public void WeaponRefillNeedsTheWeaponNatives() =>
         Assert.Equal("Waffenadapter nicht verfügbar.", Assert.Throws<IOException>(() => InTick(new Request { Type = "change", Id = "weapon-ammo-fill", Operation = "Set", Amount = 1 })).Message);
 
