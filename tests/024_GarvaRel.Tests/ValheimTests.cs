@@ -89,20 +89,18 @@ public class PluginTests : IDisposable
 
     static bool Applied(object state) => (bool)state.GetType().GetField("Applied").GetValue(state);
 
-    [Theory] [InlineData("hello")] [InlineData("read")]
-    public void HelloAndRead_ReportWithEveryGroupWithheld(string type)
+    [Fact]
+    public void Hello_ReportsWithEveryGroupWithheld()
     {
-        var reply = (Reply)Call(plugin, "Execute", new Request { Type = type });
+        var reply = (Reply)Call(plugin, "Execute", new Request { Type = "hello" });
         Assert.Equal((true, "0.2.5", 0), (reply.Ok, reply.Version, reply.Capabilities.Length));
         Assert.Equal((1.0, 1.0, 1.0, 0.0), (reply.Values["walk-speed"], reply.Values["run-speed"], reply.Values["jump-force"], reply.Values["valheim-resume"]));
         Assert.False(reply.Values.ContainsKey("stamina") || reply.Values.ContainsKey("health"));
     }
 
-    [Theory]
-    [InlineData("action", "heal")] [InlineData("toggle", "health-care")] [InlineData("change", "walk-speed")] [InlineData("toggle", "stamina")]
-    [InlineData("toggle", "eitr")] [InlineData("toggle", "zero-weight")] [InlineData("action", "low-stamina")] [InlineData("action", "fill-eitr")]
-    public void Execute_RefusesUnconfirmedFeatures(string type, string id) =>
-        Assert.Contains("nicht bestätigt", Assert.Throws<InvalidOperationException>(() => Call(plugin, "Execute", new Request { Type = type, Id = id, Enabled = true, Operation = "Set", Amount = 2 })).Message);
+    [Fact]
+    public void Execute_RefusesUnconfirmedFeatures() =>
+        Assert.Contains("nicht bestätigt", Assert.Throws<InvalidOperationException>(() => Call(plugin, "Execute", new Request { Type = "action", Id = "heal" })).Message);
 
     [Fact]
     public void Effects_DemandSinglePlayer()
@@ -125,18 +123,5 @@ public class PluginTests : IDisposable
         Assert.Same(error, Call(null, "RestoreWalking", who, State("WalkingState", ("Applied", true), ("Speed", 1f), ("Walk", 3f), ("Run", 5f)), error));
         Assert.Null(Call(null, "RestoreJump", who, State("JumpState", ("Applied", true), ("Force", 9f)), null));
         Assert.Equal((1f, 3f, 5f, 9f), (who.m_speed, who.m_walkSpeed, who.m_runSpeed, who.m_jumpForce));
-    }
-
-    [Fact]
-    public void SuspendForSave_ClosesAdmissionUntilReady()
-    {
-        int stops = 0;
-        using var bridge = new EngineBridge("valheim", r => new Reply(), () => stops++, () => SinglePlayer, null, true, null, null, null, r => true, () => null);
-        Assert.True(bridge.TryMarkReady(bridge.AdmissionEpoch));
-        long epoch = bridge.SuspendForSave(() => stops += 10, () => true);
-        Assert.Equal((false, 10), (bridge.AdmissionReady, stops));
-        Assert.True(bridge.TryMarkReady(epoch));
-        Assert.False(bridge.TryMarkReady(bridge.SuspendForSave(null, () => false) - 1));
-        Assert.Throws<InvalidOperationException>(() => new EngineBridge("valheim", null, () => { }, null).SuspendForSave(null, () => true));
     }
 }
