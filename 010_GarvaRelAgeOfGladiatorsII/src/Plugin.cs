@@ -79,9 +79,8 @@ namespace GarvaRel.AgeOfGladiatorsII {
  internal static class ProjectCode{internal static readonly string[] Rows=new string[0];}
  /// <summary>
  /// Rows "file name|SHA-256" of BepInEx.dll, 0Harmony.dll and Newtonsoft.Json.dll, in that order.
- /// Not pinned here, so NativeContract.Verify refuses.
  /// </summary>
- internal static class NativeLibraries{internal static readonly string[] Rows=new string[0];}
+ internal static class NativeLibraries{internal static readonly string[] Rows={"BepInEx.dll|8255B28902886085C578B9E427D3073C97002DB85176D2090CDEDA90EF14CE70","0Harmony.dll|1A21CC03424FC82C3DD1346905D16494536B9595AE4162228D99FB7C285C1031","Newtonsoft.Json.dll|0F89B82C6B76816B17286951BA83201C71B6611F3E75E907552247DFC72034F2"};}
  /// <summary>
  /// Rows "assembly|hex token|IL SHA-256 (or a startup leaf's name)". Not pinned here: nothing is
  /// bound.

@@ -13,10 +13,9 @@ namespace GarvaRel.Spinnortality{
 	/// </summary>
 	internal static class OfficialLoaderPatches{
 		/// <summary>
-		/// Each row is a loader file under BepInEx/core and its SHA-256, split by a bar. The loader
-		/// files of this game's install are not pinned here, so BindOnce refuses.
+		/// Each row is a loader file under BepInEx/core and its SHA-256, split by a bar.
 		/// </summary>
-		internal static readonly string[] Rows=new string[]{};
+		internal static readonly string[] Rows=new string[]{"BepInEx.Preloader.dll|55D3895351A9D16B63B6F35F1C01B44AC650979E853D0BD3A442B92A082AF64F","BepInEx.dll|8255B28902886085C578B9E427D3073C97002DB85176D2090CDEDA90EF14CE70","0Harmony.dll|1A21CC03424FC82C3DD1346905D16494536B9595AE4162228D99FB7C285C1031"};
 		sealed class Record{internal MethodBase Target;internal MethodInfo Callback;internal string Kind,Owner;internal int Index,Priority;internal string[] Before,After;}
 		static readonly List<Record> records=new List<Record>();static bool bound;static FieldInfo unityInstance;static Harmony unityHarmony;static string unityOwner;
 		const BindingFlags Flags=BindingFlags.Static|BindingFlags.Public|BindingFlags.NonPublic|BindingFlags.DeclaredOnly;
