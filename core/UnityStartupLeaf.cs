@@ -6,18 +6,19 @@ namespace GarvaRel
 {
     /// <summary>
     /// The startup methods that no IL hash of the game can pin, one class for the parts that name
-    /// it (010, 014). A Unity engine method with no IL body (implemented natively) is named by its
-    /// row instead, as "declaring type full name::method name". The rows whose bodies the loader
-    /// owns are the preloader's own methods, which must come from the bound preloader assembly, and
-    /// the UnityEngine.dll entry point, into which the preloader puts its 17-byte chainloader call
-    /// prefix; each is hashed, the entry point without that prefix.
+    /// it (010, 014). A Unity engine method's row gives the SHA-256 of its IL body. The rows whose
+    /// bodies the loader owns are the preloader's own methods, which must come from the bound
+    /// preloader assembly, and the UnityEngine.dll entry point, into which the preloader puts its
+    /// 17-byte chainloader call prefix; each is hashed, the entry point without that prefix.
     /// </summary>
     public static class UnityStartupLeaf
     {
-        public static MethodBase Resolve(Assembly assembly, int token, string name)
+        public static MethodBase Resolve(Assembly assembly, int token, string hash)
         {
-            MethodBase m = assembly.ManifestModule.ResolveMethod(token);
-            if (m.GetMethodBody() != null || m.DeclaringType == null || m.DeclaringType.FullName + "::" + m.Name != name) throw new InvalidOperationException("Startup leaf changed: " + name);
+            MethodBase m = assembly.ManifestModule.ResolveMethod(token); MethodBody body = m.GetMethodBody();
+            if (body == null) throw new InvalidOperationException("Startup body absent.");
+            string actual; using (SHA256 sha = SHA256.Create()) actual = BitConverter.ToString(sha.ComputeHash(body.GetILAsByteArray())).Replace("-", "");
+            if (actual != hash) throw new InvalidOperationException("Startup body changed: " + assembly.GetName().Name + "|" + token.ToString("X8"));
             return m;
         }
 

@@ -40,8 +40,7 @@ namespace GarvaRel.AgeOfGladiatorsII { internal static class NativeContract {
   // folder and the others from BepInEx/core.
   for(int i=0;i<loaded.Length;i++){ string[] p=NativeLibraries.Rows[i].Split('|'); string path=Path.GetFullPath(Path.Combine(gameRoot,i==2?"BepInEx/plugins/Lanrenix/"+p[0]:"BepInEx/core/"+p[0]));
    if(!string.Equals(Path.GetFullPath(loaded[i].Location),path,StringComparison.OrdinalIgnoreCase)||Hash(File.ReadAllBytes(path))!=p[1])throw new InvalidOperationException("Loaded library binding mismatch."); }
-  // Each row is "assembly|hex token|third field". For game rows the third field is the IL hash,
-  // and a method without a body fails.
+  // Each row is "assembly|hex token|IL hash"; a method without a body fails.
   foreach(string row in NativeHashes.Rows){ string[] m=row.Split('|'); int token=System.Convert.ToInt32(m[1],16); MethodBase method; if(m[0]=="UnityEngine.CoreModule") method=UnityStartupLeaf.Resolve(typeof(UnityEngine.Object).Assembly,token,m[2]); else{ if(m[0]!="Assembly-CSharp")throw new InvalidOperationException("Unbound native assembly."); method=Game.ManifestModule.ResolveMethod(token); MethodBody body=method.GetMethodBody(); if(body==null||Hash(body.GetILAsByteArray())!=m[2])throw new InvalidOperationException("Native body changed: "+m[0]+"|"+m[1]+"|"+method);}
    Add(method); BindCalls(method); }
   foreach(Type t in typeof(Plugin).Assembly.GetTypes()){ foreach(MethodInfo m in t.GetMethods(BindingFlags.Public|BindingFlags.NonPublic|BindingFlags.Static|BindingFlags.Instance|BindingFlags.DeclaredOnly)) Add(m); foreach(ConstructorInfo c in t.GetConstructors(BindingFlags.Public|BindingFlags.NonPublic|BindingFlags.Static|BindingFlags.Instance)) Add(c); }

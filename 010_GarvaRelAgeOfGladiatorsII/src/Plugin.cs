@@ -26,10 +26,11 @@ namespace GarvaRel.AgeOfGladiatorsII {
    catch(Exception e){Close();Logger.LogError("Age of Gladiators II disabled: "+e.Message);}}
   void Update(){if(Bridge==null||!OnThread)return;Lifecycle.Frame();if(Bridge!=null)Bridge.Pump();}
   /// <summary>
-  /// Retiring the lifecycle suspends admission; the epoch it returns is the one MarkReady uses.
+  /// Retiring the lifecycle suspends admission; the epoch it returns is the one MarkReady uses. A
+  /// project start leaves the bridge admitting, and MarkReady then admits again.
   /// </summary>
   internal static void Suspend(){if(Bridge!=null)epoch=Bridge.SuspendUntilReady(Stop);}
-  internal static bool MarkReady(){return Bridge!=null&&Bridge.TryMarkReady(epoch);}
+  internal static bool MarkReady(){return Bridge!=null&&(Bridge.AdmissionReady||Bridge.TryMarkReady(epoch));}
   static PlayMode Mode(){if(!OnThread)return PlayMode.Unknown;return Lifecycle.Admitted&&Lifecycle.TakeReady()!=null?PlayMode.SinglePlayer:PlayMode.Loading;}
   internal static void Stop(){Projects.Disarm();}
   internal static Reply Snapshot(){bool ready=Lifecycle.Admitted;return new Reply{Version=Version,Capabilities=ready?new[]{Projects.Id}:new string[0],Active=ready&&Projects.Armed?new[]{Projects.Id}:new string[0]};}
@@ -48,7 +49,7 @@ namespace GarvaRel.AgeOfGladiatorsII {
   /// <summary>
   /// Counted only while a started project runs; the game's own calls pass untracked.
   /// </summary>
-  internal static bool EffectEnter(int token,object instance){if(!Projects.Running)return false;effectDepth++;EffectStep();return true;}
+  internal static bool EffectEnter(int token,object instance){if(!Projects.Running)return false;EffectStep();effectDepth++;return true;}
   internal static void EffectEnd(bool entered){if(entered&&effectDepth>0)effectDepth--;}
   /// <summary>
   /// Runs before every call and store of an effect method: while a project runs, a changed thread,
@@ -82,8 +83,7 @@ namespace GarvaRel.AgeOfGladiatorsII {
  /// </summary>
  internal static class NativeLibraries{internal static readonly string[] Rows={"BepInEx.dll|8255B28902886085C578B9E427D3073C97002DB85176D2090CDEDA90EF14CE70","0Harmony.dll|1A21CC03424FC82C3DD1346905D16494536B9595AE4162228D99FB7C285C1031","Newtonsoft.Json.dll|0F89B82C6B76816B17286951BA83201C71B6611F3E75E907552247DFC72034F2"};}
  /// <summary>
- /// Rows "assembly|hex token|IL SHA-256 (or a startup leaf's name)". Not pinned here: nothing is
- /// bound.
+ /// Rows "assembly|hex token|IL SHA-256". Not pinned here: nothing is bound.
  /// </summary>
  internal static class NativeHashes{internal static readonly string[] Rows=new string[0];}
 }

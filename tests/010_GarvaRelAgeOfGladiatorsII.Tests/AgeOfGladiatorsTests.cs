@@ -215,4 +215,30 @@ public class ExecuteTests
         Assert.Null(Projects.Start(0x06002302, null, new object[0])); Assert.False(Projects.Enter(0x06000177, null));
         Assert.False(Plugin.EffectEnter(0x6000038, null)); Assert.False(Plugin.Pending);
     }
+
+    [Fact]
+    public void AfterAProjectStart_MarkReadyAdmitsAgain()
+    {
+        // Frame's own call needs NativeContract.Intact, which no run here passes; MarkReady is called as Frame calls it.
+        Game.Bind();
+        using (Plugin.Bridge = new EngineBridge("ageofgladiatorsii", Plugin.Execute, Plugin.Stop, () => GarvaRel.Access.PlayMode.Loading, null, true, Plugin.EffectGate))
+        {
+            Lifecycle.Retire(false); Assert.True(Plugin.MarkReady());
+            // A project start (Lifecycle.ProjectStarted) uses up readiness without suspending the bridge.
+            Assert.True(Plugin.MarkReady());
+        }
+        Plugin.Bridge = null;
+    }
+
+    [Fact]
+    public void AnEffectStepThatThrows_LeavesNoEffectPending()
+    {
+        // A started project with its forecast, which no pinned ProjectCode row can give here.
+        Game.Bind(); Lifecycle.Head = null;
+        typeof(Projects).GetField("active", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, new ProjectStart());
+        typeof(Projects).GetField("math", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, new ProjectMath());
+        Assert.Throws<InvalidOperationException>(() => Plugin.EffectEnter(0x6000038, null)); // unverified: the step refuses
+        Projects.SourceReady(null, null);
+        Assert.False(Plugin.Pending);
+    }
 }
