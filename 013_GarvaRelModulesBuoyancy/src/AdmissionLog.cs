@@ -9,14 +9,13 @@ namespace GarvaRel.Modules.Buoyancy
  /// </summary>
  sealed class Stamp{internal readonly Wave Wave;internal readonly long Epoch;internal readonly bool Gate;internal Stamp(Wave wave,long epoch,bool gate){Wave=wave;Epoch=epoch;Gate=gate;}}
  /// <summary>
- /// Admission notes are gathered per wave and written to the plugin's log on Flush. A note equal to
- /// the one before it is not repeated, so a check refused on every frame is logged once.
+ /// Admission notes are gathered per wave and written to the plugin's log on Flush. A note already
+ /// held is not repeated, so checks refused on every frame are logged once.
  /// </summary>
  static class AdmissionLog
  {
   static readonly List<string> Lines=new List<string>();
-  static string last;
-  internal static void Note(Wave w,AdmissionStage stage,int a,int b,int c){string line=(w==null?"-":w.Serial.ToString())+" "+stage+" "+a+" "+b+" "+c;if(line==last)return;last=line;Lines.Add(line);}
+  internal static void Note(Wave w,AdmissionStage stage,int a,int b,int c){string line=(w==null?"-":w.Serial.ToString())+" "+stage+" "+a+" "+b+" "+c;if(Lines.Contains(line))return;Lines.Add(line);}
   internal static bool Reject(Wave w,AdmissionStage stage,int a,int b,int c){Note(w,stage,a,b,c);return false;}
   internal static bool Pass(Wave w,AdmissionStage stage){Note(w,stage,0,-1,-1);return true;}
   internal static class State

@@ -217,6 +217,17 @@ public class PluginTests
     }
 
     [Fact]
+    public void AWaveWaitingForAdmissionKeepsItsLogBounded()
+    {
+        var p = new Plugin(); Game.NewGame(harvest: false); var log = new System.IO.StringWriter(); var console = Console.Out;
+        using (p.Bridge = new EngineBridge("buoyancy", p.Execute, p.Stop, p.Mode, null, true, null))
+            for (int i = 0; i < 100; i++) p.Pump(Game.Run(Game.PumpToken, TaskAssigner.instance, 0));
+        Plugin.Instance = p; Console.SetOut(log);
+        try { AdmissionLog.State.Flush(); } finally { Console.SetOut(console); Plugin.Instance = null; }
+        Assert.InRange(log.ToString().Split("; ").Length, 2, 40);
+    }
+
+    [Fact]
     public void StopAndANewWaveDropTheIntent()
     {
         var p = new Plugin(); Wave w = Game.Admitted();

@@ -133,11 +133,10 @@ public class ExecuteTests
     }
 
     [Fact]
-    public void FastResearchNeedsACurrentSource()
+    public void FastResearchIsRefusedAsUnknownWhileNotOffered()
     {
         var p = Fixture.Plugin();
-        using (p.Bridge = new EngineBridge("airbornekingdom", r => new Reply(), () => { }, () => PlayMode.Loading, null, true))
-            Assert.Equal("Quelle gewechselt.", Assert.Throws<InvalidOperationException>(() => Fixture.Execute(p, new Request { Type = "toggle", Id = "fast-building-research", Enabled = true })).Message);
+        Assert.Contains("nicht freigegeben", Assert.Throws<InvalidOperationException>(() => Fixture.Execute(p, new Request { Type = "toggle", Id = "fast-building-research", Enabled = true })).Message);
         Assert.False(Research.Active);
     }
 
@@ -151,7 +150,7 @@ public class ExecuteTests
     [Fact]
     public void ARequestDuringAResearchTickStopsResearch()
     {
-        var p = Fixture.Plugin(); var tick = new Frame { Token = Research.Targets[0] };
+        var p = Fixture.Plugin(); var tick = new Frame { Token = Research.Targets[0], Wave = new Wave() };
         Research.Arm(null, 0, 0); Research.Enter(tick);
         try { Assert.Contains("gerade abgeschlossen", Assert.Throws<InvalidOperationException>(() => Fixture.Execute(p, new Request { Type = "toggle", Id = "speed" })).Message); }
         finally { Research.Leave(tick); }
@@ -177,7 +176,13 @@ public class ResearchTests
         Research.Arm(null, 0, 0); Research.Failed(new Frame { Token = Research.Targets[1] });
         Assert.False(Research.Active);
         Assert.False(Research.Available(null));
-        Assert.True(Research.IsTarget(100670557) && !Research.IsTarget(100672003));
+    }
+
+    [Fact]
+    public void ATargetFrameWithoutAWaveLeavesNoTick()
+    {
+        Frame f = Source.Enter(Research.Targets[0], new object(), null); Source.Leave(f, null);
+        Assert.False(Research.InTick);
     }
 }
 

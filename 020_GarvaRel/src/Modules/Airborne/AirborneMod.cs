@@ -252,7 +252,8 @@ namespace GarvaRel.Modules.Airborne {
                     throw new InvalidOperationException("Die eigene Spielquelle ist nicht mehr aktuell.");
                 return state;
             }
-            if (r.Type == "toggle" && r.Id == "fast-building-research") {
+            // Fast research is refused as unknown while Snapshot does not offer it.
+            if (r.Type == "toggle" && r.Id == "fast-building-research" && Research.Available(Current)) {
                 World captured = Current;
                 // Epoch and session are captured before the commit so that ResearchAuthority can
                 // detect any re-admission, both inside the commit and after it.

@@ -34,7 +34,10 @@ namespace GarvaRel.Modules.Airborne {
         internal static void Arm(World w, long admission, int generation) { world = w; epoch = admission; session = generation; armed = true; }
         internal static void Stop() { armed = false; world = null; }
         internal static void Reentry() { Stop(); }
-        internal static void Enter(Frame f) { if (f != null && IsTarget(f.Token)) depth++; }
+        /// <summary>
+        /// Only a frame with a wave is counted: Source.Leave hands back only those.
+        /// </summary>
+        internal static void Enter(Frame f) { if (f != null && f.Wave != null && IsTarget(f.Token)) depth++; }
         internal static void Leave(Frame f) { if (f != null && IsTarget(f.Token) && depth > 0) depth--; }
         internal static void Failed(Frame f) { Stop(); }
         /// <summary>
