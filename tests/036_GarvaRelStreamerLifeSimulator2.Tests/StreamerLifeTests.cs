@@ -95,6 +95,23 @@ public class EffectsTests
         Effects.Off();
     }
 
+    public sealed class Unmarked { public double Money; public void Add(int amount) { Money += amount; } }
+
+    [Fact]
+    public void AChangeThatRanWithoutItsStoreMarkFailsTheWaveAsTerminalPartial()
+    {
+        // The row is given to the bound table by the test, as Bindings.Initialize would after its checks.
+        var spec = new Spec(1990, "", "", new int[0], new int[0], false, "") { Method = typeof(Unmarked).GetMethod("Add") };
+        Bindings.ById[1990] = spec;
+        try
+        {
+            var target = new Unmarked(); var w = new SourceGraph.Wave();
+            Assert.Equal("effect_unmarked", Assert.Throws<TerminalPartial>(() => Effects.Execute(1990, target, 5, w, null)).Message);
+            Assert.Equal(5, target.Money); Assert.NotEqual(0, w.Failure);
+        }
+        finally { Bindings.ById.Clear(); }
+    }
+
     [Fact]
     public void AChangeOfAnUnboundRidIsRefused() =>
         Assert.Equal("effect_unbound", Assert.Throws<AdmissionDenied>(() => Effects.Execute(1990, new object(), 5, new SourceGraph.Wave(), null)).Code);
