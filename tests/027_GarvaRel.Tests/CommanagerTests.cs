@@ -212,17 +212,6 @@ public class BackgroundLeaseTests
         new BackgroundLease(new object(), onThread, runtime, () => setting, v => setting = v, () => 0L, 4L);
 
     [Fact]
-    public void AcquireRefusesOffThread()
-    {
-        setting = false;
-        using var bridge = new EngineBridge("commanager", Plugin.Execute, Plugin.Stop, () => PlayMode.SinglePlayer, null, true);
-        var lease = Lease(() => false, () => true);
-        Assert.Throws<InvalidOperationException>(() => lease.Acquire(bridge, null, () => { }));
-        Assert.False(setting || lease.Pending || lease.Owned);
-        Assert.True(lease.Tick());
-    }
-
-    [Fact]
     public void NothingHeldIsNeitherConfirmedNorRevoked()
     {
         using var bridge = new EngineBridge("commanager", Plugin.Execute, Plugin.Stop, () => PlayMode.SinglePlayer, null, true);

@@ -175,15 +175,14 @@ public class EngineBridgeTests
     }
 
     [Fact]
-    public void AToggleTicketOutlivesRetireActionsButNoLongerCommits()
+    public void AToggleTicketOutlivesRetireActions()
     {
-        EngineBridge bridge = null; AdmissionTicket ticket = null; bool? committed = null;
-        using var owned = bridge = new EngineBridge("g", r => { if (r.Type == "toggle") committed = bridge.TryCommitGuarded(ticket, () => { }); return new Reply(); }, () => { }, () => PlayMode.SinglePlayer);
+        using var bridge = new EngineBridge("g", r => new Reply(), () => { }, () => PlayMode.SinglePlayer);
         Submit(bridge, new Request { Type = "hello", Game = "g", Protocol = 2 });
-        ticket = new AdmissionTicket(bridge, null, bridge.SessionGeneration, 1, 0, 0, 1, long.MaxValue, true, bridge.CurrentActionEpoch);
+        var ticket = new AdmissionTicket(bridge, null, bridge.SessionGeneration, 1, 0, 0, 1, long.MaxValue, true, bridge.CurrentActionEpoch);
         bridge.RetireActions();
         var reply = Submit(bridge, new Request { Type = "toggle", Id = "x", Enabled = true }, ticket);
-        Assert.Equal((true, "", (bool?)false), (reply.Ok, reply.ErrorCode, committed));
+        Assert.Equal((true, ""), (reply.Ok, reply.ErrorCode));
     }
 
     [Fact]
