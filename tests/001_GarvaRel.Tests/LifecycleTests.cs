@@ -114,6 +114,17 @@ public class LifecycleTests
         Assert.True(i.Bad); Assert.True(Lifecycle.Idle); Assert.Null(Lifecycle.Executing);
     }
 
+    sealed class Letter { internal char Value = 'a'; internal sbyte Small = -1; internal ushort Wide = 1; }
+
+    [Fact]
+    public void ACaptureOfCharSbyteAndUshortFieldsStaysCurrentUntilOneChanges()
+    {
+        var c = new Capture(); var l = new Letter();
+        c.Field(l, "Value"); c.Field(l, "Small"); c.Field(l, "Wide");
+        Assert.True(c.Current());
+        l.Value = 'b'; Assert.False(c.Current());
+    }
+
     [Fact]
     public void World_IsOneLiveRootAndMenu_AndGoesStaleWhenItsCompanyChanges()
     {

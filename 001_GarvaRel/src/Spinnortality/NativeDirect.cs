@@ -68,6 +68,9 @@ namespace GarvaRel.Spinnortality {
    if (a is short) return (short)a == (short)b;
    if (a is uint) return (uint)a == (uint)b;
    if (a is ulong) return (ulong)a == (ulong)b;
+   if (a is char) return (char)a == (char)b;
+   if (a is sbyte) return (sbyte)a == (sbyte)b;
+   if (a is ushort) return (ushort)a == (ushort)b;
    // Structs match only if every instance field matches, recursively. Reference fields inside them
    // compare by identity.
    if (a.GetType().IsValueType) { foreach (var f in a.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)) if (!Same(f.GetValue(a), f.GetValue(b))) return false; return true; }
