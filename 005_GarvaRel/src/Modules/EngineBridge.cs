@@ -314,7 +314,7 @@ public sealed class EngineBridge : IDisposable
 						{
 							// The hello counts only if nothing was retired, blocked, superseded or
 							// expired while execute ran.
-							if (item.Generation != generation || item.Generation == blockedGeneration || !CurrentLocked(item.Ticket, false) || !ReferenceEquals(pendingHello, item.Ticket) || item.Ticket.Consumed || item.Ticket.ActionEpoch != actionEpoch || Stopwatch.GetTimestamp() > item.Deadline || Stopwatch.GetTimestamp() > item.Ticket.Deadline)
+							if (item.Generation != generation || item.Generation == blockedGeneration || (guardedAdmission && !CurrentLocked(item.Ticket, false)) || !ReferenceEquals(pendingHello, item.Ticket) || item.Ticket.Consumed || item.Ticket.ActionEpoch != actionEpoch || Stopwatch.GetTimestamp() > item.Deadline || Stopwatch.GetTimestamp() > item.Ticket.Deadline)
 								throw new IOException("HELLO-Freigabe ist nicht mehr aktuell. / HELLO authorization is no longer current.");
 							item.Ticket.Consumed = true;
 							// From here, other requests of this generation pass the handshake
@@ -355,7 +355,7 @@ public sealed class EngineBridge : IDisposable
 		lock (effectGate)
 			lock (lifecycleGate)
 			{
-				if (work.Generation != generation || !CurrentLocked(work.Ticket, false) || work.Ticket.Consumed || work.Ticket.WorkSerial < helloSerial) return;
+				if (work.Generation != generation || (guardedAdmission && !CurrentLocked(work.Ticket, false)) || work.Ticket.Consumed || work.Ticket.WorkSerial < helloSerial) return;
 				// Withdraw old continuations before admitting this newer sequence.
 				pendingHello = work.Ticket;
 				helloSerial = work.Ticket.WorkSerial;
