@@ -103,7 +103,7 @@ namespace GarvaRel.Modules
                         Trace("pipe-connected");
                         // InvalidateSession clears pipe, so a mismatch means this server was
                         // retired while waiting.
-                        if (disposed || !ReferenceEquals(pipe, server)) break;
+                        if (disposed || !ReferenceEquals(pipe, server)) continue;
                         var connection = Interlocked.Increment(ref generation);
                         // The decoder throws on invalid UTF-8 instead of substituting characters.
                         using (var input = new StreamReader(server, new UTF8Encoding(false, true), false, 4096))
