@@ -52,7 +52,7 @@ namespace GarvaRel.Modules.Buoyancy
    // The previous wave loses admission and its epoch moves on, so its outstanding frames can no
    // longer pass PumpEligible.
    if(Active!=null){Active.Admitted=false;Active.ActionEpoch++;}
-   Wave w=new Wave(++serial,owner,file,profile);Active=w;AdmissionLog.State.Begin(w.Serial,file);Publish();Plugin.Instance?.SourceChanged();return w;
+   Births.Clear();Wave w=new Wave(++serial,owner,file,profile);Active=w;AdmissionLog.State.Begin(w.Serial,file);Publish();Plugin.Instance?.SourceChanged();return w;
   }
   internal static Frame Enter(int token,object owner,object[] args)
   {
