@@ -88,7 +88,7 @@ namespace GarvaRel.Villagers {
             Stack.RemoveAt(Stack.Count - 1);
             // A run completes only once every write step is flagged, Bytes is set and all of its
             // scopes ended normally without a catch.
-            if(s.Wave != null) foreach(var r in s.Wave.Saves) if(!r.Completed && !r.Failed && r.Write && r.Flush && r.Close && r.Tail && r.Bytes != null && r.Parents.TrueForAll(p => p.Ended && p.Normal && !p.Caught)) { r.Completed = true; r.Wave.Completed = ++Clock; }
+            if(s.Wave != null) foreach(var r in s.Wave.Saves) if(!r.Completed && !r.Failed && r.Write && r.Flush && r.Close && r.Tail && r.Bytes != null && r.Parents.TrueForAll(p => p.Ended && p.Normal && !p.Caught)) { r.Completed = true; if(r.Wave.Joined) ++Clock; else r.Wave.Completed = ++Clock; }
             Wave w = s.Wave; if(w != null && !w.Joined && CanJoin(w)) { w.Joined = true; w.Completed = ++Clock; }
             // True only when the outermost 4239 scope for the wave's game ends cleanly on an empty
             // stack. It must also have begun after the wave joined, with the wave still joinable
