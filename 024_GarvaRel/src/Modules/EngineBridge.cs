@@ -308,7 +308,7 @@ namespace GarvaRel.Modules
                         {
                             // execute ran outside the locks, so the whole ticket is rechecked.
                             // Consuming it means one hello confirms a generation at most once.
-                            if (work.Generation != generation || work.Generation == blockedGeneration || !CurrentLocked(work.Ticket, false) || !ReferenceEquals(pendingHello, work.Ticket) || work.Ticket.Consumed || Stopwatch.GetTimestamp() > work.Deadline || Stopwatch.GetTimestamp() > work.Ticket.Deadline)
+                            if (work.Generation != generation || work.Generation == blockedGeneration || (guardedAdmission && !CurrentLocked(work.Ticket, false)) || !ReferenceEquals(pendingHello, work.Ticket) || work.Ticket.Consumed || Stopwatch.GetTimestamp() > work.Deadline || Stopwatch.GetTimestamp() > work.Ticket.Deadline)
                                 throw new IOException("HELLO-Freigabe ist nicht mehr aktuell.");
                             work.Ticket.Consumed = true;
                             handshakeGeneration = work.Generation;
@@ -365,7 +365,7 @@ namespace GarvaRel.Modules
             lock (effectGate)
             lock (lifecycleGate)
             {
-                if (work.Ticket != null && !work.Ticket.Consumed && work.Generation == generation && CurrentLocked(work.Ticket, false))
+                if (work.Ticket != null && !work.Ticket.Consumed && work.Generation == generation && (!guardedAdmission || CurrentLocked(work.Ticket, false)))
                 {
                     // checked throws on overflow instead of wrapping back to an epoch in use;
                     // Pump's generic handler turns that into an error reply.
