@@ -138,9 +138,9 @@ namespace GarvaRel.Modules
                         if (disposed) break;
                         current.WaitForConnection();
                         Trace("pipe-connected");
-                        // Leaves when disposed or when InvalidateSession swapped this instance out
+                        // Drops this instance when disposed or when InvalidateSession swapped it out
                         // during the wait.
-                        if (disposed || !ReferenceEquals(pipe, current)) break;
+                        if (disposed || !ReferenceEquals(pipe, current)) continue;
                         var connection = Interlocked.Increment(ref generation);
                         // The reader throws on invalid UTF-8. Both streams leave the pipe open, so
                         // the outer using owns it.
