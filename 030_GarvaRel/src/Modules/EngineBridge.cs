@@ -116,7 +116,8 @@ namespace GarvaRel.Modules
                         Trace("pipe-connected");
                         // A changed pipe field means InvalidateSession retired this server while
                         // it waited.
-                        if (disposed || pipe != server) break;
+                        if (disposed) break;
+                        if (pipe != server) continue;
                         int generation = Interlocked.Increment(ref this.generation);
                         // Invalid UTF-8 throws and drops the connection.
                         var encoding = new UTF8Encoding(false, true);
