@@ -116,7 +116,7 @@ namespace GarvaRel.DealersLife
             // so Variable checks only the LocalBuilder.
             ILGenerator dynamic = new DynamicMethod("AogGeneratorIdentity", typeof(void), Type.EmptyTypes).GetILGenerator();
             if (generatorType != dynamic.GetType()) throw new InvalidOperationException("Unsupported original generator.");
-            implicitThis = !method.IsStatic;
+            implicitThis = false;
         }
 
         internal void Variable(OpCode opcode, object operand, int expectedIndex, bool argument)

@@ -99,6 +99,7 @@ public class LifecycleTests
 public class InstructionVerificationTests
 {
     public static int Sample(int x) { int y = x * 2; return y; }
+    int Wide(int a, int b, int c, int d) { return a + b + c + d; }
     static readonly MethodInfo SampleMethod = typeof(InstructionVerificationTests).GetMethod("Sample");
     static string seen;
     static IEnumerable<CodeInstruction> Probe(IEnumerable<CodeInstruction> instructions, MethodBase __originalMethod, ILGenerator generator)
@@ -135,6 +136,8 @@ public class InstructionVerificationTests
         Assert.Throws<InvalidOperationException>(() => check.Variable(OpCodes.Ldloc_S, (byte)0, 0, false));
         Assert.Throws<InvalidOperationException>(() => check.Variable(OpCodes.Ldloc_S, generator.DeclareLocal(typeof(string)), 0, false));
         Assert.Throws<InvalidOperationException>(() => check.Variable(OpCodes.Ldloc_S, generator.DeclareLocal(typeof(int)), 9, false));
+        // An instance method's arguments keep their indices under the runtime generator.
+        new InstructionVerification(typeof(InstructionVerificationTests).GetMethod("Wide", BindingFlags.NonPublic | BindingFlags.Instance), generator).Variable(OpCodes.Ldarg_S, (byte)4, 4, true);
     }
 }
 
