@@ -94,6 +94,16 @@ public class LifecycleTests
 
 public class WorldTests
 {
+    sealed class Letter { internal char Value = 'a'; internal sbyte Small = -1; internal ushort Wide = 1; }
+
+    [Fact]
+    public void ACaptureOfCharSbyteAndUshortFieldsStaysCurrentUntilOneChanges()
+    {
+        var c = new Capture(); var l = new Letter(); c.Fields(l);
+        Assert.True(c.Current());
+        l.Wide = 2; Assert.False(c.Current());
+    }
+
     [Fact]
     public void WorldsMatchWhileTheirRootsHold()
     {
