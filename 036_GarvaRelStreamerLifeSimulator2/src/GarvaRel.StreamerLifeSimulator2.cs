@@ -74,7 +74,7 @@ internal static void Register(object owner,string name) {
 		List<Registration> values; if(!by.TryGetValue(name,out values)) { values=new List<Registration>(); by.Add(name,values); }
 		Registration r=new Registration { Owner=owner, Name=name, Wave=w, Birth=++serial };
 		// A second registration under the same owner and name fails every wave that registered it.
-		values.Add(r); w.Callbacks++; if(values.Count>1) foreach(Registration e in values) Fail(e.Wave);
+		values.Add(r); w.Callbacks++; if(w!=Active) oldCallbacks++; if(values.Count>1) foreach(Registration e in values) Fail(e.Wave);
 	}
 }
 static Registration Callback(object owner,string name) {
@@ -117,7 +117,7 @@ internal static Scope Enter(int rid,object owner,string name) {
 				// Parents starts at 1 for this scope and adds one per enclosing scope on this
 				// thread. For example, a save opened two levels deep has Parents=3 and finishes
 				// only after all three scopes have left.
-				s.Save=new Save { Wave=s.Wave, Birth=s.Birth, Parents=1 }; s.Wave.PendingSaves++; foreach(Scope ancestor in stack) { ancestor.Saves.Add(s.Save); s.Save.Parents++; } if(BusyChanged!=null) BusyChanged();
+				s.Save=new Save { Wave=s.Wave, Birth=s.Birth, Parents=1 }; s.Wave.PendingSaves++; if(s.Wave!=Active) oldSaves++; foreach(Scope ancestor in stack) { ancestor.Saves.Add(s.Save); s.Save.Parents++; } if(BusyChanged!=null) BusyChanged();
 			}
 		}
 		if(s.Wave!=null) { s.Wave.Open++; if(s.Wave!=Active) oldOpen++; }
