@@ -120,9 +120,9 @@ namespace GarvaRel.ESport
                 "AogGeneratorIdentity", typeof(void), Type.EmptyTypes).GetILGenerator();
             if (generatorType != probe.GetType())
                 throw new InvalidOperationException("Unsupported original generator.");
-            // With the runtime generator, argument 0 of an instance method is the implicit
-            // receiver.
-            implicitThis = !method.IsStatic;
+            // The runtime generator's method takes an instance method's receiver as an explicit
+            // first parameter, so argument operands keep the original's indices.
+            implicitThis = false;
         }
 
         internal void Variable(OpCode opcode, object operand, int expectedIndex, bool argument)

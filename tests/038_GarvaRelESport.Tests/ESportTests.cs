@@ -76,6 +76,7 @@ public class CashProtectionTests
 public class InstructionVerificationTests
 {
     static int Sample(int x) => x + 1;
+    int Wide(int a, int b, int c, int d) => a + b + c + d;
     static Exception seen;
     static System.Collections.Generic.IEnumerable<HarmonyLib.CodeInstruction> Probe(System.Collections.Generic.IEnumerable<HarmonyLib.CodeInstruction> input, MethodBase original, System.Reflection.Emit.ILGenerator generator)
     {
@@ -96,6 +97,15 @@ public class InstructionVerificationTests
         finally { h.UnpatchAll("test.esport.generator"); }
         Assert.Equal("Original generator library location changed.", Assert.IsType<InvalidOperationException>(seen).Message);
         Assert.Contains("absent", Assert.Throws<InvalidOperationException>(() => new InstructionVerification(typeof(InstructionVerificationTests).GetMethod(nameof(Sample), BindingFlags.NonPublic | BindingFlags.Static), null)).Message);
+    }
+
+    [Fact]
+    public void TheRuntimeGeneratorKeepsAnInstanceMethodsArgumentIndices()
+    {
+        var wide = typeof(InstructionVerificationTests).GetMethod(nameof(Wide), BindingFlags.NonPublic | BindingFlags.Instance);
+        var code = HarmonyLib.PatchProcessor.GetOriginalInstructions(wide);
+        var generator = new System.Reflection.Emit.DynamicMethod("d", typeof(void), Type.EmptyTypes).GetILGenerator();
+        Assert.Equal(code.Count, Hooks.Offsets(wide, code, generator).Count);
     }
 }
 
