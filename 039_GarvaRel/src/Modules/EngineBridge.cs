@@ -65,7 +65,7 @@ public sealed class EngineBridge : IDisposable
                 // InvalidateSession clears pipe while WaitForConnection blocks, so a mismatch
                 // means this server was retired.
                 if (disposed || pipe != active)
-                    break;
+                    continue;
                 // Each connection gets a new generation. Queued work and the handshake are both
                 // tied to it.
                 var gen = Interlocked.Increment(ref generation);
