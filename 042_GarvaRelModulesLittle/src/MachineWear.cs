@@ -53,7 +53,7 @@ namespace GarvaRel.Modules.Little
             var guard = typeof(MachineWear).GetMethod(nameof(GuardDamage));
             if (damage == null || guard == null) throw new InvalidOperationException("Maschinenverschleiß-Methoden fehlen.");
             var calls = Enumerable.Range(0, code.Count)
-                .Where(i => code[i].opcode == OpCodes.Call && Equals(code[i].operand, damage))
+                .Where(i => (code[i].opcode == OpCodes.Call || code[i].opcode == OpCodes.Callvirt) && Equals(code[i].operand, damage))
                 .ToArray();
             // Patching is refused unless there are exactly two unlabelled Damage calls outside any
             // exception block, the first followed by a short branch. This keeps the rewrite from

@@ -81,6 +81,10 @@ public class MachineWearTests
         var code = MachineWear.Transform(Body(OpCodes.Br_S)).ToList();
         var guard = typeof(MachineWear).GetMethod("GuardDamage");
         Assert.Equal(new[] { 2, 6 }, Enumerable.Range(0, code.Count).Where(i => Equals(code[i].operand, guard)).ToArray());
+        // Compilers emit the instance call as callvirt.
+        var virtualCalls = Body(OpCodes.Br_S); virtualCalls[2].opcode = virtualCalls[6].opcode = OpCodes.Callvirt;
+        code = MachineWear.Transform(virtualCalls).ToList();
+        Assert.Equal(new[] { 2, 6 }, Enumerable.Range(0, code.Count).Where(i => code[i].opcode == OpCodes.Call && Equals(code[i].operand, guard)).ToArray());
     }
 
     [Fact]
