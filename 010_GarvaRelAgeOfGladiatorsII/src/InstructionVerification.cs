@@ -41,7 +41,7 @@ namespace GarvaRel.AgeOfGladiatorsII {
    for(int index=0;index<actual.Length;index++)if(Resolve(Property(parameters[index+offset],"ParameterType"))!=actual[index].ParameterType)throw new InvalidOperationException("Original generator parameter type changed.");
    // Kept so Variable can map each LocalBuilder to the shim's Cecil variable.
    locals=(IDictionary)shimType.GetField("_Variables",BindingFlags.Instance|BindingFlags.NonPublic).GetValue(shim);return;}
-  DynamicMethod identity=new DynamicMethod("AogGeneratorIdentity",typeof(void),Type.EmptyTypes);ILGenerator identical=identity.GetILGenerator();if(type!=identical.GetType())throw new InvalidOperationException("Unsupported original generator.");implicitThis=!method.IsStatic;}
+  DynamicMethod identity=new DynamicMethod("AogGeneratorIdentity",typeof(void),Type.EmptyTypes);ILGenerator identical=identity.GetILGenerator();if(type!=identical.GetType())throw new InvalidOperationException("Unsupported original generator.");implicitThis=false;}
   internal void Variable(OpCode opcode,object operand,int expectedIndex,bool argument){
    // Long forms carry a short operand and short forms a byte. With implicitThis set, the operand
    // must be one less than expectedIndex, so 2 expects 1.

@@ -394,7 +394,7 @@ sealed class InstructionVerification
         }
         // A throwaway DynamicMethod supplies the runtime's own generator type for comparison.
         if (type != new DynamicMethod("AogGeneratorIdentity", typeof(void), Type.EmptyTypes).GetILGenerator().GetType()) throw new InvalidOperationException("Unsupported original generator.");
-        implicitThis = !method.IsStatic;
+        implicitThis = false;
     }
     internal void Variable(OpCode opcode, object operand, int expectedIndex, bool argument)
     {

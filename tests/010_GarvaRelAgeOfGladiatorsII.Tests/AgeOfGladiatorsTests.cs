@@ -146,6 +146,7 @@ public class ProjectMathTests
 public class InstructionVerificationTests
 {
     static int Sum(int a, int b) { return a + b; }
+    int Wide(int a, int b, int c, int d) { return a + b + c + d; }
     static readonly MethodInfo SumMethod = typeof(InstructionVerificationTests).GetMethod("Sum", BindingFlags.NonPublic | BindingFlags.Static);
     static ILGenerator Dynamic() => new DynamicMethod("d", typeof(void), Type.EmptyTypes).GetILGenerator();
 
@@ -155,6 +156,10 @@ public class InstructionVerificationTests
         var code = PatchProcessor.GetOriginalInstructions(SumMethod);
         var offsets = Hooks.Offsets(SumMethod, code, Dynamic());
         Assert.Equal(code.Count, offsets.Count); Assert.Equal(0, offsets[0]);
+        // An instance method's ldarg.s 4 reaches the runtime generator unshifted.
+        var wide = typeof(InstructionVerificationTests).GetMethod("Wide", BindingFlags.NonPublic | BindingFlags.Instance);
+        code = PatchProcessor.GetOriginalInstructions(wide);
+        Assert.Equal(code.Count, Hooks.Offsets(wide, code, Dynamic()).Count);
     }
 
     [Fact]
