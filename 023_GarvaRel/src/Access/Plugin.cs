@@ -77,7 +77,7 @@ namespace GarvaRel.Modules
                 if (disposed) break;
                 server.WaitForConnection();
                 Trace("pipe-connected");
-                if (disposed || !ReferenceEquals(pipe, server)) break;
+                if (disposed || !ReferenceEquals(pipe, server)) continue;
                 var session = Interlocked.Increment(ref generation);
                 // This decoder throws on invalid UTF-8, which ends the connection instead of
                 // passing on replaced characters.
