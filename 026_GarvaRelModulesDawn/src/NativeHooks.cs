@@ -69,7 +69,7 @@ namespace GarvaRel.Modules.Dawn {
             try {
                 var token = NativeIdentity.Token(__originalMethod);
                 // Host is taken once, from the first instance seen on the right thread.
-                if (token == 100668476 && Source.ThreadOK && World.Host == null) World.Host = __instance;
+                if (token == Source.HostToken && Source.ThreadOK && World.Host == null) World.Host = __instance;
                 __state = Source.Enter(token, __instance, __args);
             }
             catch (Exception e) { Plugin.Instance?.Fault(e); }
