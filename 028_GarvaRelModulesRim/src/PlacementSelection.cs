@@ -142,11 +142,11 @@ namespace GarvaRel.Modules.Rim
 			lock (effectGate)
 			{
 				var value = For(manager);
-				var case_ = Entry.Start(value);
+				var opened = Entry.Start(value);
 				// Set even when the state is missing or spoiled, so End still finds this entry as
 				// the open one.
-				open = case_;
-				entry = case_;
+				open = opened;
+				entry = opened;
 				if (value == null || !value.Valid) return;
 				if (value.Generation == long.MaxValue || value.Depth == int.MaxValue)
 				{
@@ -155,10 +155,10 @@ namespace GarvaRel.Modules.Rim
 					value.Valid = false;
 					return;
 				}
-				case_.Counted = true;
+				opened.Counted = true;
 				value.Generation = checked(value.Generation + 1);
 				value.Depth = checked(value.Depth + 1);
-				value.Top = case_;
+				value.Top = opened;
 			}
 		}
 		/// <summary>
