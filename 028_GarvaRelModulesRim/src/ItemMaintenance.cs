@@ -279,12 +279,12 @@ namespace GarvaRel.Modules.Rim
 
         public static MethodInfo GraphicsCallback
         {
-            get { return (MethodInfo)Resolve(unchecked((int)0x06002746)); }
+            get { return (MethodInfo)Resolve(0x06002746); }
         }
 
         public static MethodInfo ThoughtsCallback
         {
-            get { return (MethodInfo)Resolve(unchecked((int)0x0600D0FD)); }
+            get { return (MethodInfo)Resolve(0x0600D0FD); }
         }
 
         public static System.Collections.Generic.IEnumerable<MethodBase> Dependencies()
@@ -297,7 +297,7 @@ namespace GarvaRel.Modules.Rim
                 // This token's method is generic, so its closed instantiation over
                 // PawnTextureAtlasFrameSet is also yielded. Patches on both forms are then seen by
                 // Unpatched.
-                if (token == unchecked((int)0x06000722))
+                if (token == 0x06000722)
                     yield return ((MethodInfo)method).MakeGenericMethod(typeof(PawnTextureAtlasFrameSet));
             }
         }
@@ -359,7 +359,7 @@ namespace GarvaRel.Modules.Rim
         {
             var list = Value(item, "comps") as IList;
             if (list == null) return Value(item, "comps") == null;
-            var expected = (MethodInfo)Resolve(unchecked((int)0x06003C18));
+            var expected = (MethodInfo)Resolve(0x06003C18);
             foreach (var value in list)
             {
                 var comp = value as ThingComp;
