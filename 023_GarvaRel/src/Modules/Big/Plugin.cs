@@ -191,7 +191,7 @@ namespace GarvaRel.Modules.Big
                 && Field(typeof(UI.Smartphone.FullMenu), "myEmployees", typeof(UI.Smartphone.Apps.MyEmployees.MyEmployees), false) && Field(typeof(UI.Smartphone.Apps.MyEmployees.MyEmployees), "employeeScrollerController", typeof(UI.Smartphone.Apps.MyEmployees.EmployeeScrollerController), false))
                 ready.Add("employee-satisfaction-set");
             // Shared precondition for refuel, repair and both vehicle protections. The fuel patch
-            // itself at line 128 does not require it.
+            // itself does not require it.
             bool vehicleFrame = saveBase && Match(typeof(CarController).GetMethod("GetCurrentFuel", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public, null, Type.EmptyTypes, null), "FCFEA7C4089DD2BCC8AF4FE8192AF9242ED0AAFC8D980770B21DAFD05C25470D")
                 && Match(typeof(CarController).GetMethod("SetFuel", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public, null, new Type[] { typeof(float) }, null), "989B4F58BF72B4CA6C5FB75C6A99A055BB251C27836C851F4DA5D3A18DE15536")
                 && Match(typeof(CarController).GetMethod("GetCurrentCondition", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public, null, Type.EmptyTypes, null), "0BFE3D6C0B03BB0337C8B5591B1776F09CEEFF2EB939CB770B05BCC46047FA1A")
