@@ -73,7 +73,7 @@ namespace GarvaRel.SpaceStationAlpha {
     yield return ins;
     // Kinds 1 and 2 run after the original instruction, not before it.
     int kind=spec.Id==1090&&off==0x4742?1:(spec.Id==1090&&off==0x1C3?2:0);
-    if(kind!=0){ yield return new CodeInstruction(OpCodes.Ldc_I4,(int)kind); yield return new CodeInstruction(OpCodes.Call,typeof(Hooks).GetMethod("Mark",BindingFlags.Static|BindingFlags.NonPublic)); }
+    if(kind!=0){ yield return new CodeInstruction(OpCodes.Ldc_I4,kind); yield return new CodeInstruction(OpCodes.Call,typeof(Hooks).GetMethod("Mark",BindingFlags.Static|BindingFlags.NonPublic)); }
    }
    // Two reader opens plus two ReadLine calls give four for 1090; 757 and 759 each have one open
    // and one close. The check runs only once the output has been fully enumerated.
