@@ -362,10 +362,10 @@ sealed class InstructionVerification
         original = method; if (generator == null) throw new InvalidOperationException("Original generator absent.");
         // A public Target field marks the MonoMod generator shim; without it only a plain
         // DynamicMethod generator is accepted.
-        Type type = generator.GetType(); FieldInfo fields = type.GetField("Target", BindingFlags.Instance | BindingFlags.Public);
-        if (fields != null)
+        Type type = generator.GetType(); FieldInfo target = type.GetField("Target", BindingFlags.Instance | BindingFlags.Public);
+        if (target != null)
         {
-            object raw = fields.GetValue(generator); Type rt = raw == null ? null : raw.GetType();
+            object raw = target.GetValue(generator); Type rt = raw == null ? null : raw.GetType();
             if (rt == null || rt.FullName != "MonoMod.Utils.Cil.CecilILGenerator") throw new InvalidOperationException("Unsupported original generator shim.");
             Assembly mod = Library(rt, "MonoMod.Utils", "9D1495F147AC93C4F81F84538C1A326E8F8A6AEFC78D6289D798F3CE1162C5E9");
             Type proxy = mod.GetType("MonoMod.Utils.Cil.ILGeneratorShim", true);
@@ -385,8 +385,8 @@ sealed class InstructionVerification
             if ((implicitThis && method.IsStatic) || parameters.Count != real.Length + offset) throw new InvalidOperationException("Original generator arguments changed.");
             if (offset != 0)
             {
-                Type rreceiver = method.DeclaringType; if (rreceiver.IsValueType) rreceiver = rreceiver.MakeByRefType();
-                if (Resolve(Property(parameters[0], "ParameterType")) != rreceiver) throw new InvalidOperationException("Original generator receiver changed.");
+                Type receiver = method.DeclaringType; if (receiver.IsValueType) receiver = receiver.MakeByRefType();
+                if (Resolve(Property(parameters[0], "ParameterType")) != receiver) throw new InvalidOperationException("Original generator receiver changed.");
             }
             for (int i = 0; i < real.Length; i++) if (Resolve(Property(parameters[i + offset], "ParameterType")) != real[i].ParameterType) throw new InvalidOperationException("Original generator parameter type changed.");
             FieldInfo f = rt.GetField("_Variables", BindingFlags.Instance | BindingFlags.NonPublic);
@@ -410,9 +410,9 @@ sealed class InstructionVerification
             if (Convert.ToInt32(operand) != expectedIndex) throw new InvalidOperationException("Original variable correspondence changed.");
             return;
         }
-        LocalBuilder local = operand as LocalBuilder; MethodBody normal = original.GetMethodBody();
-        if (local == null || expectedIndex < 0 || expectedIndex >= normal.LocalVariables.Count) throw new InvalidOperationException("Original variable operand kind changed.");
-        LocalVariableInfo reference = normal.LocalVariables[expectedIndex]; int actualIndex = local.LocalIndex;
+        LocalBuilder local = operand as LocalBuilder; MethodBody originalBody = original.GetMethodBody();
+        if (local == null || expectedIndex < 0 || expectedIndex >= originalBody.LocalVariables.Count) throw new InvalidOperationException("Original variable operand kind changed.");
+        LocalVariableInfo reference = originalBody.LocalVariables[expectedIndex]; int actualIndex = local.LocalIndex;
         if (body != null)
         {
             // The Cecil local must be the one stored at its own index in the body, and its type,
