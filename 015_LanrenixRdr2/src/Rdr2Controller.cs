@@ -375,7 +375,7 @@ public sealed class Rdr2Controller : IDisposable {
     /// </summary>
     private Frame ReadObservation(out PlayMode result,out bool pauseMenu,out bool fullyLoaded){
         result=PlayMode.Unknown;pauseMenu=false;fullyLoaded=false;if(!insideTick||tickThread!=Thread.CurrentThread.ManagedThreadId||disposed||!startupVerified)return default (Frame);
-        pauseMenu=((object) native as IRdrPauseNative)?.PauseMenu()??false;
+        pauseMenu=(native as IRdrPauseNative)?.PauseMenu()??false;
         for(int y=0;y<6;y++)if(native.Online(y)){result=PlayMode.Online;return default(Frame);}
         if(native.LoadingActive()||native.LoadingVisible()||!native.FadedIn()){
             result=PlayMode.Loading;return default (Frame);}
