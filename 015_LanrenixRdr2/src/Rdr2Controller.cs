@@ -376,7 +376,7 @@ public sealed class Rdr2Controller : IDisposable {
     private Frame ReadObservation(out PlayMode result,out bool pauseMenu,out bool fullyLoaded){
         result=PlayMode.Unknown;pauseMenu=false;fullyLoaded=false;if(!insideTick||tickThread!=Thread.CurrentThread.ManagedThreadId||disposed||!startupVerified)return default (Frame);
         pauseMenu=(native as IRdrPauseNative)?.PauseMenu()??false;
-        for(int y=0;y<6;y++)if(native.Online(y)){result=PlayMode.Online;return default(Frame);}
+        for(int flag=0;flag<6;flag++)if(native.Online(flag)){result=PlayMode.Online;return default(Frame);}
         if(native.LoadingActive()||native.LoadingVisible()||!native.FadedIn()){
             result=PlayMode.Loading;return default (Frame);}
         int player=native.Player();int ped=native.PlayerPed();
@@ -438,10 +438,10 @@ public sealed class Rdr2Controller : IDisposable {
     /// committing and again after native writes.
     /// </summary>
     private void DemandFrame(Frame initial,int serial){
-        Frame frame=ReadFrame(out PlayMode now);
+        Frame frame=ReadFrame(out PlayMode current);
         if(serial != revocation || !MatchesObserved(frame) || frame.Player != initial.Player ||
            frame.Ped != initial.Ped || frame.Timer < initial.Timer) {
-            mode=now;Retire();throw new IOException("Spielkontext geändert. Neu verbinden; Aktion wird nicht wiederholt.");
+            mode=current;Retire();throw new IOException("Spielkontext geändert. Neu verbinden; Aktion wird nicht wiederholt.");
         }
     }
     /// <summary>
