@@ -77,7 +77,7 @@ public sealed class DirtyReload{
    // A weapon or type change needs a new baseline. A count change alone only skips this sweep.
    if(!first.Same(read)){if(!first.SameSource(read)){wanted.Phase="source_changed";Wait(wanted,"Handwaffe/Typ gewechselt; neue Baseline nötig.");}else{wanted.Phase="count_changed";Publish(wanted,"waiting","Clipwert im Sweep geändert; diesmal kein Aufruf.",false);}return State;}
    // When there is a reserve, a third read must match before anything is changed.
-   if(read.HasReserve){wanted.Phase="reserve_terminal_target";InstantReload.Hand frontloader=reader.Read(ped);ctx.DemandOwnStory();if(!Current(wanted))return State;if(!ctx.PureCurrent){Terminal(wanted,"scope_ended","Aktuelle Freigabe beendet.");return State;}if(!read.Same(frontloader)){Wait(wanted,"Waffen-/Vorratsquelle nach Spielerprüfung geändert; wartet.");return State;}read=frontloader;}
+   if(read.HasReserve){wanted.Phase="reserve_terminal_target";InstantReload.Hand third=reader.Read(ped);ctx.DemandOwnStory();if(!Current(wanted))return State;if(!ctx.PureCurrent){Terminal(wanted,"scope_ended","Aktuelle Freigabe beendet.");return State;}if(!read.Same(third)){Wait(wanted,"Waffen-/Vorratsquelle nach Spielerprüfung geändert; wartet.");return State;}read=third;}
    // The first stable reading of a weapon only sets the baseline. Nothing is refilled.
    if(!wanted.Baseline.HasValue||!wanted.Baseline.Value.SameSource(read)){wanted.Phase="baseline";wanted.Baseline=read;wanted.Confirmed=false;Publish(wanted,"waiting","Frische Baseline; wartet auf neuen Clipabfall.",false);return State;}
    bool needsReserve=read.HasReserve&&read.Total<read.Maximum;
