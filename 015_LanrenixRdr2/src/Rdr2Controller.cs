@@ -345,8 +345,7 @@ public sealed class Rdr2Controller : IDisposable {
             // After any suspension the bridge must accept readiness for its current epoch before
             // requests are pumped again.
             if(suspended) {
-                long epoch=bridge.AdmissionEpoch;
-                if(!bridge.TryMarkReady(epoch))return;
+                if(!bridge.TryMarkReady(bridge.AdmissionEpoch))return;
                 suspended=false;
             }
             // Requests execute synchronously inside this pump, which is why Execute requires
