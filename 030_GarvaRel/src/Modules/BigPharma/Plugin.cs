@@ -473,7 +473,7 @@ namespace GarvaRel.Modules.BigPharma
                 long target = (long)lease.spec.GetAdjustedDuration() * ResearchProgress.GetPrecision();
                 // The tick may never go backwards, so loading an earlier state fails. Progress
                 // must stay in [0, target), and target must still equal the captured value.
-                if (target != lease.target || target <= 0 || target > 10000000 || lease.progress.progress < 0 || lease.progress.progress >= target || backbone.tickManager.tickNumber < lease.lastTick) { return false; }
+                if (target != lease.target || target <= 0 || target > BigPharmaRules.MaximumResearchTarget || lease.progress.progress < 0 || lease.progress.progress >= target || backbone.tickManager.tickNumber < lease.lastTick) { return false; }
                 // lastTick records the highest tick seen, so the next check can detect a rollback.
                 lease.lastTick = backbone.tickManager.tickNumber;
                 return true;
@@ -512,8 +512,8 @@ namespace GarvaRel.Modules.BigPharma
                 FastSessionStamp lease = freeUpgrades;
                 // Points must be in 0..1000000 and both progress values must be finite.
                 if (lease == null || game == null || player == null || backbone == null || backbone.tickManager == null || player.research == null || game.playerResearch != player.research ||
-                    player.researchUpgrades == null || player.explorationUpgrades == null || player.researchUpgrades.availableUpgradePoints < 0 || player.researchUpgrades.availableUpgradePoints > 1000000 ||
-                    player.explorationUpgrades.availableUpgradePoints < 0 || player.explorationUpgrades.availableUpgradePoints > 1000000 || double.IsNaN(player.researchUpgrades.progress) ||
+                    player.researchUpgrades == null || player.explorationUpgrades == null || player.researchUpgrades.availableUpgradePoints < 0 || player.researchUpgrades.availableUpgradePoints > BigPharmaRules.MaximumPoints ||
+                    player.explorationUpgrades.availableUpgradePoints < 0 || player.explorationUpgrades.availableUpgradePoints > BigPharmaRules.MaximumPoints || double.IsNaN(player.researchUpgrades.progress) ||
                     double.IsInfinity(player.researchUpgrades.progress) || double.IsNaN(player.explorationUpgrades.progress) || double.IsInfinity(player.explorationUpgrades.progress) ||
                     backbone.tickManager.tickNumber < lease.lastTick) { return false; }
                 lease.lastTick = backbone.tickManager.tickNumber;
@@ -655,7 +655,7 @@ namespace GarvaRel.Modules.BigPharma
             ResearchProgress progress = chosen.researchProgress;
             long target = (long)chosen.spec.GetAdjustedDuration() * ResearchProgress.GetPrecision();
             // The native per-tick gain must be positive before it is boosted.
-            if (target <= 0 || target > 10000000 || progress.progress >= target || ResearchBox.GetProgressPerTick("player") <= 0)
+            if (target <= 0 || target > BigPharmaRules.MaximumResearchTarget || progress.progress >= target || ResearchBox.GetProgressPerTick("player") <= 0)
             { throw new InvalidOperationException("Forschungsfortschritt liegt außerhalb der geprüften Grenze."); }
             FileInfo info = FindOneLanrenixSave();
             if (info == null) { throw new InvalidOperationException("Der bestätigte Lanrenix-Testspielstand fehlt."); }
@@ -830,7 +830,7 @@ namespace GarvaRel.Modules.BigPharma
                 if (__0 != points) { p.FailLease(); return; }
                 // While the projection is owned, the displayed count becomes 100. The stored
                 // points stay unchanged.
-                if (BigPharmaRules.ProjectPointDisplay(true, true, true, true, points)) { __0 = 100; } else { p.FailLease(); }
+                if (BigPharmaRules.ProjectPointDisplay(true, true, true, true, points)) { __0 = BigPharmaRules.VisualPointArgument; } else { p.FailLease(); }
             } catch { p.FailLease(); }
         }
         private static void BeginAccumulatorUpdate(ref Plugin __state)
@@ -929,7 +929,7 @@ namespace GarvaRel.Modules.BigPharma
             // set lastCommand first.
             OfflinePolicy.Demand(FreshActionMode());
             lastCommand = clock.ElapsedMilliseconds;
-            if (request.Id == "money10k" || request.Id == "money500k") { return AddMoney(request.Id == "money10k" ? 10000 : 500000); }
+            if (request.Id == "money10k" || request.Id == "money500k") { return AddMoney(request.Id == "money10k" ? BigPharmaRules.SmallMoneyStep : BigPharmaRules.LargeMoneyStep); }
             return AddPoint(request.Id == "research-point1");
         }
 
