@@ -935,14 +935,14 @@ namespace GarvaRel.Modules.BigPharma
 
         private Reply AddMoney(int step)
         {
-            // Despite its name, this value is the expected amount after adding. It is checked
-            // against all three money copies and returned as Result.
-            int before = BigPharmaRules.AddedMoney(player.money, step);
+            // The expected amount after adding is checked against all three money copies and
+            // returned as Result.
+            int expected = BigPharmaRules.AddedMoney(player.money, step);
             money.AddMoneyGUI(step);
-            if (player.money != before || game.money != before || money.money != before) { throw new InvalidOperationException("Native Geld-Rücklesung ist unbestätigt."); }
+            if (player.money != expected || game.money != expected || money.money != expected) { throw new InvalidOperationException("Native Geld-Rücklesung ist unbestätigt."); }
             // checked makes an overflowing delta throw before it is stored.
             ownMoneyDelta = checked(ownMoneyDelta + step);
-            Reply reply = Snapshot(); reply.Result = before; return reply;
+            Reply reply = Snapshot(); reply.Result = expected; return reply;
         }
         private Reply AddPoint(bool research)
         {
