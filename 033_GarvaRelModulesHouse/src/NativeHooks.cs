@@ -200,7 +200,7 @@ namespace GarvaRel.Modules.House
                     __exception
                 );
                 // Pump runs only for this one target, and only after Leave has recorded the exit.
-                if (__state?.Token == 100805720)
+                if (__state?.Token == Source.PumpToken)
                     Plugin.Instance?.Pump(__state);
             }
             catch (Exception ex)
