@@ -80,7 +80,7 @@ namespace GarvaRel.Modules.House
                     info.ReturnType != typeof(void);
                 // Slot order must match the buckets in Clean: prefix, postfix, transpiler,
                 // finalizer, IL manipulator. The null slot means no IL manipulator is allowed.
-                MethodBase[] marker = new MethodBase[]
+                MethodBase[] allowed = new MethodBase[]
                 {
                     Hook("Prefix"),
                     Hook(result ? "ResultPostfix" : "VoidPostfix"),
@@ -91,18 +91,18 @@ namespace GarvaRel.Modules.House
 
                 // With own false, every bucket must be empty, so any patch from another owner, or
                 // an earlier one from this owner, rejects the target.
-                if (!Clean(target, marker, false))
+                if (!Clean(target, allowed, false))
                     throw new InvalidOperationException(
                         "Foreign native target patch."
                     );
-                Plan.Add(target, marker);
+                Plan.Add(target, allowed);
 
                 h.Patch(
                     target,
-                    prefix: new HarmonyMethod(marker[0] as MethodInfo),
-                    postfix: new HarmonyMethod(marker[1] as MethodInfo),
-                    transpiler: new HarmonyMethod(marker[2] as MethodInfo),
-                    finalizer: new HarmonyMethod(marker[3] as MethodInfo)
+                    prefix: new HarmonyMethod(allowed[0] as MethodInfo),
+                    postfix: new HarmonyMethod(allowed[1] as MethodInfo),
+                    transpiler: new HarmonyMethod(allowed[2] as MethodInfo),
+                    finalizer: new HarmonyMethod(allowed[3] as MethodInfo)
                 );
             }
         }
@@ -443,11 +443,11 @@ namespace GarvaRel.Modules.House
             {
                 var instruction = source[k];
                 int offset = offsets[k];
-                bool result = instruction.opcode == OpCodes.Ret;
+                bool ret = instruction.opcode == OpCodes.Ret;
                 // A mark happens before every ret and before two chosen code points. The ret flag
                 // tells Source which case it is.
                 bool mark =
-                    (result ||
+                    (ret ||
                         (token == 100863052 && offset == 13) ||
                         (token == 100806083 && offset == 1306));
                 bool store =
@@ -480,7 +480,7 @@ namespace GarvaRel.Modules.House
                     if (mark)
                     {
                         yield return new CodeInstruction(
-                            result ? OpCodes.Ldc_I4_1 : OpCodes.Ldc_I4_0
+                            ret ? OpCodes.Ldc_I4_1 : OpCodes.Ldc_I4_0
                         );
                         yield return new CodeInstruction(
                             OpCodes.Call,
