@@ -14,7 +14,7 @@ namespace GarvaRel.SeriesMakers;
 /// run closes and Ready rechecks it.
 /// </summary>
 static class Lifecycle {
- internal static World Proof; private static World marker;
+ internal static World Proof; private static World candidate;
  private static long intent; private static int busy; private static Scope activeIntent;
  [ThreadStatic] internal static Scope Executing;
  internal static bool Idle=>busy==0 && Proof!=null;
@@ -27,7 +27,7 @@ static class Lifecycle {
  /// Proof is always cleared. Invalidating bumps intent, so every open scope holding the older
  /// Intent can no longer close as a success.
  /// </summary>
- internal static void Retire(bool invalidate){ lock(Plugin.EffectGate){ Proof=null; if(invalidate){intent++;marker=null; if(activeIntent!=null)activeIntent.Failed=true; activeIntent=null;} if(Plugin.Bridge!=null)Plugin.Bridge.SuspendUntilReady(null);}}
+ internal static void Retire(bool invalidate){ lock(Plugin.EffectGate){ Proof=null; if(invalidate){intent++;candidate=null; if(activeIntent!=null)activeIntent.Failed=true; activeIntent=null;} if(Plugin.Bridge!=null)Plugin.Bridge.SuspendUntilReady(null);}}
  /// <summary>
  /// Keeps the pending intent only when called from inside the active new or load run on its own
  /// manager or the GameData instance; any other call invalidates.
@@ -47,17 +47,17 @@ static class Lifecycle {
  internal static void Close(Scope s,bool normal){ if(s==null)return; lock(Plugin.EffectGate){ if(s.Closed)return; s.Closed=true; busy--; if(s.Kind=="save")return; if(!normal||s.Failed||s.Intent!=intent||s!=activeIntent){if(s==activeIntent)activeIntent=null;return;}
    // A load also needs the recorded header, progress finished without error, and that header still
    // current. A new run needs Success from its postfix.
-   var w=World.Take(false); if(w==null||w.Manager!=s.Manager)return; if(s.Kind=="load"){var p=Raw.Get(s.Iterator,"<progress>__0") as AsyncProgress; if(!s.Loaded||p==null||(bool)Raw.Get(p,"<HasError>k__BackingField")||!(bool)Raw.Get(p,"<IsFinished>k__BackingField")||!ReferenceEquals(Raw.Get(w.Saves,"<Current>k__BackingField"),s.Header))return;} else if(!s.Success)return; marker=w;s.Candidate=w;activeIntent=null;
+   var w=World.Take(false); if(w==null||w.Manager!=s.Manager)return; if(s.Kind=="load"){var p=Raw.Get(s.Iterator,"<progress>__0") as AsyncProgress; if(!s.Loaded||p==null||(bool)Raw.Get(p,"<HasError>k__BackingField")||!(bool)Raw.Get(p,"<IsFinished>k__BackingField")||!ReferenceEquals(Raw.Get(w.Saves,"<Current>k__BackingField"),s.Header))return;} else if(!s.Success)return; candidate=w;s.Candidate=w;activeIntent=null;
  }}
  /// <summary>
  /// A null iterator is closed as failed at once, because no trampoline will ever close it.
  /// </summary>
  internal static IEnumerator Wrap(IEnumerator original,Scope s){ if(original==null){s.Failed=true;Close(s,false);return null;} int mt=s.Kind=="load"?100668522:100668528; if(original.GetType()!=NativeContract.Method(mt).DeclaringType)s.Failed=true; s.Iterator=original; return new Trampoline(original,s); }
  /// <summary>
- /// Bridge, marker, epoch and busy are read again after World.Take and the checks, and Proof is set
+ /// Bridge, candidate, epoch and busy are read again after World.Take and the checks, and Proof is set
  /// only if none of them changed. A failed TryMarkReady reverts Proof to null.
  /// </summary>
- internal static void Ready(){ lock(Plugin.EffectGate){ var b=Plugin.Bridge;var w=marker; if(busy!=0||w==null||b==null)return; var epoch=b.AdmissionEpoch; var current=World.Take(true); if(current==null||!current.Same(w)||!w.Roots.Current()||!NativeContract.Intact())return; if(!ReferenceEquals(b,Plugin.Bridge)||!ReferenceEquals(w,marker)||epoch!=b.AdmissionEpoch||busy!=0)return; Proof=current; if(!b.AdmissionReady && !b.TryMarkReady(epoch))Proof=null;}}
+ internal static void Ready(){ lock(Plugin.EffectGate){ var b=Plugin.Bridge;var w=candidate; if(busy!=0||w==null||b==null)return; var epoch=b.AdmissionEpoch; var current=World.Take(true); if(current==null||!current.Same(w)||!w.Roots.Current()||!NativeContract.Intact())return; if(!ReferenceEquals(b,Plugin.Bridge)||!ReferenceEquals(w,candidate)||epoch!=b.AdmissionEpoch||busy!=0)return; Proof=current; if(!b.AdmissionReady && !b.TryMarkReady(epoch))Proof=null;}}
  private sealed class Trampoline:IEnumerator,IDisposable { private readonly IEnumerator original;private readonly Scope scope;private bool moving,done; internal Trampoline(IEnumerator o,Scope s){original=o;scope=s;}
    /// <summary>
    /// Executing points at this scope only during the step, so hooks hit inside it see the run; the
