@@ -52,7 +52,7 @@ static class Lifecycle {
  /// <summary>
  /// A null iterator is closed as failed at once, because no trampoline will ever close it.
  /// </summary>
- internal static IEnumerator Wrap(IEnumerator original,Scope s){ if(original==null){s.Failed=true;Close(s,false);return null;} int mt=s.Kind=="load"?100668522:100668528; if(original.GetType()!=NativeContract.Method(mt).DeclaringType)s.Failed=true; s.Iterator=original; return new Trampoline(original,s); }
+ internal static IEnumerator Wrap(IEnumerator original,Scope s){ if(original==null){s.Failed=true;Close(s,false);return null;} int token=s.Kind=="load"?100668522:100668528; if(original.GetType()!=NativeContract.Method(token).DeclaringType)s.Failed=true; s.Iterator=original; return new Trampoline(original,s); }
  /// <summary>
  /// Bridge, candidate, epoch and busy are read again after World.Take and the checks, and Proof is set
  /// only if none of them changed. A failed TryMarkReady reverts Proof to null.
