@@ -128,10 +128,10 @@ internal static class NativeHooks {
                 instruction.opcode = OpCodes.Call;
                 instruction.operand = AccessTools.Method(typeof(Effects), "StoreDirection");
             }
-            bool movement = expected.Rid == 1990 || expected.Rid == 2357 || expected.Rid == 2363 || expected.Rid == 1219 ||
+            bool bindsFields = expected.Rid == 1990 || expected.Rid == 2357 || expected.Rid == 2363 || expected.Rid == 1219 ||
                 expected.Rid == 2476 || expected.Rid == 2356 || expected.Rid == 1974 ||
                 expected.Rid == 586;
-            if (movement && field != null && (field.FieldType == typeof(float) || field.FieldType == typeof(int)) &&
+            if (bindsFields && field != null && (field.FieldType == typeof(float) || field.FieldType == typeof(int)) &&
                 (instruction.opcode == OpCodes.Ldfld || instruction.opcode == OpCodes.Stfld)) {
                 int key = Effects.Bind(field, expected.Rid, offset);
                 CodeInstruction index = new CodeInstruction(OpCodes.Ldc_I4, key);
