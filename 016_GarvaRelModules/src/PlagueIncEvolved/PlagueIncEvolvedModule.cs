@@ -30,9 +30,9 @@ int dna=before.Dna;int total=before.Total;int replays=before.ReplayCount;int tur
 // needed at least 1.
 int gain=before.Gain;float multiplier=before.Multiplier;float product=Math.Max(1f,(7f+before.Gain)*before.Multiplier);
 // Independent guard against an invalid native budget/overflow.
-if(float.IsNaN(before.Multiplier)||float.IsInfinity(before.Multiplier)||before.Multiplier<=0||float.IsNaN(product)||float.IsInfinity(product)||product>=2147483647f||before.Dna<0||before.Total<0)throw new InvalidOperationException("Native DNA budget invalid.");
+if(float.IsNaN(before.Multiplier)||float.IsInfinity(before.Multiplier)||before.Multiplier<=0||float.IsNaN(product)||float.IsInfinity(product)||product>=int.MaxValue||before.Dna<0||before.Total<0)throw new InvalidOperationException("Native DNA budget invalid.");
 // Ensures that dna+needed and total+needed both still fit in an int.
-long needed=(long)Math.Ceiling(product);if(before.Dna>2147483647L-needed||before.Total>2147483647L-needed)throw new InvalidOperationException("Native DNA budget overflow.");
+long needed=(long)Math.Ceiling(product);if(before.Dna>int.MaxValue-needed||before.Total>int.MaxValue-needed)throw new InvalidOperationException("Native DNA budget overflow.");
 // State is read again just before the click, and any drift aborts.
 DnaSource exact=Fresh();if(exact.Dna!=dna||exact.Total!=total||exact.Gain!=gain||exact.Multiplier!=multiplier||exact.Turn!=turn||exact.EventTurn!=eventTurn||exact.ReplayCount!=replays)throw new InvalidOperationException("Native values changed before click.");
 icon=null;foreach(DnaIcon entry in exact.Entries){if(entry!=null&&entry.Icon==owned.Icon){if(icon!=null)throw new InvalidOperationException("Ambiguous last icon.");icon=entry;}}
