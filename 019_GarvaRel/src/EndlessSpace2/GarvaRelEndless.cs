@@ -101,7 +101,7 @@ namespace GarvaRel.EndlessSpace2
                     // The injected call takes over the original instruction's labels and exception
                     // blocks. Branches into this instruction then run the witness first, and
                     // try/catch boundaries still start at the same place.
-                    CodeInstruction actualOperation = new CodeInstruction(OpCodes.Ldc_I4, binding.Id); actualOperation.labels.AddRange(instruction.labels); instruction.labels.Clear(); actualOperation.blocks.AddRange(instruction.blocks); instruction.blocks.Clear(); yield return actualOperation;
+                    CodeInstruction first = new CodeInstruction(OpCodes.Ldc_I4, binding.Id); first.labels.AddRange(instruction.labels); instruction.labels.Clear(); first.blocks.AddRange(instruction.blocks); instruction.blocks.Clear(); yield return first;
                     yield return new CodeInstruction(OpCodes.Ldc_I4, offset); yield return new CodeInstruction(OpCodes.Ldarg_0); yield return new CodeInstruction(OpCodes.Call, method);
                 }
                 yield return instruction;
