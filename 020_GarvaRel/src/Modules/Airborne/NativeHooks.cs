@@ -93,7 +93,7 @@ namespace GarvaRel.Modules.Airborne {
    // The stack goes [x, arg] to [x, x, arg], and after the hook, reloading arg rebuilds [x, arg]
    // for the original call.
    var clear=research&&token==100670552&&off==49;var reward=research&&token==100667712&&off==21;if(clear||reward){var method=(MethodInfo)c.operand;var value=generator.DeclareLocal(method.GetParameters()[0].ParameterType);var first=new CodeInstruction(OpCodes.Stloc,value);Labels(c,first);yield return first;yield return new CodeInstruction(OpCodes.Dup);yield return new CodeInstruction(OpCodes.Ldloc,value);if(reward)yield return new CodeInstruction(OpCodes.Ldarg_0);yield return new CodeInstruction(OpCodes.Call,Hook(clear?"ResearchClear":"ResearchReward"));yield return new CodeInstruction(OpCodes.Ldloc,value);}
-   if(store){var value=new CodeInstruction(OpCodes.Ldc_I4,token);Labels(c,value);yield return value;yield return new CodeInstruction(OpCodes.Ldarg_0);yield return new CodeInstruction(OpCodes.Ldarg_1);yield return new CodeInstruction(OpCodes.Box,__originalMethod.GetParameters()[0].ParameterType);yield return new CodeInstruction(OpCodes.Call,Hook("ResearchBeforeStore"));}
+   if(store){var first=new CodeInstruction(OpCodes.Ldc_I4,token);Labels(c,first);yield return first;yield return new CodeInstruction(OpCodes.Ldarg_0);yield return new CodeInstruction(OpCodes.Ldarg_1);yield return new CodeInstruction(OpCodes.Box,__originalMethod.GetParameters()[0].ParameterType);yield return new CodeInstruction(OpCodes.Call,Hook("ResearchBeforeStore"));}
    // Placed before the ret, since nothing after a ret runs.
    if(research&&ret)yield return new CodeInstruction(OpCodes.Call,Hook("ResearchBoundary"));
    yield return c;
