@@ -307,9 +307,9 @@ internal static class Source {
                     var dict=Raw.Get(f.Owner,"dumpResourcesUis") as System.Collections.IDictionary;
                     var list=Raw.List(w.Library);
                     if(dict!=null && list!=null) {
-                        var idict=new IDictionaryResource{Dictionary=dict,Collection=list,Panel=f.Owner};
-                        foreach(object resource in list) if(dict.Contains(resource)) idict.Members.Add(resource);
-                        w.Resources=idict;
+                        var resources=new IDictionaryResource{Dictionary=dict,Collection=list,Panel=f.Owner};
+                        foreach(object resource in list) if(dict.Contains(resource)) resources.Members.Add(resource);
+                        w.Resources=resources;
                     }
                 } break;
             }
