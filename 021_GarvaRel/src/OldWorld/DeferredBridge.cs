@@ -83,23 +83,23 @@ namespace GarvaRel.OldWorld
                                 // while its packet buffer is retired; concurrent
                                 // ReadByte/PeekByte then reaches native
                                 // PtrToStructure and .NET 2.0 throws SEHException.
-                                var nextByte = new StringBuilder();
+                                var line = new StringBuilder();
                                 int next;
                                 // One request per newline-terminated line of at most 4096
                                 // characters. A longer line throws and ends the connection.
                                 while ((next = reader.Read()) >= 0 && next != '\n')
                                 {
-                                    if (nextByte.Length >= 4096)
+                                    if (line.Length >= 4096)
                                         throw new IOException("Request too large");
-                                    nextByte.Append((char)next);
+                                    line.Append((char)next);
                                 }
                                 if (next < 0) break;
                                 Request r;
-                                using (var jtr = new JsonTextReader(new StringReader(nextByte.ToString())))
+                                using (var json = new JsonTextReader(new StringReader(line.ToString())))
                                 {
-                                    r = serializer.Deserialize<Request>(jtr);
+                                    r = serializer.Deserialize<Request>(json);
                                     // Anything after the first JSON value rejects the whole line.
-                                    if (jtr.Read()) throw new IOException("Trailing request");
+                                    if (json.Read()) throw new IOException("Trailing request");
                                 }
                                 if (r == null) throw new IOException("Empty request");
                                 // After a session change, authentication survives only if the
