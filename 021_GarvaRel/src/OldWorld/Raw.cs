@@ -166,7 +166,7 @@ namespace GarvaRel.OldWorld {
             else if(scope.Id==3082&&Has(scope.Parent,12195)&&HasInit(scope.Parent)){factory=12202;expected=-2;}
             else{Birth startBirth;if(scope.Id==12208&&births.TryGetValue(scope.Instance,out startBirth)&&startBirth.Factory==3082&&Pure(startBirth.Wave)&&ReferenceEquals(startBirth.Wave,scope.Wave)&&Has(scope.Parent,12195))factory=12202;}
             if(factory==0)return;if(state(result)!=expected){Retire();return;}
-            object result2=owner(result);if(result2==null){Retire();return;}
+            object resultOwner=owner(result);if(resultOwner==null){Retire();return;}
             Birth existing;
             // A second registration is accepted only when 12208 returns an object from 3082 in the
             // same wave while it still holds -2. That moves its State from -2 to 0. Any other
@@ -175,7 +175,7 @@ namespace GarvaRel.OldWorld {
             // Factory stores the creating scope's id and Expected stores the scope id allowed to
             // advance the object. Example: an object made under 3082 gets Factory 3082, Expected
             // 12202, State -2.
-            births.Add(result,new Birth(scope.Wave,scope.Id,factory,result2,expected));if(factory==14165)scope.Wave.Loading=result2;if(factory==16788)scope.Wave.Listener=result2;
+            births.Add(result,new Birth(scope.Wave,scope.Id,factory,resultOwner,expected));if(factory==14165)scope.Wave.Loading=resultOwner;if(factory==16788)scope.Wave.Listener=resultOwner;
         }
         /// <summary>
         /// Leaving any scope other than the head means scopes closed out of order, so the wave is
