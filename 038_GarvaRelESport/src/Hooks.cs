@@ -259,12 +259,12 @@ namespace GarvaRel.ESport
             int token = __originalMethod.MetadataToken;
             // Records whether the previous instruction was a prefix, so that no step lands between
             // a prefix and its instruction.
-            bool sourceMacro = false;
+            bool afterPrefix = false;
             for (int i = 0; i < codes.Count; i++)
             {
                 CodeInstruction code = codes[i];
-                bool macro = code.opcode.OpCodeType == OpCodeType.Prefix;
-                if (!sourceMacro && (macro || code.opcode == OpCodes.Call || code.opcode == OpCodes.Callvirt || code.opcode == OpCodes.Stfld || code.opcode == OpCodes.Stsfld))
+                bool isPrefix = code.opcode.OpCodeType == OpCodeType.Prefix;
+                if (!afterPrefix && (isPrefix || code.opcode == OpCodes.Call || code.opcode == OpCodes.Callvirt || code.opcode == OpCodes.Stfld || code.opcode == OpCodes.Stsfld))
                 {
                     CodeInstruction step = new CodeInstruction(OpCodes.Call, typeof(Plugin).GetMethod("EffectStep", BindingFlags.NonPublic | BindingFlags.Static));
                     step.labels.AddRange(code.labels); code.labels.Clear(); MoveBegins(code, step); yield return step;
@@ -280,7 +280,7 @@ namespace GarvaRel.ESport
                 if ((token == 100663637 && offsets[i] == 2) || (token == 100663879 && offsets[i] == 7)) { yield return new CodeInstruction(token == 100663637 ? OpCodes.Ldc_I4_1 : OpCodes.Ldc_I4_0); yield return new CodeInstruction(OpCodes.Call, typeof(Plugin).GetMethod("EffectWritten", BindingFlags.NonPublic | BindingFlags.Static)); }
                 if ((token == 100663880 || token == 100663882) && offsets[i] == 7 || token == 100663881 && (offsets[i] == 26 || offsets[i] == 38))
                     yield return new CodeInstruction(OpCodes.Call, typeof(Progress).GetMethod("Written", BindingFlags.NonPublic | BindingFlags.Static));
-                sourceMacro = macro;
+                afterPrefix = isPrefix;
             }
         }
         private static void Patch(Harmony h, int t, string pre, string post, string trans, string fault)
