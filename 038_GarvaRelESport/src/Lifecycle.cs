@@ -417,10 +417,10 @@ namespace GarvaRel.ESport
                     break;
                 case 0x060003CA:
                     if (!s.Marks.Contains(10)) { Retire(); return; }
-                    var iteratorField = Parent(0x06000CF4);
+                    var iteratorScope = Parent(0x06000CF4);
                     // A missing iterator parent is accepted without a mark.
-                    if (iteratorField == null) break;
-                    iteratorField.Marks.Add(-3);
+                    if (iteratorScope == null) break;
+                    iteratorScope.Marks.Add(-3);
                     break;
                 case 0x06000CF4:
                     if (s.Phase == 0)
