@@ -59,15 +59,15 @@ namespace GarvaRel.Weedcraft
         {
             // Unpatched methods pass only if nothing was approved for them. IL manipulators are
             // never accepted.
-            var i = Harmony.GetPatchInfo(method); Allowed.TryGetValue(method, out var legacy); if (i == null) return legacy == null; if (i.ILManipulators.Count != 0) return false;
+            var i = Harmony.GetPatchInfo(method); Allowed.TryGetValue(method, out var allowed); if (i == null) return allowed == null; if (i.ILManipulators.Count != 0) return false;
             // Each Allowed slot (0 prefix, 1 postfix, 2 transpiler, 3 finalizer) permits exactly
             // one patch when set and none when null, so a missing approved patch fails as well as
             // an extra one.
-            if (legacy != null && (i.Prefixes.Count != (legacy[0] == null ? 0 : 1) || i.Postfixes.Count != (legacy[1] == null ? 0 : 1) || i.Transpilers.Count != (legacy[2] == null ? 0 : 1) || i.Finalizers.Count != (legacy[3] == null ? 0 : 1))) return false;
-            foreach (var p in i.Prefixes) if (!Own(p, legacy, 0)) return false;
-            foreach (var p in i.Postfixes) if (!Own(p, legacy, 1)) return false;
-            foreach (var p in i.Transpilers) if (!Own(p, legacy, 2)) return false;
-            foreach (var p in i.Finalizers) if (!Own(p, legacy, 3)) return false;
+            if (allowed != null && (i.Prefixes.Count != (allowed[0] == null ? 0 : 1) || i.Postfixes.Count != (allowed[1] == null ? 0 : 1) || i.Transpilers.Count != (allowed[2] == null ? 0 : 1) || i.Finalizers.Count != (allowed[3] == null ? 0 : 1))) return false;
+            foreach (var p in i.Prefixes) if (!Own(p, allowed, 0)) return false;
+            foreach (var p in i.Postfixes) if (!Own(p, allowed, 1)) return false;
+            foreach (var p in i.Transpilers) if (!Own(p, allowed, 2)) return false;
+            foreach (var p in i.Finalizers) if (!Own(p, allowed, 3)) return false;
             return true;
         }
         /// <summary>
