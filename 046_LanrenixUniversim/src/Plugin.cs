@@ -51,7 +51,7 @@ namespace Lanrenix.Universim {
 		/// <summary>
 		/// Faith is reported only while the world still passes Current.
 		/// </summary>
-		internal static Reply Snapshot(){Reply reply=new Reply{Version="0.1.1",Capabilities=Installed?Effects.Ids:new string[0],Active=Installed?Effects.Active():new string[0]};OwnerProof owner=Lifecycle.World;if(owner!=null&&owner.Current())reply.Values[Effects.Ids[0]]=Raw.Float(owner.Faith,67115319);return reply;}
+		internal static Reply Snapshot(){Reply reply=new Reply{Version="0.1.1",Capabilities=Installed?Effects.Ids:new string[0],Active=Installed?Effects.Active():new string[0]};OwnerProof owner=Lifecycle.World;if(owner!=null&&owner.Current())reply.Values[Effects.Ids[0]]=Raw.Float(owner.Faith,Effects.FaithValue);return reply;}
 		void OnDestroy(){Installed=false;Lifecycle.Retire(true);Bridge?.Dispose();Bridge=null;Stop();try{harmony?.UnpatchSelf();}catch{}}
 	}
 }
