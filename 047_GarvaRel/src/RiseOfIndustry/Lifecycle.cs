@@ -119,9 +119,9 @@ internal Scope Enter(int kind, object instance, object[] args) {
             if (kind == 10 || kind == 11) Retire(false);
             if (kind == 12) {
                 // Execution is non-null here because a non-null intent could only come from it.
-                bool failure = scope.Intent != null && ReferenceEquals(scope.Intent, CurrentIntent) && !scope.Intent.Invalid &&
+                bool expected = scope.Intent != null && ReferenceEquals(scope.Intent, CurrentIntent) && !scope.Intent.Invalid &&
                     (Execution.Kind == 2 || Execution.Kind == 3);
-                Retire(!failure);
+                Retire(!expected);
             }
             if (kind == 13) Retire(true);
         }
