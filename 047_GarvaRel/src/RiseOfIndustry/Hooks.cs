@@ -141,16 +141,16 @@ internal static IEnumerable<CodeInstruction> Transform(IEnumerable<CodeInstructi
     // call. Example: two queue calls and one callback throw here, so the method is not patched
     // with a worker that is counted but never queued.
     if (kind == 11 && (newWorkers != 1 || queued != 1)) throw new InvalidOperationException("Save queue anchor mismatch");
-    CodeInstruction loadFault = new CodeInstruction(OpCodes.Ldloc, scope);
-    loadFault.blocks.Add(new ExceptionBlock(ExceptionBlockType.BeginFinallyBlock, null));
-    result.Add(loadFault);
+    CodeInstruction beginFinally = new CodeInstruction(OpCodes.Ldloc, scope);
+    beginFinally.blocks.Add(new ExceptionBlock(ExceptionBlockType.BeginFinallyBlock, null));
+    result.Add(beginFinally);
     result.Add(new CodeInstruction(OpCodes.Ldloc, success));
     result.Add(new CodeInstruction(OpCodes.Call, typeof(HookRuntime).GetMethod("End", AnyMember)));
     // This nop closes the exception region, so the finish label lies outside it, as a leave target
     // must.
-    CodeInstruction endFault = new CodeInstruction(OpCodes.Nop);
-    endFault.blocks.Add(new ExceptionBlock(ExceptionBlockType.EndExceptionBlock, null));
-    result.Add(endFault);
+    CodeInstruction endBlock = new CodeInstruction(OpCodes.Nop);
+    endBlock.blocks.Add(new ExceptionBlock(ExceptionBlockType.EndExceptionBlock, null));
+    result.Add(endBlock);
     CodeInstruction exit = new CodeInstruction(OpCodes.Nop);
     exit.labels.Add(finish);
     result.Add(exit);
