@@ -31,7 +31,7 @@ namespace GarvaRel.Spinnortality{internal static class LifecycleHooks{internal s
 		/// <summary>
 		/// Bumping the serial makes BeginLoadPrefix reject a load begun before this selection.
 		/// </summary>
-		internal static void SelectionPrefix(){object gate=Plugin.EffectGate;lock(gate){LifecycleDiagnostic.Event("selection");Lifecycle.SelectionSerial++;Lifecycle.Retire(Lifecycle.Current!=null&&Lifecycle.Current.Load&&Lifecycle.Proof==null);}}
+		internal static void SelectionPrefix(){lock(Plugin.EffectGate){LifecycleDiagnostic.Event("selection");Lifecycle.SelectionSerial++;Lifecycle.Retire(Lifecycle.Current!=null&&Lifecycle.Current.Load&&Lifecycle.Proof==null);}}
 		/// <summary>
 		/// Values other than these three leave the current intent as it is.
 		/// </summary>
@@ -54,7 +54,7 @@ namespace GarvaRel.Spinnortality{internal static class LifecycleHooks{internal s
 		/// Deserialized is set only when begin-load is the direct caller. Calls from the save and
 		/// list paths change nothing.
 		/// </summary>
-		internal static void LoadPostfix(bool __result,Lifecycle.Scope __state){object gate=Plugin.EffectGate;lock(gate){LifecycleDiagnostic.Event(__result?"deserialize-true":"deserialize-false");Lifecycle.Intent i=__state.Intent;if(Lifecycle.Matches(i)&&i.Load&&__state.Previous!=null&&__state.Previous.Token==100666958){if(__result)i.Deserialized=true;else Lifecycle.Retire(true);}}}
+		internal static void LoadPostfix(bool __result,Lifecycle.Scope __state){lock(Plugin.EffectGate){LifecycleDiagnostic.Event(__result?"deserialize-true":"deserialize-false");Lifecycle.Intent i=__state.Intent;if(Lifecycle.Matches(i)&&i.Load&&__state.Previous!=null&&__state.Previous.Token==100666958){if(__result)i.Deserialized=true;else Lifecycle.Retire(true);}}}
 		internal static void UiPrefix(mainMenu __instance,MethodBase __originalMethod,out Lifecycle.Scope __state){__state=Lifecycle.Enter(Token(__originalMethod));__state.Menu=__instance;}
 		/// <summary>
 		/// The UnityEngine.Object casts use Unity's equality, under which a destroyed object equals
@@ -76,13 +76,13 @@ namespace GarvaRel.Spinnortality{internal static class LifecycleHooks{internal s
 		/// <summary>
 		/// The intent is read before Exit, which may clear it from the scope.
 		/// </summary>
-		internal static Exception OuterFinal(Exception __exception,Lifecycle.Scope __state){Lifecycle.Intent i=__state==null?null:__state.Intent;Lifecycle.Exit(__state,__exception);object gate=Plugin.EffectGate;lock(gate){if(__exception==null&&Lifecycle.Matches(i)){if(__state.Token==100664282&&i.Started&&!i.Load)i.Outer=true;else if(__state.Token==100666974&&i.Load&&i.Save!=null)i.Outer=true;}}return __exception;}
+		internal static Exception OuterFinal(Exception __exception,Lifecycle.Scope __state){Lifecycle.Intent i=__state==null?null:__state.Intent;Lifecycle.Exit(__state,__exception);lock(Plugin.EffectGate){if(__exception==null&&Lifecycle.Matches(i)){if(__state.Token==100664282&&i.Started&&!i.Load)i.Outer=true;else if(__state.Token==100666974&&i.Load&&i.Save!=null)i.Outer=true;}}return __exception;}
 		internal static Exception UiFinal(Exception __exception,Lifecycle.Scope __state){Lifecycle.Exit(__state,__exception);return __exception;}
 		/// <summary>
 		/// Cleared requires that Info ran and the game has no pending load. NativeUpdate runs only
 		/// when the original did not throw.
 		/// </summary>
-		internal static Exception LateFinal(Exception __exception,Lifecycle.Scope __state,globals __instance){Lifecycle.Intent i=__state==null?null:__state.Intent;Lifecycle.Exit(__state,__exception);object gate=Plugin.EffectGate;lock(gate){if(__exception==null&&Lifecycle.Matches(i)&&i.Load&&i.Info&&Raw.Static(typeof(globals),"loadThis")==null&&(int)Raw.Static(typeof(globals),"loadWait")==0)i.Cleared=true;}if(__exception==null)Plugin.NativeUpdate(__instance);return __exception;}
+		internal static Exception LateFinal(Exception __exception,Lifecycle.Scope __state,globals __instance){Lifecycle.Intent i=__state==null?null:__state.Intent;Lifecycle.Exit(__state,__exception);lock(Plugin.EffectGate){if(__exception==null&&Lifecycle.Matches(i)&&i.Load&&i.Info&&Raw.Static(typeof(globals),"loadThis")==null&&(int)Raw.Static(typeof(globals),"loadWait")==0)i.Cleared=true;}if(__exception==null)Plugin.NativeUpdate(__instance);return __exception;}
 		static void Original(int token,object target,params object[] args){ActionOwner.Call(token,target,args);} 
 		internal static void StartNew(bool value){Start(value,100664282);}internal static void StartLoad(bool value){Start(value,100664271);}
 		/// <summary>
