@@ -121,10 +121,10 @@ namespace GarvaRel.SkyBreak
             if (invokeNative)
             {
                 var family = Enum.ToObject(Bindings.Type("ItemProperty+Family"), 1);
-                int n2 = Convert.ToInt32(Bindings.Call(2520, w.Inventory, family));
+                int nativeMax = Convert.ToInt32(Bindings.Call(2520, w.Inventory, family));
                 // The native count must equal the computed Max, otherwise the formula and the game
                 // are out of step.
-                if (n2 != plan.Max) throw new InvalidOperationException("Native cap/member drift");
+                if (nativeMax != plan.Max) throw new InvalidOperationException("Native cap/member drift");
             }
             if (!plan.Pure()) throw new InvalidOperationException("Resource last-probe drift");
             return plan;
