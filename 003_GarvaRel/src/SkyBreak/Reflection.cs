@@ -205,7 +205,7 @@ namespace GarvaRel.SkyBreak
             plan.Request = q;
             // Delta is clipped to Capacity, and zero capacity is refused.
             plan.Delta = (int)Math.Min(q.Amount, plan.Capacity); if (plan.Delta <= 0) throw new ArgumentException("No additional resource capacity");
-            plan.IdBefore = Convert.ToInt32(Raw.Static("Item", "ID_COUNT")); int statementId = checked(plan.IdBefore + 1);
+            plan.IdBefore = Convert.ToInt32(Raw.Static("Item", "ID_COUNT")); int nextId = checked(plan.IdBefore + 1);
             if (!Effects.Bridge.TryCommitGuarded(q.AcceptedTicket, () =>
             { if (!plan.Pure()) throw new InvalidOperationException("Resource birth drift"); Current = plan; })) throw new InvalidOperationException("Expired resource action");
             try
