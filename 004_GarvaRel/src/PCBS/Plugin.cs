@@ -30,12 +30,12 @@ namespace GarvaRel.PCBS {
         internal static readonly string[] ActionIds = new[]{"cash-add-500","cash-zero","xp-add-500","rating-set-5","inventory-new","inventory-repair"};
         private static bool installed;private Harmony harmony;private DeferredInitialization startup;
         void Awake() {
-            ReadinessDiagnostic.Write=(Action<string>)((m)=>Log(m,false));
+            ReadinessDiagnostic.Write=(m)=>Log(m,false);
             // installed stays false until InitializeNative finishes. Until then Mode reports
             // Loading and Snapshot advertises no capabilities.
             GameThread=Thread.CurrentThread.ManagedThreadId;Live=this;installed=false;
             startup=new DeferredInitialization();
-            Bridge=new EngineBridge("pcbuildingsimulator",new Func<Request,Reply>(Execute),(Action)Stop,(Func<PlayMode>)Mode,null,true,EffectGate);
+            Bridge=new EngineBridge("pcbuildingsimulator",Execute,Stop,Mode,null,true,EffectGate);
             Log("PCBS0.1.1 waiting for native menu/input readiness; 0 capabilities, no native patches.",false);
         }
         private void InitializeNative() {
@@ -68,7 +68,7 @@ namespace GarvaRel.PCBS {
             // Nothing runs off the game thread, or after OnDestroy has cleared Bridge.
             if(Thread.CurrentThread.ManagedThreadId!=GameThread||Bridge==null)return;
             try {
-            if(startup==null||!startup.Advance(StartupReadiness.Ready,new Action(InitializeNative),new Action(CleanupHooks),StartupFailure))return;
+            if(startup==null||!startup.Advance(StartupReadiness.Ready,InitializeNative,CleanupHooks,StartupFailure))return;
             try {
             // This is rechecked every frame. A foreign patch appearing, or one of this plugin's
             // patches vanishing, retires the bridge instead of serving requests.
