@@ -201,11 +201,11 @@ internal static class NativeHooks {
     static Exception Final(Exception __exception, Scope __state) {
         if (Source == null || __state == null) return __exception;
         try {
-            bool base_returned=Source.Leave(__state,__exception,__state.Normal);
+            bool ready=Source.Leave(__state,__exception,__state.Normal);
             // The lgc loader is recorded as started only after a normal kind 60 call on MainMenu.i
             // that returns with an empty stack.
             if (__state.Kind == 60 && __state.Ended && __state.Normal && __exception == null && Source.Stack.Count==0 && Raw.Same(Raw.Static(Bindings.Type("Assembly-CSharp.dll","MainMenu"),"i"),__state.Owner)) { object loader=Raw.Field(__state.Owner,"lgc"); if(loader!=null)Source.StartedLoaders.Add(loader); }
-            if (base_returned && Pump != null) Pump(__state);
+            if (ready && Pump != null) Pump(__state);
             else if (__state.Kind == 9 && __state.Normal && __exception == null && BusyPump != null) BusyPump(__state);
         } catch { Source.Retire(__state.Wave); }
         return __exception;
