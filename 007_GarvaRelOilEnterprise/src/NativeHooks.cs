@@ -222,26 +222,26 @@ internal static class NativeHooks {
         if(mark==11) { if(!w.NewSerialized||!Readers.InternalBytesSame) Source.Retire(w); else { w.Reader=true;Readers.InternalBytesSame=false; } return; }
         if(mark==12) { if(!Readers.ClosedAccepted) Source.Retire(w); else { w.Reader=true;Readers.ClosedAccepted=false; } return; }
         if(mark==31) { f.Terminal=true; return; }
-        object route=null;
+        object identity=null;
         if(mark==1 || mark==2) {
             // Mark 1 requires the owner to be GameControl._i, and mark 2 requires the Wave's game.
             // Either mismatch retires the Wave.
             if((mark==1 && !Raw.Same(f.Owner,Raw.Static(Bindings.Type("IndustryModel.dll","IndustryModel.GameControl"),"_i"))) ||
                 (mark==2 && !Raw.Same(f.Owner,w.Game))) { Source.Retire(w); return; }
-            route=Raw.Field(Raw.Static(Bindings.Type("IndustryModel.dll","IndustryModel.GameControl"),"_i"),"game");
+            identity=Raw.Field(Raw.Static(Bindings.Type("IndustryModel.dll","IndustryModel.GameControl"),"_i"),"game");
         }
         if(mark==3) {
             // The owner must be MCP.i and its lcont must be this Wave's loader. Its tc becomes the
             // Wave's Pump object.
             if(!Raw.Same(f.Owner,Raw.Static(Bindings.Type("Assembly-CSharp.dll","MCP"),"i"))||!Raw.Same(Raw.Field(f.Owner,"lcont"),w.Loader)) { Source.Retire(w); return; }
-            route=f.Owner; w.Pump=Raw.Field(route,"tc");
+            identity=f.Owner; w.Pump=Raw.Field(identity,"tc");
         }
         if(mark==4) {
             // An owner that is not mapped to this Wave is ignored without retiring anything.
             Wave mapped; if(f.Owner==null || !objects.TryGetValue(f.Owner,out mapped) || !Raw.Same(mapped,w)) return;
-            f.Terminal=true; route=w.Loader;
+            f.Terminal=true; identity=w.Loader;
         }
-        Source.Mark(mark,route);
+        Source.Mark(mark,identity);
     }
     /// <summary>
     /// Inserts "ldc.i4 mark; call Witness" before each marked instruction. Offsets is read by
