@@ -55,8 +55,8 @@ internal sealed class World
         // player.
         foreach (object t in (IEnumerable)Raw.Field(Game,"players")) { if (Convert.ToInt32(Raw.Field(t,"type"))==0) { people++; own|=Raw.Same(t,Player);} }
         if (people!=1||!own) return false;
-        bool own2=false;foreach (object o in (IEnumerable)Raw.Field(Game,"companies")) if (Raw.Same(o,HQ)) own2=true;
-        return own2&&Raw.Same(Raw.Field(HQ,"crep"),Report)&&Raw.Same(Raw.Field(Report,"sum"),ReportSum)&&Raw.Same(Raw.Field(Scenario,(string)Raw.Field(Scenario,"scid")=="custom"?"customsc":"sc"),BaseScenario);
+        bool companyListed=false;foreach (object o in (IEnumerable)Raw.Field(Game,"companies")) if (Raw.Same(o,HQ)) companyListed=true;
+        return companyListed&&Raw.Same(Raw.Field(HQ,"crep"),Report)&&Raw.Same(Raw.Field(Report,"sum"),ReportSum)&&Raw.Same(Raw.Field(Scenario,(string)Raw.Field(Scenario,"scid")=="custom"?"customsc":"sc"),BaseScenario);
     }
     internal bool Bank(double after)
     {
