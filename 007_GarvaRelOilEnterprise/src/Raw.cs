@@ -7,9 +7,9 @@ internal static class Raw {
     /// <summary>
     /// A null owner yields null instead of throwing.
     /// </summary>
-    internal static object Field(object owner, string name) { if (owner == null) return null; return F(owner.GetType(),name).GetValue(owner); }
-    internal static object Static(Type type,string name) { return F(type,name).GetValue(null); }
-    internal static FieldInfo F(Type type,string name) {
+    internal static object Field(object owner, string name) { if (owner == null) return null; return FieldOf(owner.GetType(),name).GetValue(owner); }
+    internal static object Static(Type type,string name) { return FieldOf(type,name).GetValue(null); }
+    internal static FieldInfo FieldOf(Type type,string name) {
         // Cached per type and name. The walk uses DeclaredOnly on each base type, so private
         // fields of base classes are found. Throws MissingFieldException if none match.
         string key=type.AssemblyQualifiedName+"/"+name; FieldInfo field; if(fields.TryGetValue(key,out field)) return field;
