@@ -190,7 +190,7 @@ internal static class Readers
     internal static void Install(Harmony h)
     {
         string[][] anchors=new[]{new[]{"Assembly-CSharp.dll","689"},new[]{"Assembly-CSharp.dll","691"},new[]{"Assembly-CSharp.dll","641"},new[]{"IndustryModel.dll","85"},new[]{"IndustryModel.dll","80"}};
-        foreach(string[] m in anchors){MethodBase source=Bindings.Get(m[0],int.Parse(m[1]));Combined.Add(source);}
+        foreach(string[] m in anchors){Combined.Add(Bindings.Get(m[0],int.Parse(m[1])));}
     }
     internal static bool Applies(MethodBase m){return Combined.Contains(m);}
     internal static int CopyMemory(MemoryStream stream,byte[] buffer,int offset,int count)
