@@ -103,8 +103,7 @@ namespace GarvaRel.Modules
         {
             try
             {
-                var sink = diagnostic;
-                sink?.Invoke(message);
+                diagnostic?.Invoke(message);
             }
             catch
             {
