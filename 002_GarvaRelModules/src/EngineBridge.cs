@@ -261,14 +261,14 @@ namespace GarvaRel.Modules
                 if (!closed || names.Count != 3 || reader.Read())
                     throw new IOException("Invalid status envelope.");
             }
-            if (type != "status" || statusGame != game || protocol != 2)
+            if (type != "status" || statusGame != game || protocol != OfflinePolicy.Protocol)
                 throw new IOException("Invalid status identity/protocol/request.");
             var assembly = typeof(EngineBridge).Assembly.GetName();
             var response = new TransportStatusEnvelope {
                 Ok = true,
                 StatusProtocol = 1,
-                Protocol = 2,
-                OfflinePolicyVersion = 1,
+                Protocol = OfflinePolicy.Protocol,
+                OfflinePolicyVersion = OfflinePolicy.Version,
                 Game = game,
                 BootId = statusBoot,
                 Module = assembly.Name,
@@ -507,7 +507,7 @@ namespace GarvaRel.Modules
         /// </summary>
         Reply AnswerBusy(Request request, int session)
         {
-            if (request.Type == "hello") { if (request.Game != game || request.Protocol != 2) throw new IOException("protocol"); handshakeGeneration = session; }
+            if (request.Type == "hello") { if (request.Game != game || request.Protocol != OfflinePolicy.Protocol) throw new IOException("protocol"); handshakeGeneration = session; }
             else if (handshakeGeneration != session) throw new IOException("hello_required");
             if (request.Type == "hello" || request.Type == "read") return BusyRead();
             if (request.Type == "stop") { stop(); return BusyRead(); }
@@ -522,7 +522,7 @@ namespace GarvaRel.Modules
         {
             lock (effectGate) lock (lifecycleGate)
             {
-                if (!disposed && actionBusy && reply != null && reply.Ok && reply.Game == game && reply.Mode == "singleplayer" && reply.Protocol == 2 && reply.OfflinePolicyVersion == 1 && owned != null && connection == owned && !owned.Revoked && session > 0 && session == generation && session == owned.Generation && handshakeGeneration == session && owned.Epoch == admissionEpoch && !suspended) lastActivity = Stopwatch.GetTimestamp();
+                if (!disposed && actionBusy && reply != null && reply.Ok && reply.Game == game && reply.Mode == "singleplayer" && reply.Protocol == OfflinePolicy.Protocol && reply.OfflinePolicyVersion == OfflinePolicy.Version && owned != null && connection == owned && !owned.Revoked && session > 0 && session == generation && session == owned.Generation && handshakeGeneration == session && owned.Epoch == admissionEpoch && !suspended) lastActivity = Stopwatch.GetTimestamp();
             }
         }
 
@@ -613,7 +613,7 @@ namespace GarvaRel.Modules
                                 item.Reply = execute(item.Request);
                                 GarvaRel.Access.OfflinePolicy.Demand(ObserveMode());
                                 if (!SessionCurrentLocked(item.Ticket, true) || Stopwatch.GetTimestamp() > item.Deadline) throw new IOException("off_reply_retired");
-                                item.Reply.Game = game; item.Reply.Protocol = 2; item.Reply.OfflinePolicyVersion = 1; item.Reply.Mode = "singleplayer";
+                                item.Reply.Game = game; item.Reply.Protocol = OfflinePolicy.Protocol; item.Reply.OfflinePolicyVersion = OfflinePolicy.Version; item.Reply.Mode = "singleplayer";
                                 if (item.Reply.Ok) lastActivity = Stopwatch.GetTimestamp();
                                 continue;
                             }
@@ -628,7 +628,7 @@ namespace GarvaRel.Modules
                             // needs a hello in the same generation, and any retire clears it.
                             if (item.Request.Type == "hello")
                             {
-                                if (item.Request.Game != game || item.Request.Protocol != 2)
+                                if (item.Request.Game != game || item.Request.Protocol != OfflinePolicy.Protocol)
                                     throw new IOException("Trainer und Spielmodul müssen für die Online-Sperre aktualisiert werden.");
                                 // Save-aware: the hello must be exactly the ticket WithdrawHello
                                 // registered; it is confirmed after execute below.
@@ -663,7 +663,7 @@ namespace GarvaRel.Modules
                             pendingHello = null;
                         }
                     }
-                    item.Reply.Game = game; item.Reply.Protocol = 2; item.Reply.OfflinePolicyVersion = 1;
+                    item.Reply.Game = game; item.Reply.Protocol = OfflinePolicy.Protocol; item.Reply.OfflinePolicyVersion = OfflinePolicy.Version;
                     item.Reply.Mode = "singleplayer";
                     // Admission is checked before and after BackgroundHello, because the callback
                     // can outlast the ticket or see a retirement.
@@ -802,7 +802,7 @@ namespace GarvaRel.Modules
             Connection owner = stale == null ? null : stale.Connection as Connection;
             Request request = work.Request;
             bool rebindHello = request.Type == "hello"
-                && request.Game == "rdr2" && request.Protocol == 2;
+                && request.Game == "rdr2" && request.Protocol == OfflinePolicy.Protocol;
             // Reads are rebindable only for a connection whose hello was confirmed and whose
             // series matches.
             bool rebindRead = work.WasHandshaken && owner != null && owner.ConfirmedHello
